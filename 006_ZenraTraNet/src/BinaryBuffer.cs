@@ -1,0 +1,665 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.IO;
+
+namespace ZenraTra.Net
+{ public class BinaryBuffer
+  {
+    #region Types and constants
+    public enum EDataType : byte
+    { Min                      = Unknown,
+      Unknown                  = 127, /* evokes DEL character if textualized */
+      Int                      = 128,
+      BinaryLengthData         = 129,
+      String                   = 130,
+      ShortString              = 131,
+      CompressedString         = 132,
+      EncryptedString          = 133,
+      CompressedEncryptedString= 134,
+      EncryptedBinaryLengthData= 135,
+      BinaryBuffer             = 136,
+      DateTime                 = 137,
+      IPAddress                = 138,
+      Long                     = 139,
+      Boolean                  = 140,
+      Max                      = 141,
+      User                     = 192,
+      UserEncrypted            = 193,
+    }
+    public static bool IsStringType(EDataType edt)
+    { return    (EDataType.CompressedString == edt)
+             || (EDataType.ShortString      == edt)
+             || (EDataType.String           == edt);
+    }
+    public static bool ArraysEqual(byte[] aba, byte[] abb)
+    { if (  (null == aba)
+         || (null == abb)
+         ) return false;
+      if (aba.Length != abb.Length)
+        return false;
+      for (int ib = 0; ib < aba.Length; ib++)
+      { if (aba[ib] != abb[ib])
+          return false;
+      }
+      return true; 
+    }
+    static int cbAllocInit      = 20000;
+    static int cchShortStringMax= 100;
+    static int cchStringMax     = 200;
+    static int cbIntArray       = BitConverter.GetBytes(0).Length;
+    static int cbLongArray      = BitConverter.GetBytes((Int64)0).Length;
+    #endregion State
+    #region Buffer bookmarking
+    public static long ImpossibleBookmark
+    { get { return -1; } } // != any valid bookmark
+    #endregion Buffer bookmarking
+    #region Member data state
+    byte[]  ab          = null;
+    int     cWrite      = 0;
+    int     ibWrite     = 0;
+    int     ibRead      = 0;
+    bool    bUseDataTypes= false;
+    Stream  strm        = null;
+    int     iCycle      = 0;
+    bool    bAutoFlush  = false;
+    int     cbRead      = 0;
+    int     cbWritten   = 0;
+    #endregion Member data state
+    #region Construction/destruction
+    public BinaryBuffer(int cbAlloc, Stream strm, bool bUseDataTypes, bool bAutoFlush)
+    { this.strm         = strm;
+      this.bUseDataTypes= bUseDataTypes;
+      this.bAutoFlush   = bAutoFlush;
+      if (cbAlloc < cbAllocInit)
+              cbAlloc = cbAllocInit;
+      ab = new byte[cbAlloc];
+    }
+    public BinaryBuffer(int cbAlloc, Stream strm, bool bUseDataTypes)
+    : this(cbAlloc, strm, bUseDataTypes, false)
+    { }
+    public BinaryBuffer(byte[] abPrepared, Stream strm, bool bUseDataTypes, bool bAutoFlush)
+    { this.bUseDataTypes = bUseDataTypes;
+      this.bAutoFlush    = bAutoFlush;
+      this.strm          = strm;
+      ab                 = abPrepared;
+      if (null != ab)
+        ibWrite = ab.Length;
+    }
+    public BinaryBuffer(byte[] abPrepared, Stream strm, bool bUseDataTypes)
+    : this(abPrepared, strm, bUseDataTypes, false)
+    { }
+    public BinaryBuffer(BinaryBuffer bb)
+    { strm          = bb.strm;
+      ab            = bb.SafeBytes();
+      ibWrite       = bb.ibWrite;
+      ibRead        = 0;
+      bUseDataTypes = bb.UseDataTypes;
+      bAutoFlush    = bb.AutoFlush;
+    }
+    public BinaryBuffer(Stream strm, bool bUseDataTypes, bool bAutoFlush)
+    : this(cbAllocInit, strm, bUseDataTypes, bAutoFlush)
+    { }
+    public BinaryBuffer(Stream strm, bool bUseDataTypes)
+    : this(strm, bUseDataTypes, false)
+    { }
+    public BinaryBuffer(bool bUseDataTypes, bool bAutoFlush)
+    : this(cbAllocInit, null, bUseDataTypes, bAutoFlush)
+    { }
+    public BinaryBuffer(bool bUseDataTypes)
+    : this(bUseDataTypes, false)
+    { }
+    public BinaryBuffer()
+    : this(false, false)
+    { }
+    public void Reset()
+    { ibWrite = ibRead = 0;
+      cWrite  = 0;
+      iCycle++;
+    }
+    #endregion Construction/destruction
+    #region Properties
+    public bool UseDataTypes
+    { get { return bUseDataTypes; } }
+    public bool AutoFlush
+    { get { return bAutoFlush; } }
+    public int  Offset
+    { get { return ibRead; }
+      set
+      { if ((value < 0) || (value > ibWrite))
+          throw new ApplicationException("BinaryBuffer: invalid offset");
+        ibRead = value;
+      }
+    }
+    public int  Size
+    { get { return ibWrite; } }
+    public int  Avail
+    { get { return ibWrite - ibRead; } }
+    public int  RemainsFree
+    { get { return ab.Length - ibWrite; } }
+    public int StreamBytesRead
+    { get { return cbRead; } }
+    public int StreamBytesWritten
+    { get { return cbWritten; } }
+    #endregion Properties
+    #region Buffering workers
+    public void Write()
+    { if (ibWrite > 0)
+      { if (null == strm)
+          throw new ApplicationException("BinaryBuffer: no stream on write");
+        strm.Write(ab, 0, ibWrite);
+        cbWritten += ibWrite;
+        Reset();
+      }
+    }
+    public void Flush()
+    { if ((ibWrite > 0) && (cWrite > 0))
+           Write();
+      else Reset();
+    }
+    public long MakeBookmark(bool bWrite)
+    { long iBookmark = bookmarkBase(bWrite);
+      iBookmark += bWrite ? Size : Offset;
+      return iBookmark;
+    }
+    public int GetBookmarkOffset(long iBookmark, out bool bWrite)
+    { int iOffset = 0;
+      if (!isValidBookmark(iBookmark, out bWrite, out iOffset))
+        throw new ApplicationException("BinaryBuffer.GetBookmarkOffset: invalid bookmark given");
+      return iOffset;
+    }
+    public void RewindToBookmark(long iBookmark)
+    { bool bWrite;
+      int  iOffset = GetBookmarkOffset(iBookmark, out bWrite);
+      if (bWrite)
+      { if ((iOffset < 0) || (iOffset > ibWrite))
+          throw new ApplicationException("BinaryBuffer.RewindToBookmark error (write)");
+        ibWrite = iOffset; // throw away the old data
+      }
+      else
+      { if ((iOffset < 0) || (iOffset > ibRead))
+          throw new ApplicationException("BinaryBuffer.RewindToBookmark error (read)");
+        ibRead = iOffset;
+      }
+    }
+    public byte[] Bytes(out int iLength)
+    { iLength = ibWrite;
+      return ab;
+    }
+    public byte[] SafeBytes(int iOffset, int cbLength)
+    { byte[] ab;
+      if ((iOffset < 0) || (cbLength < 1))
+        throw new ApplicationException("BinaryBuffer.SafeBytes: offset must be >= 0 and length must be > 0");
+      if (iOffset + cbLength > ibWrite)
+        throw new ApplicationException("BinaryBuffer.SafeBytes: offset and/or length out of range");
+      ab = new byte[cbLength];
+      Array.Copy(this.ab, iOffset, ab, 0, ab.Length);
+      return ab;
+    }
+    public byte[] SafeBytes()
+    { return SafeBytes(0, ibWrite); }
+    public void Store(byte[] abNew)
+    { rawAppend(abNew, 0, abNew.Length);
+      handleAutoFlush(true); 
+    }
+    public void Store(byte[] abNew, int iOffset, int iLength)
+    { rawAppend(abNew, iOffset, iLength);
+      handleAutoFlush(true); 
+    }
+    public byte[] Fetch(int cb)
+    { readAhead(cb);
+      byte[] ab       = new byte[cb];
+      Array.Copy(this.ab, ibRead, ab, 0, cb);
+      ibRead += cb;
+      handleAutoFlush(false);
+      return ab;
+    }
+    public int ReadChunked(int cbDataMax)
+    { return ReadChunked(cbDataMax, false); }
+    public int ReadChunked(int cbDataMax, bool bAllowUnderrun)
+    { int cbRead, cbThisRead;
+      grow(cbDataMax);
+      if ((cbDataMax > 0) && (null == strm))
+        throw new ApplicationException("BinaryBuffer: no stream on read");
+      for (cbRead = 0;
+           cbRead < cbDataMax;
+           )
+      { cbThisRead    = strm.Read(ab, ibWrite, cbDataMax - cbRead); 
+        if (cbThisRead < 1)
+        { if (!bAllowUnderrun)
+            throw new ApplicationException("BinaryBuffer.ReadChunked error");
+          break;
+        }
+        cbRead        += cbThisRead;
+        this.cbRead   += cbThisRead;
+        ibWrite       += cbThisRead;
+      }
+      return cbRead;
+    }
+    public void UpdateInt(int i, long iBookmark)
+    { bool bWrite;
+      int  iOffset  = GetBookmarkOffset(iBookmark, out bWrite);
+      if (!bWrite)
+        throw new ApplicationException("BinaryBuffer.UpdateInt: invalid bookmark");
+      byte[] abData = BitConverter.GetBytes(i);
+      int    cbData = abData.Length + (UseDataTypes ? 1 : 0);
+      if ((ibWrite - iOffset - cbData) < 0)
+        throw new ApplicationException("BinaryBuffer.UpdateInt: out of range");
+      if (UseDataTypes)
+      { if ((byte)EDataType.Int != ab[iOffset])
+          throw new ApplicationException("BinaryBuffer.UpdateInt: invalid offset");
+        iOffset++;
+      }
+      Array.Copy(abData, 0, ab, iOffset, abData.Length);
+    }
+    public void StoreInt(int i)
+    { rawStoreTypeAndData(EDataType.Int, false, BitConverter.GetBytes(i));
+      handleAutoFlush(true); 
+    }
+    public int FetchInt()
+    { verifyType(EDataType.Int);
+      int i = rawFetchInt();
+      handleAutoFlush(false);
+      return i;
+    }
+    public void StoreLong(long l)
+    { rawStoreTypeAndData(EDataType.Long, false, BitConverter.GetBytes(l));
+      handleAutoFlush(true); 
+    }
+    public long FetchLong()
+    { verifyType(EDataType.Long);
+      long l = rawFetchLong();
+      handleAutoFlush(false);
+      return l;
+    }
+    public void StoreBoolean(bool b)
+    { storeType(EDataType.Boolean);
+      rawStoreByte(Convert.ToByte(b));
+      handleAutoFlush(true); 
+    }
+    public bool FetchBoolean()
+    { verifyType(EDataType.Boolean);
+      bool b = Convert.ToBoolean(rawFetchByte());
+      handleAutoFlush(false);
+      return b;
+    }
+    public void StoreByte(byte b)
+    { rawStoreByte(b);
+      handleAutoFlush(true); 
+    }
+    public byte FetchByte()
+    { byte b = rawFetchByte();
+      handleAutoFlush(false);
+      return b;
+    }
+    public void StoreLengthAndData(byte[] abData, int iOffset, int iLength)
+    { rawStoreTypeAndData(EDataType.BinaryLengthData, true, abData, iOffset, iLength);
+      handleAutoFlush(true); 
+    }
+    public void StoreLengthAndData(byte[] abData)
+    { rawStoreTypeAndData(EDataType.BinaryLengthData, true, abData);
+      handleAutoFlush(true); 
+    }
+    public void StoreBuffer(BinaryBuffer bb)
+    { storeType(EDataType.BinaryBuffer);
+      rawStoreByte(Convert.ToByte(bb.UseDataTypes));
+      rawStoreLengthAndData(bb.ab, 0, bb.Size);
+      handleAutoFlush(true); 
+    }
+    public BinaryBuffer FetchBuffer(Stream strmUse)
+    { verifyType(EDataType.BinaryBuffer);
+      byte   bUseDataTypes= rawFetchByte();
+      byte[] abBuf        = rawFetchLengthAndData();
+      handleAutoFlush(false);
+      BinaryBuffer bb     = new BinaryBuffer(abBuf, strmUse, Convert.ToBoolean(bUseDataTypes));
+      return bb;
+    }
+    public void StoreEncryptedLengthAndData(byte[] abData, string sPassword)
+    { if (String.IsNullOrEmpty(sPassword))
+      { StoreLengthAndData(abData);
+        return;
+      }
+      byte[] abEncrypted = ZenraTra.Encryption.RijndaelStream.EncryptOnce(
+                              abData, sPassword, true);
+      rawStoreTypeAndData(EDataType.EncryptedBinaryLengthData, true, abEncrypted);
+      handleAutoFlush(true); 
+    }
+    public byte[] FetchEncryptedLengthAndData(string sPassword)
+    { byte[] abData = null;
+      if (String.IsNullOrEmpty(sPassword))
+      { abData = FetchLengthAndData();
+      }
+      else
+      { byte[] abEncrypted = rawFetchTypeAndData(EDataType.EncryptedBinaryLengthData);
+        abData = ZenraTra.Encryption.RijndaelStream.DecryptOnce(
+                                                abEncrypted, sPassword, true);
+        handleAutoFlush(false);
+      }
+      return abData;
+    }
+    public byte[] FetchLengthAndData()
+    { byte[] abData     = rawFetchTypeAndData(EDataType.BinaryLengthData);
+      handleAutoFlush(false);
+      return abData;
+    }
+    public void StoreString(string s)
+    { byte[] abString   = Encoding.Unicode.GetBytes(s);
+      rawStoreTypeAndData(EDataType.String, true, abString);
+      handleAutoFlush(true); 
+    }
+    public string FetchString()
+    { byte[] abString   = rawFetchTypeAndData(EDataType.String);
+      handleAutoFlush(false);
+      string   s        = Encoding.Unicode.GetString(abString);
+      return s;
+    }
+    public void StoreEncryptedString(string s, string sPassword)
+    { if (String.IsNullOrEmpty(sPassword))
+      { StoreString(s);
+        return;
+      }
+      byte[] abString    = Encoding.Unicode.GetBytes(s);
+      byte[] abEncrypted = ZenraTra.Encryption.RijndaelStream.EncryptOnce(
+                              abString, sPassword, true);
+      rawStoreTypeAndData(EDataType.EncryptedString, true, abEncrypted);
+      handleAutoFlush(true); 
+    }
+    public string FetchEncryptedString(string sPassword)
+    { if (String.IsNullOrEmpty(sPassword))
+        return FetchString();
+      byte[] abEncrypted = rawFetchTypeAndData(EDataType.EncryptedString);
+      byte[] abString    = ZenraTra.Encryption.RijndaelStream.DecryptOnce(
+                                            abEncrypted, sPassword, true);
+      handleAutoFlush(false);
+      string s = Encoding.Unicode.GetString(abString);
+      return s;
+    }
+    public void StoreCompressedEncryptedString(string s, string sPassword)
+    { if (String.IsNullOrEmpty(sPassword))
+      { StoreCompressedString(s);
+        return;
+      }
+      byte[] abString    =
+             ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZTempStream.CompressFromString(s);
+      byte[] abEncrypted = ZenraTra.Encryption.RijndaelStream.EncryptOnce(
+                                            abString, sPassword, true);
+      rawStoreTypeAndData(EDataType.CompressedEncryptedString, true, abEncrypted);
+      handleAutoFlush(true); 
+    }
+    public string FetchCompressedEncryptedString(string sPassword)
+    { if (String.IsNullOrEmpty(sPassword))
+        return FetchCompressedString();
+      byte[] abEncrypted = rawFetchTypeAndData(EDataType.EncryptedString);
+      byte[] abString    = ZenraTra.Encryption.RijndaelStream.DecryptOnce(
+                                                    abEncrypted, sPassword, true);
+      string s =
+              ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZTempStream
+                         .DecompressToString(abString, Encoding.Unicode);
+      handleAutoFlush(false);
+      return s;
+    }
+    public void StoreShortString(string s)
+    { byte[] ab         = Encoding.Unicode.GetBytes(s);
+      if (ab.Length >= 255)
+        throw new ApplicationException("BinaryBuffer.StoreShortString: overlength string write");
+      storeType(EDataType.ShortString);
+      grow(ab.Length + 1);
+      this.ab[ibWrite++]= Convert.ToByte(ab.Length);
+      rawAppend(ab);            
+      handleAutoFlush(true);
+    }
+    public string FetchShortString()
+    { verifyType(EDataType.ShortString);
+      string s  = String.Empty;
+      int    uc = rawFetchByte();
+      if (uc > 0)
+      { readAhead(uc);
+        s = Encoding.Unicode.GetString(ab, Offset, uc);
+        Offset += uc;
+      }
+      handleAutoFlush(false);
+      return s;
+    }
+    public void StoreDateTime(DateTime dt)
+    { DateTime dtGMT = dt.ToUniversalTime();
+      long     i     = dtGMT.Ticks;
+      byte[]   ab    = BitConverter.GetBytes(i);
+      rawStoreTypeAndData(EDataType.DateTime, true, ab);
+      handleAutoFlush(true);
+    }
+    public DateTime FetchDateTime()
+    { byte[]   ab      = rawFetchTypeAndData(EDataType.DateTime);
+      long     i       = BitConverter.ToInt64(ab, 0);
+      DateTime dtGMT   = new DateTime(i);
+      handleAutoFlush(false);
+      return dtGMT.ToLocalTime();
+    }
+    public void StoreIPAddress(IPAddress ip)
+    { rawStoreTypeAndData(EDataType.IPAddress, true, ip.GetAddressBytes());
+      handleAutoFlush(true);
+    }
+    public IPAddress FetchIPAddress()
+    { byte[] ab = rawFetchTypeAndData(EDataType.IPAddress);
+      handleAutoFlush(false);
+      return new IPAddress(ab);
+    }
+    public void StoreCompressedString(string s)
+    { byte[] abString = ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZTempStream
+                                   .CompressFromString(s);
+      rawStoreTypeAndData(EDataType.CompressedString, true, abString);
+      handleAutoFlush(true);
+    }
+    public string FetchCompressedString()
+    { byte[] abString = rawFetchTypeAndData(EDataType.CompressedString);
+      string s =
+              ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZTempStream
+                         .DecompressToString(abString, Encoding.Unicode);
+      handleAutoFlush(false);
+      return s;
+    }
+    public void StoreAnyString(string s)
+    { if (!UseDataTypes) throw new ApplicationException("BinaryBuffer.StoreAnyString: data type usage required");
+      if (s.Length < cchShortStringMax)
+      { StoreShortString(s);
+      }
+      else if (s.Length < cchStringMax)
+      { StoreString(s);
+      }
+      else
+      { StoreCompressedString(s);
+      }
+      handleAutoFlush(true);
+    }
+    public string FetchAnyString()
+    { if (!UseDataTypes) throw new ApplicationException("BinaryBuffer.FetchAnyString: data type usage required");
+      switch (PeekType())
+      { case EDataType.ShortString:     return FetchShortString();
+        case EDataType.String:          return FetchString();
+        case EDataType.CompressedString:return FetchCompressedString();
+        default: throw new ApplicationException("BinaryBuffer.FetchAnyString: invalid string type");
+      }
+    }
+    public EDataType PeekType()
+    { return peekType(); }
+    public void Store<T>(T t, string sPassword=null)
+    { using (MemoryStream ms = new MemoryStream())
+      { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+        formatter.Serialize(ms, t);
+        byte[] ab = ms.ToArray();
+        var edtForStore = String.IsNullOrEmpty(sPassword) ? EDataType.User
+                                                           : EDataType.UserEncrypted;
+        if (EDataType.UserEncrypted == edtForStore)
+          ab = ZenraTra.Encryption.RijndaelStream.EncryptOnce(ab, sPassword, true);
+        rawStoreTypeAndData(EDataType.User, true, ab);
+        handleAutoFlush(true);
+      }
+    }
+    public bool Fetch<T>(out T t, string sPassword=null)
+    { bool bSuccessful = false;
+      t = default(T);
+      try
+      { var edtFetch = String.IsNullOrEmpty(sPassword) ? EDataType.User
+                                                       : EDataType.UserEncrypted;
+        byte[] ab      = rawFetchTypeAndData(edtFetch);
+        if (EDataType.UserEncrypted == edtFetch)
+          ab= ZenraTra.Encryption.RijndaelStream.DecryptOnce(ab, sPassword, true);
+        using (MemoryStream ms = new MemoryStream(ab))
+        { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+          object o      = formatter.Deserialize(ms);
+          t             = (T)o;
+        }
+        handleAutoFlush(false);
+        bSuccessful = true;
+      }
+      catch
+      { }
+      return bSuccessful;
+    }
+    #endregion Buffering workers API
+    #region Buffering workers internals
+    protected long bookmarkBase(bool bWrite)
+    { return ((long)iCycle << 33) + ((long)((bWrite) ? 1 : 0) << 32);
+    }
+    protected bool isValidBookmark(long lBookmark, out bool bWrite, out int iOffset)
+    { bool bValid;
+      bWrite  = (0 != ((lBookmark >> 32)&1));
+      iOffset = (int)(lBookmark & 0xffffffff);
+      int iCycleBookmark = (int)(lBookmark >> 33); 
+      int iMax = (bWrite) ? ibWrite : ibRead;
+      bValid = (iCycle == iCycleBookmark)
+            && (iOffset >= 0)
+            && (iOffset <= iMax);
+      return bValid;
+    }
+    protected void handleAutoFlush(bool bAfterWrite)
+    { if (bAfterWrite)
+        cWrite++;
+      if (AutoFlush)
+        Flush();
+    }
+    protected void readAhead(int cb)
+    { if (Avail >= cb)
+        return;
+      int cbNeed  = cb - Avail;
+      int cbRead  = ReadChunked(cbNeed);
+      if (cbNeed != cbRead)
+        throw new ApplicationException("BinaryBuffer.readAhead: underflow");
+    }
+    protected void rawAppend(byte[] abNew)
+    { rawAppend(abNew, 0, abNew.Length); }
+    protected void rawAppend(byte[] abNew, int iOffset, int iLength)
+    { grow(iLength);
+      Array.Copy(abNew, iOffset, ab, ibWrite, iLength);
+      ibWrite+= iLength;
+    }
+    protected void rawAppend(byte b)
+    { grow(1);
+      ab[ibWrite++] = b;
+    }
+    protected void rawStoreTypeAndData(EDataType edt, bool bStoreLength, byte[] abData)
+    { rawStoreTypeAndData(edt, bStoreLength, abData, 0, abData.Length); }
+    protected void rawStoreTypeAndData(EDataType edt, bool bStoreLength, byte[] abData,
+                                     int iOffset, int iLength)
+    { storeType(edt);
+      if (bStoreLength)
+        rawStoreLength(iLength);
+      rawAppend(abData, iOffset, iLength);
+    }
+    protected void rawStoreLengthAndData(byte[] abData)
+    { rawStoreLengthAndData(abData, 0, abData.Length); }
+    protected void rawStoreLengthAndData(byte[] abData, int iOffset, int iLength)
+    { rawStoreLength(iLength);
+      rawAppend(abData, iOffset, iLength);
+    }
+    protected byte[] rawFetchTypeAndData(EDataType edt)
+    { verifyType(edt);
+      byte[] abData = rawFetchLengthAndData();
+      return abData;
+    }
+    protected byte[] rawFetchLengthAndData()
+    { int   cb = rawFetchLength();
+      readAhead(cb);
+      byte[] ab = new byte[cb];
+      Array.Copy(this.ab, ibRead, ab, 0, cb);
+      ibRead+= cb;
+      return ab;
+    }
+    protected void storeType(EDataType edt)
+    { if (!UseDataTypes)
+        return;
+      rawAppend((byte)edt);
+    }
+    protected EDataType fetchType()
+    { if (!UseDataTypes)
+        throw new ApplicationException("BinaryBuffer: invalid type fetch");
+      EDataType edt = (EDataType)rawFetchByte();
+      return edt;
+    }
+    protected EDataType peekType()
+    { if (!UseDataTypes)
+        return EDataType.Min;
+      return (EDataType)rawPeekByte();
+    }
+    protected bool verifyType(EDataType edt)
+    { if (!UseDataTypes)
+        return true;
+      EDataType edtFetched = fetchType();
+      return edt == edtFetched;
+    }
+    protected void rawStoreLength(int i)
+    { rawStoreInt(i); }
+    protected int rawFetchLength()
+    { return rawFetchInt(); }
+    protected void rawStoreInt(int i)
+    { byte[] ab = BitConverter.GetBytes(i);
+      rawAppend(ab);
+    }
+    protected int rawFetchInt()
+    { int i = rawPeekInt();
+      ibRead+= cbIntArray;
+      return i;
+    }
+    protected int rawPeekInt()
+    { byte[] ab = new byte[cbIntArray];
+      readAhead(ab.Length);
+      Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
+      int i = BitConverter.ToInt32(ab, 0);
+      return i;
+    }
+    protected Int64 rawFetchLong()
+    { Int64 l = rawPeekLong();
+      ibRead+= cbLongArray;
+      return l;
+    }
+    protected Int64 rawPeekLong()
+    { byte[] ab = new byte[cbLongArray];
+      readAhead(ab.Length);
+      Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
+      Int64 l = BitConverter.ToInt64(ab, 0);
+      return l;
+    }
+    protected void rawStoreByte(byte b)
+    { rawAppend(b); }
+    protected byte rawPeekByte()
+    { readAhead(1);
+      return ab[ibRead];
+    }
+    protected byte rawFetchByte()
+    { readAhead(1);
+      return ab[ibRead++];
+    }
+    protected void grow(int cbAdditionalRequired)
+    { while (RemainsFree < cbAdditionalRequired)
+      { int  cbNeed = ab.Length + (cbAdditionalRequired - RemainsFree);
+        int cbAlloc = cbNeed + (cbNeed/2);
+        if (cbAlloc < 2)
+          cbAlloc   = 2;
+        byte [] abNew = new byte[cbAlloc];
+        Array.Copy(ab, 0, abNew, 0, ab.Length);
+        ab = abNew;
+      }
+    }
+    #endregion Buffering workers internals
+  }
+}

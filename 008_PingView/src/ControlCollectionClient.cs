@@ -1,0 +1,70 @@
+using System;
+using System.Net;
+using System.Windows.Forms;
+
+namespace PingView
+{
+    /// <summary>
+    /// Relays the base client's request results to the UI thread by posting each handler through
+    /// the supplied control, so handlers may touch controls directly.
+    /// </summary>
+    public class ControlCollectionClient : CollectionClient
+    {
+        #region Private Members
+
+        private Control ctrlNotify;
+
+        #endregion
+
+        #region Public Delegates
+
+        public delegate void ControlRequestNotify(object sender, TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult, string sResult);
+
+        #endregion
+
+        #region Public Events
+
+        public event ControlRequestNotify ControlRequestNotifyEvent;
+
+        #endregion
+
+        #region Constructor, Destructor
+
+        public ControlCollectionClient(string sAddress, string sPassword, int iRemotePort, Control ctrlNotify) : base(sAddress, sPassword, iRemotePort)
+        {
+            this.ctrlNotify = ctrlNotify;
+            // Subscribed once here; results arriving while ctrlNotify is null are dropped.
+            base.RequestNotifyEvent += _RequestNotifyEvent;
+        }
+
+        #endregion
+
+        #region Private Methods
+
+        private void _RequestNotifyEvent(object sender, TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult, string sResult)
+        {
+            if (ctrlNotify == null)
+                return; // There's nothing to marshal back to
+            RaiseCommandControlNotifyEvent(escmd, ipaClient, bResult, sResult);
+        }
+
+        private void RaiseCommandControlNotifyEvent(TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult,
+                                                           string sResult)
+        {
+            if (ControlRequestNotifyEvent == null || ctrlNotify == null)
+                return;
+            // Each subscriber is posted separately rather than invoking the multicast delegate
+            // once.
+            Delegate[] aDelegates = ControlRequestNotifyEvent.GetInvocationList();
+            foreach (Delegate tdelegate in aDelegates)
+            {
+                var handler = (ControlRequestNotify) tdelegate;
+                // BeginInvoke posts without waiting, so the network thread never blocks on the UI;
+                // it requires the control's handle to exist.
+                ctrlNotify.BeginInvoke(handler, this, escmd, ipaClient, bResult, sResult);
+            }
+        }
+
+        #endregion
+    }
+}
