@@ -1502,7 +1502,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
 
             // On failure the client puts its error message into sXML, which is why that string
             // becomes the exception text.
-            if ( !clclient.RequestCollection(pt.RemoteGuid, ref dtRequestStamp, ref ipServer, ref sXML) )
+            if ( !clclient.RequestCollection(pt.RemoteGuid, out dtRequestStamp, out ipServer, out sXML) )
                 throw new ApplicationException(sXML);   // error message here
 
             TimeSpan spanExpired = TimeSpan.FromSeconds(RemoteOutgoingStorageStaleAfterSeconds);

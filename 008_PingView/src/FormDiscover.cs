@@ -79,7 +79,7 @@ namespace PingView
             int i = 0;
             cbxRanges.Items.Clear();
             // PrivateIPRange returning false ends the list of offered ranges.
-            while (PingCollection.PrivateIPRange(i, ref x4, ref x5))
+            while (PingCollection.PrivateIPRange(i, out x4, out x5))
             {
                 IPPair pr;
                 string s = string.Format("{0} - {1}", x4.ToString(), x5.ToString());

@@ -12,7 +12,6 @@ using System.Net;
 
 using ZenraTra;
 using ZenraTra.General;
-using ZenraTra.Graphics;
 using ZenraTra.Forms;
 using ZenraTra.Net;
 using ZenraTra.MT;
@@ -82,9 +81,9 @@ namespace PingView
 							case PingCollection.EState.Idle:
 								eState = EState.Idle;
 								break;
-							case PingCollection.EState.Checking:
+							case PingCollection.EState.Running:
 							case PingCollection.EState.Sleeping:
-							case PingCollection.EState.Working:
+							case PingCollection.EState.Stopping:
 								eState = EState.Running;
 								break;
 						}
@@ -111,7 +110,7 @@ namespace PingView
 			{
 				get
 				{
-					return(pngColl != null ? pngColl.Status : PingCollection.EStatus.Unknown);
+					return(pngColl != null ? pngColl.Status : PingCollection.EStatus.None);
 				}
 			}
 
@@ -339,7 +338,7 @@ namespace PingView
 		private Color	clrTree = Color.Empty;
 		ManualResetEvent		mrevListen			= new ManualResetEvent(false);
 		bool					bAllowDragDrop		= true;
-		BrowserHelper.EBrowser	browserPreferred	= BrowserHelper.EBrowser.InternetExplorer;
+		BrowserHelper.EBrowser	browserPreferred	= BrowserHelper.EBrowser.IE;
 		Point					ptFormLoad			= new Point(int.MaxValue, int.MaxValue);
 		DateTime				dtLastGC			= DateTime.Now;
 		MTQueue<PingCollection.PingEventInfo>	mtqNotify	= new MTQueue<PingCollection.PingEventInfo>();
@@ -1001,7 +1000,7 @@ namespace PingView
 
 		private void menuOptBrowserIE_Click(object sender, EventArgs e)
 		{
-			browserPreferred = BrowserHelper.EBrowser.InternetExplorer;
+			browserPreferred = BrowserHelper.EBrowser.IE;
 			HandleActivation();
 		}
 
@@ -2450,7 +2449,7 @@ namespace PingView
 			}
 
 			menuOptBrowserFirefox.Enabled = BrowserHelper.GetBrowserCommand(BrowserHelper.EBrowser.Firefox) != null;
-			menuOptBrowserIE.Enabled = BrowserHelper.GetBrowserCommand(BrowserHelper.EBrowser.InternetExplorer) != null;
+			menuOptBrowserIE.Enabled = BrowserHelper.GetBrowserCommand(BrowserHelper.EBrowser.IE) != null;
 
 			sCtxmnuBrowseTitle = menuTargetBrowse.Text;
 
@@ -2673,7 +2672,7 @@ namespace PingView
 						sStatusMsg = Collection.OperationalMessage;
 						break;
 
-					case PingCollection.EStatus.Unknown:
+					case PingCollection.EStatus.None:
 						break;
 				}
 
@@ -2954,7 +2953,7 @@ namespace PingView
 						// An expanded group always shows success, because its children show their
 						// own colours. A collapsed group shows success only if it and its whole
 						// subtree succeeded.
-						if (pt.Type == PingTarget.EType.Subnet)
+						if (pt.Type == PingTarget.EType.Group)
 							bSuccess = tndNode.IsExpanded || (pt.IsSuccessful && pt.SubtreeSuccessful());
 
 						clrRslt = NodeColor(bSuccess ? enclrLocal : enclrRemote);
@@ -3637,18 +3636,18 @@ namespace PingView
 
 			switch (pt.Type)
 			{
-				case PingTarget.EType.Tcp:
-				case PingTarget.EType.Remote:
+				case PingTarget.EType.TCP:
+				case PingTarget.EType.PingViewServer:
 					iRet += 4;
 					break;
 
-				case PingTarget.EType.Subnet:
+				case PingTarget.EType.Group:
 					iRet += 8;
 					// For groups, vitality comes from IsVital() rather than the Vital flag.
 					bVital = pt.IsVital();
 					break;
 
-				case PingTarget.EType.Icmp:
+				case PingTarget.EType.ICMPPing:
 					break;
 			}
 
@@ -3827,39 +3826,39 @@ namespace PingView
 				PingCollection.EScanResult	eRslt	= frmRescan.GetScanResults(out tbl);
 				switch (eRslt)
 				{
-					case PingCollection.EScanResult.Success:
+					case PingCollection.EScanResult.CollectionChanged:
 						foreach (PingTarget pt in tbl.Keys)
 						{
 							PingCollection.EUpdParams	eupm	= (PingCollection.EUpdParams)tbl[pt];
 							string						sName	= pt.Name;
 
-							if (((eupm & PingCollection.EUpdParams.Delete) > 0))
+							if (((eupm & PingCollection.EUpdParams.Deleted) > 0))
 							{
 								AddToTrace(string.Format("Node deleted: '{0}' ('{1}')\n", pt.IPAddressDNS, pt.Name));
 							}
 							else
 							{
-								if (((eupm & PingCollection.EUpdParams.Add) > 0))
+								if (((eupm & PingCollection.EUpdParams.Added) > 0))
 								{
 									AddToTrace(string.Format("Node added for '{0}' ('{1}')\n", pt.Name, pt.AddressDNS));
 								}
 
-								if (((eupm & PingCollection.EUpdParams.AddressIP) > 0))
+								if (((eupm & PingCollection.EUpdParams.IP) > 0))
 								{
 									AddToTrace(string.Format("Specific (fixed) IP address for '{0}' changed to {1}\n", sName, pt.IPAddress));
 								}
 
-								if (((eupm & PingCollection.EUpdParams.AddressDNS) > 0))
+								if (((eupm & PingCollection.EUpdParams.DynIP) > 0))
 								{
 									AddToTrace(string.Format("Dynamic (variable) IP address for '{0}' changed to {1}\n", sName, pt.IPAddressDNS));
 								}
 
-								if (((eupm & PingCollection.EUpdParams.AddressMAC) > 0))
+								if (((eupm & PingCollection.EUpdParams.MAC) > 0))
 								{
 									AddToTrace(string.Format("MAC address for '{0}' changed to '{1}'\n", sName, pt.MACAddress));
 								}
 
-								if (((eupm & PingCollection.EUpdParams.Hostname) > 0))
+								if (((eupm & PingCollection.EUpdParams.HostName) > 0))
 								{
 									AddToTrace(string.Format("Hostname changed for address '{0}' ('{1}')\n", pt.IPAddressDNS, pt.Name));
 								}
@@ -3870,11 +3869,11 @@ namespace PingView
 						bCollChanged = true;
 						break;
 
-					case PingCollection.EScanResult.ErrorStartStop:
+					case PingCollection.EScanResult.InvalidConfiguration:
 						sMessage = "Collection scan start/stop addresses not yet configured.";
 						break;
 
-					case PingCollection.EScanResult.ErrorUnknown:
+					case PingCollection.EScanResult.UnknownError:
 						sMessage = "Unknown error occurred.";
 						break;
 				}
@@ -4041,7 +4040,7 @@ namespace PingView
 
 
 			menuOptBrowserFirefox.Checked = browserPreferred == BrowserHelper.EBrowser.Firefox;
-			menuOptBrowserIE.Checked = browserPreferred == BrowserHelper.EBrowser.InternetExplorer;
+			menuOptBrowserIE.Checked = browserPreferred == BrowserHelper.EBrowser.IE;
 
 			HandleTargetToolTip();
 			SetTitle();
@@ -4673,9 +4672,9 @@ namespace PingView
 				// Execute is granted for remote queries. EnableRemoteStorage sets All on top of
 				// it.
 				if (Collection.EnableRemote)
-					eEnable |= CollectionServer.EEnable.Execute;
+					eEnable |= CollectionServer.EEnable.FetchCollection;
 				if (Collection.EnableRemoteStorage)
-					eEnable |= CollectionServer.EEnable.All;
+					eEnable |= CollectionServer.EEnable.EnableAll;
 				Server.Enable = eEnable;
 
 				SetMonitorRemote(bMonitorRemote);
@@ -4834,7 +4833,7 @@ namespace PingView
 					sbld.Append(string.Format("{0}: response {1} ({2})", sAddress, (bSuccess ? "success" : "failure"), pngrslt.ToString()));
 					break;
 
-				case PingCollection.EPingEvent.Notify:
+				case PingCollection.EPingEvent.Done:
 					sbld.Append(string.Format("{0}: '{1}' ({2} ms)", sAddress, pngInfo.sTargetStatus, pngInfo.cmsDelayAverage));
 					if (pngInfo.sBranchAddress != null && pngInfo.bBranchComplete)
 					{
@@ -4965,12 +4964,12 @@ namespace PingView
 
 			switch (entfy)
 			{
-				case PingCollection.ENotify.CycleComplete:
+				case PingCollection.ENotify.CycleEnd:
 					StringBuilder	sbldStatus	= new StringBuilder();
 
 					sbldStatus.AppendFormat("{0} since {1}", pngColl.StatusLine(), pngColl.DateTimeThisMajorTransition);
 					if (PingCollection.MajorStatus(pngColl.Status) != pngColl.StatusLastMajorTransition
-						&& pngColl.StatusLastMajorTransition != PingCollection.EStatus.Unknown)
+						&& pngColl.StatusLastMajorTransition != PingCollection.EStatus.None)
 					{
 						if (pngColl.DateTimeLastMajorTransition != PingTarget.DateTimeVoid)
 							sbldStatus.AppendFormat("; previous status was {0} as of {1}", pngColl.StatusLastMajorTransition.ToString(), pngColl.DateTimeLastMajorTransition);
@@ -5036,7 +5035,7 @@ namespace PingView
 			string	sError	= null;
 			try
 			{
-				if (Collection.RunFailureScript(ref sError))
+				if (Collection.RunFailureScript(out sError))
 					sError = null;
 			}
 			catch (Exception exc)
@@ -5097,7 +5096,7 @@ namespace PingView
 			try
 			{
 				string			sError	= null;
-				PingCollection	pngColl	= PingCollection.Load(sfnPing, true, ref sError);
+				PingCollection	pngColl	= PingCollection.Load(sfnPing, true, out sError);
 				if (pngColl == null)
 					throw new ApplicationException(string.Format("Unable to load ping collection: {0}", sError));
 
@@ -5317,7 +5316,7 @@ namespace PingView
             
 			if (pt != null)
 			{
-				bool				bGroup		= pt.Type == PingTarget.EType.Subnet;
+				bool				bGroup		= pt.Type == PingTarget.EType.Group;
 
 				if (pt.IsRemote)
 					TargetPropLine(">>> REMOTE NODE <<<", null, ref rtfbld, false);
@@ -5673,10 +5672,10 @@ namespace PingView
 				if (Collection == null)
 					sbldMsg.Append("\r\nNo collection is loaded.");
 				sbldMsg.AppendFormat("\r\nPassword is '{0}', port number is {1}", Server.Password, Server.Port);
-				sbldMsg.AppendFormat("\r\nRemote requests are {0}.", (Server.IsEnabled(TcpBase.EServerCommand.Execute) ? "enabled" : "disabled"));
-				sbldMsg.AppendFormat("\r\nCollection storage is {0}.", (Server.IsEnabled(TcpBase.EServerCommand.Store) ? "enabled" : "disabled"));
-				sbldMsg.AppendFormat("\r\nRemote clients {0} query all collection GUIDs.", (Server.IsEnabled(TcpBase.EServerCommand.Guids) ? "may" : "may not"));
-				sbldMsg.AppendFormat("\r\nRemote clients {0} remove specific collection GUIDs.", (Server.IsEnabled(TcpBase.EServerCommand.Delete) ? "may" : "may not"));
+				sbldMsg.AppendFormat("\r\nRemote requests are {0}.", (Server.IsEnabled(TcpBase.EServerCommand.FetchCollection) ? "enabled" : "disabled"));
+				sbldMsg.AppendFormat("\r\nCollection storage is {0}.", (Server.IsEnabled(TcpBase.EServerCommand.StoreCollection) ? "enabled" : "disabled"));
+				sbldMsg.AppendFormat("\r\nRemote clients {0} query all collection GUIDs.", (Server.IsEnabled(TcpBase.EServerCommand.AllGuids) ? "may" : "may not"));
+				sbldMsg.AppendFormat("\r\nRemote clients {0} remove specific collection GUIDs.", (Server.IsEnabled(TcpBase.EServerCommand.ClearCollection) ? "may" : "may not"));
 				sbldMsg.AppendFormat("\r\nRemote clients {0} prune stale collections.", (Server.IsEnabled(TcpBase.EServerCommand.Prune) ? "may" : "may not"));
 				if (bEnumerate)
 				{
@@ -5724,8 +5723,8 @@ namespace PingView
 			{
 				bSync = Collection.RemotePassword == Server.Password;
 				bSync = bSync && Collection.RemotePort == Server.Port;
-				bSync = bSync && Collection.EnableRemote == Server.IsEnabled(TcpBase.EServerCommand.Execute);
-				bSync = bSync && Collection.EnableRemoteStorage == Server.IsEnabled(TcpBase.EServerCommand.Store);
+				bSync = bSync && Collection.EnableRemote == Server.IsEnabled(TcpBase.EServerCommand.FetchCollection);
+				bSync = bSync && Collection.EnableRemoteStorage == Server.IsEnabled(TcpBase.EServerCommand.StoreCollection);
 			}
 
 			return(bSync);
@@ -5805,7 +5804,7 @@ namespace PingView
 			browserPreferred					= cnf.Browser;
 			// Falls back to Internet Explorer when no command is found for the preferred browser.
 			if (BrowserHelper.GetBrowserCommand(browserPreferred) == null)
-				browserPreferred = BrowserHelper.EBrowser.InternetExplorer;
+				browserPreferred = BrowserHelper.EBrowser.IE;
 
 			SuspendLayout();
 			if (iLocX != 0)

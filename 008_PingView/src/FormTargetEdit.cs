@@ -1067,7 +1067,7 @@ namespace PingView
 			Guid guidProxy = Guid.Empty;
 			switch (ptOut.Type)
 			{
-				case PingTarget.EType.ICMPPing: case PingTarget.EType.TCPConnect:
+				case PingTarget.EType.ICMPPing: case PingTarget.EType.TCP:
 					guidProxy = GetProxyGuid();
 					break;
 			}
@@ -1148,7 +1148,7 @@ namespace PingView
 		private void HandleNamedPort()
 		{
 			PingTarget.EType ept = CurrentTargetType;
-			if (PingTarget.EType.PingViewServer != ept && PingTarget.EType.TCPConnect != ept)
+			if (PingTarget.EType.PingViewServer != ept && PingTarget.EType.TCP != ept)
 			{
 				return;
 			}
@@ -1165,7 +1165,7 @@ namespace PingView
 			}
 			else
 			{
-				cbxType.SelectedIndex = (int)PingTarget.EType.TCPConnect;
+				cbxType.SelectedIndex = (int)PingTarget.EType.TCP;
 				tbxPort.Text = port.Port.ToString();
 			}
 
@@ -1230,7 +1230,7 @@ namespace PingView
 					iPortNew = -1;
 					break;
 
-				case PingTarget.EType.TCPConnect:
+				case PingTarget.EType.TCP:
 					if (iPortNew < 0)
 					{
 						iPortNew = 80;
@@ -1370,7 +1370,7 @@ namespace PingView
 						tbxGuid.Text = null;
 						break;
 
-					case PingTarget.EType.TCPConnect:
+					case PingTarget.EType.TCP:
 						int iPort = 80;
 						tbxPort.Text = iPort.ToString();
 						tbxGuid.Text = null;

@@ -3,8 +3,6 @@
 using System;
 using System.Windows.Forms;
 
-using PingCollection;
-using GWDrawingOps;
 using ZenraTra;
 using PVHelpers;
 using IPAddressControlLib;
