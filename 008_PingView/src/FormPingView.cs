@@ -3595,7 +3595,7 @@ namespace PingView
 			}
 
 			rtbxInfo.BackColor = clrInfo;
-			rtbxInfo.Rtf = null;
+			rtbxInfo.Clear();
 			if (sRtf != null)
 				rtbxInfo.Rtf = sRtf;
 		}
