@@ -1546,7 +1546,10 @@ namespace PingView
 
 						string sMAC = null;
 
-						VerifyMachineName(tbxAddress.Text, out ip, out sMAC);
+						if (!VerifyMachineName(tbxAddress.Text, out ip, out sMAC))
+						{
+							sMsg = "Unknown host name";
+						}
 
 						HandleIPAddressDNSUpdate(ip);
 						HandleMACAddressUpdate(sMAC);

@@ -126,11 +126,11 @@ namespace IPAddressControlLib
             using (Brush br = new SolidBrush(ForeColor))
             {
                 for (int i = 1; i < atbxOctet.Length; i++)
-                    e.Graphics.DrawString(".", Font, br, atbxOctet[i].Left - DotWidth, atbxOctet[i].Top);
+                    e.Graphics.DrawString(".", Font, br, atbxOctet[i].Left - DotWidth - 2, atbxOctet[i].Top);
             }
         }
 
-        private int DotWidth { get { return 5; } }
+        private int DotWidth { get { return 3; } }
 
         private void LayoutOctets()
         {
