@@ -673,11 +673,12 @@ namespace PingView
 
 		/// <summary>
 		/// Copies the collapse into the target's Expanded flag so a rebuild restores it. The flag
-		/// check skips the event raised when OpenTree applies the same state.
+		/// check skips the event raised when OpenTree applies the same state. A rebuild's clearing
+		/// of the nodes (Mono collapses the selected one) is not the user's.
 		/// </summary>
 		private void tvTargets_AfterCollapse(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
-			if (e != null && e.Node != null)
+			if (e != null && e.Node != null && !Fiddling)
 			{
 				PingTarget	pt	= e.Node.Tag as PingTarget;
 
