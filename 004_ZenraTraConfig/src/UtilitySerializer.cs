@@ -44,9 +44,10 @@ namespace ZenraTra.Config
         }
 
         /// <summary>
-        /// Get the entry assembly for this application.
+        /// Get the entry assembly for this application, or this library's assembly when there is
+        /// no managed entry point (for example under some test hosts).
         /// </summary>
-        public static Assembly ApplicationAssembly { get { return Assembly.GetEntryAssembly(); } }
+        public static Assembly ApplicationAssembly { get { return Assembly.GetEntryAssembly() ?? typeof(UtilitySerializer).Assembly; } }
 
         /// <summary>
         /// The default name; the default name may be null. We need to suppport
@@ -98,9 +99,6 @@ namespace ZenraTra.Config
         /// </summary>
         static UtilitySerializer()
         {
-            // The static constructor reads the entry assembly, which is null when there is no
-            // managed entry point (for example under some test hosts), and then this line throws a
-            // TypeInitializationException.
             DefaultApplicationName = ApplicationAssembly.GetName().Name;
             DefaultApplicationVersion = ApplicationAssembly.GetName().Version;
             DefaultVersion = DefaultApplicationVersion.ToString();
