@@ -1,43 +1,43 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
+using System.IO;
 
 namespace PingView
 {
     /// <summary>
-    /// Detects another running instance through a named mutex held for the life of the process,
-    /// and through the process list where named mutexes are local to a process (Mono).
+    /// Detects another running instance through a lock on a file in the temporary folder, held
+    /// for the life of the process; the system drops the lock when the process ends.
     /// </summary>
     public static class ProcessChecker
     {
-        private static Mutex mutex;
+        private static FileStream fsLock;
 
         /// <summary>
-        /// True when no other process holds the name. With bRelease the mutex this process holds
+        /// True when no other process holds the name. With bRelease the lock this process holds
         /// is released instead, and the result is true.
         /// </summary>
         public static bool IsOnlyProcess(string sName, bool bRelease)
         {
-            if (bRelease)
+            if (bRelease || fsLock != null)
             {
-                if (mutex != null)
+                if (bRelease && fsLock != null)
                 {
-                    mutex.Close();
-                    mutex = null;
+                    fsLock.Close();
+                    fsLock = null;
                 }
                 return true;
             }
-            bool bCreated;
-            Mutex mtx = new Mutex(true, "Global\\" + sName.Replace(' ', '_'), out bCreated);
-            if (bCreated)
-                mutex = mtx;
-            else
-                mtx.Close();
-            Process procSelf = Process.GetCurrentProcess();
-            foreach (Process proc in Process.GetProcessesByName(procSelf.ProcessName))
-                if (proc.Id != procSelf.Id)
-                    bCreated = false;
-            return bCreated;
+            FileStream fs = new FileStream(Path.Combine(Path.GetTempPath(), sName + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try
+            {
+                fs.Lock(0, 1);
+                fsLock = fs;
+                return true;
+            }
+            catch (IOException)
+            {
+                fs.Close();
+                return false;
+            }
         }
     }
 }
