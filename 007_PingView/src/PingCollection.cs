@@ -1884,8 +1884,8 @@ protected void CycleDone()
 
     long cHostRange = IPRangeSize(ipScanStart, ipScanStop);
 		
-    // Scans are limited to 1 to 500 addresses. A larger range, or a mix of IPv4 and IPv6 (size
-    // -1), reports InvalidConfiguration.
+    // The ends must differ by 1 to 500. Unset ends (both void, size 0), a larger range, or a mix
+    // of IPv4 and IPv6 (size -1) report InvalidConfiguration.
     if ( cHostRange < 1 || cHostRange > 500 )
       return escan;
 
@@ -2380,7 +2380,7 @@ protected int DispatchBranches(ArrayList alBranches)
       A += dataA[i];
     }
 
-    return Math.Abs(A-B) + 1;
+    return Math.Abs(A-B);
   }
 
   public static int IPCompare(IPAddress ipa, IPAddress ipb)

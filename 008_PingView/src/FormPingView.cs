@@ -3826,6 +3826,7 @@ namespace PingView
 				PingCollection.EScanResult	eRslt	= frmRescan.GetScanResults(out tbl);
 				switch (eRslt)
 				{
+					case PingCollection.EScanResult.CollectionUnchanged:
 					case PingCollection.EScanResult.CollectionChanged:
 						foreach (PingTarget pt in tbl.Keys)
 						{

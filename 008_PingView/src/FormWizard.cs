@@ -1,12 +1,13 @@
-using System;
-using System.Collections;
-using System.Windows.Forms;
-
 namespace PingView
 {
-    public class FormWizard : Form
+    /// <summary>
+    /// The collection wizard: the discovery dialog building a new collection from the hosts
+    /// found, so adding to the current collection is not offered.
+    /// </summary>
+    public class FormWizard : FormDiscover
     {
-        public PingCollection Collection { get; set; }
-        public FormWizard() { }
+        public FormWizard() : base(false)
+        {
+        }
     }
 }
