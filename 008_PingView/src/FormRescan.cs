@@ -88,7 +88,7 @@ namespace PingView
             // 
             // FormRescan
             // 
-            this.ClientSize = new System.Drawing.Size(512, 72);
+            this.ClientSize = new System.Drawing.Size(512, 88);
             this.ControlBox = false;
             this.Controls.Add(this.butnStop);
             this.Controls.Add(this.lblTally);

@@ -1,0 +1,101 @@
+using System.Collections;
+using System.Net;
+using System.Windows.Forms;
+using PingView;
+using Xunit;
+
+namespace PingView.Tests
+{
+    /// <summary>
+    /// Discovery over loopback ranges only: every 127.0.0.x address answers a ping here.
+    /// </summary>
+    public class DiscoveryTests
+    {
+        static PingCollection.EScanResult Rescan(PingCollection pngColl, out Hashtable tbl)
+        {
+            // As Actions > Rescan and Update Network runs it: the dialog scans and closes itself.
+            using (FormRescan frmRescan = new FormRescan(pngColl))
+            {
+                Assert.Equal(DialogResult.OK, frmRescan.ShowDialog());
+                return frmRescan.GetScanResults(out tbl);
+            }
+        }
+
+        [Fact]
+        public void DiscoverFindsTheLoopbackHostsThatAnswer()
+        {
+            PingDiscoverer pngFind = new PingDiscoverer(IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.3"), null);
+            pngFind.Discover();
+
+            Assert.Equal(3, pngFind.Discoveries.Count);
+            for (int i = 1; i <= 3; i++)
+                Assert.True(pngFind.Discoveries.ContainsKey(IPAddress.Parse("127.0.0." + i)));
+            Assert.False(pngFind.DiscoveryActive);
+        }
+
+        [Fact]
+        public void RescanAddsNewHostsThenReportsUnchanged()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            pngColl.Add(pngColl.MakeTarget("127.0.0.1", "one", 4));
+            pngColl.IPScanStart = IPAddress.Parse("127.0.0.1");
+            pngColl.IPScanStop = IPAddress.Parse("127.0.0.3");
+            Hashtable tbl;
+
+            Assert.Equal(PingCollection.EScanResult.CollectionChanged, Rescan(pngColl, out tbl));
+            Assert.Equal(2, tbl.Count);
+            foreach (PingTarget pt in tbl.Keys)
+            {
+                Assert.Equal(PingCollection.EUpdParams.Added, tbl[pt]);
+                Assert.Contains(pt, pngColl.Branches.ToArray());
+            }
+            Assert.Equal(3, pngColl.Branches.Count);
+
+            Assert.Equal(PingCollection.EScanResult.CollectionUnchanged, Rescan(pngColl, out tbl));
+            Assert.Empty(tbl);
+            Assert.Equal(3, pngColl.Branches.Count);
+        }
+
+        [Fact]
+        public void RescanWithoutScanRangeIsInvalidConfiguration()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            Hashtable tbl;
+
+            Assert.Equal(PingCollection.EScanResult.InvalidConfiguration, Rescan(pngColl, out tbl));
+            Assert.Empty(tbl);
+        }
+
+        [Fact]
+        public void RescanFollowsAHostByItsMACAddress()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            PingTarget pt = pngColl.MakeTarget("127.0.0.9", "moved", 4);
+            pt.MACAddress = "02-00-00-00-00-01";
+            pngColl.Add(pt);
+            pngColl.IPScanStart = IPAddress.Parse("127.0.0.1");
+            pngColl.IPScanStop = IPAddress.Parse("127.0.0.9");
+            PingDiscoverer.HostInfo hi = new PingDiscoverer.HostInfo(IPAddress.Parse("127.0.0.7"));
+            hi.MACAddress = "02-00-00-00-00-01";
+            Hashtable hshFound = new Hashtable();
+            hshFound[hi.Address] = hi;
+            Hashtable tbl;
+
+            Assert.Equal(PingCollection.EScanResult.CollectionChanged, pngColl.RescanNetwork(hshFound, null, false, out tbl));
+            Assert.Equal(PingCollection.EUpdParams.IP, tbl[pt]);
+            Assert.Equal("127.0.0.7", pt.Address);
+        }
+
+        [Fact]
+        public void MACLookupOfAHostWithoutNeighbourEntryFails()
+        {
+            string sMAC, sMsg;
+            uint uiError;
+
+            Assert.False(PingCollection.GetMACAddressFromARP(IPAddress.Parse("127.0.0.1"), out sMAC, out uiError, out sMsg));
+            Assert.Null(sMAC);
+            Assert.NotEqual(uint.MaxValue, uiError);
+            Assert.NotNull(sMsg);
+        }
+    }
+}
