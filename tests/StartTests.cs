@@ -33,6 +33,9 @@ namespace PingView.Tests
             Assert.False(clArgs.OptionPresent('L'));
 
             Assert.False(clArgs.Parse(new[] { "/x" }, "al?h", 1));
+
+            Assert.True(clArgs.Parse(new[] { "/a", "/tmp/coll.xml" }, "al?h", 1));
+            Assert.Equal("/tmp/coll.xml", clArgs.ArgumentString(0));
         }
 
         [Fact]

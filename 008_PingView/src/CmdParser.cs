@@ -4,8 +4,9 @@ using System.Collections.Generic;
 namespace PingView
 {
     /// <summary>
-    /// Splits a command line into options (a '/' or '-' followed by one letter) and arguments.
-    /// Options are matched without regard to case.
+    /// Splits a command line into options ('/' or '-' followed by option letters) and arguments.
+    /// Options are matched without regard to case. A word holding a second '/' is a path such as
+    /// /tmp/collection.xml, so it is an argument.
     /// </summary>
     public class CmdParser
     {
@@ -27,7 +28,7 @@ namespace PingView
             lstArguments.Clear();
             foreach (string sArg in asArgs)
             {
-                if (sArg.Length > 1 && (sArg[0] == '/' || sArg[0] == '-'))
+                if (sArg.Length > 1 && (sArg[0] == '/' || sArg[0] == '-') && sArg.IndexOf('/', 1) < 0)
                 {
                     foreach (char ch in sArg.Substring(1))
                     {
