@@ -583,7 +583,7 @@ namespace PingView {
                     DateTime dtNow = DateTime.Now;
                     while (lstNotes.Count > 0) {
                         PingNote noteStale = lstNotes[0];
-                        TimeSpan ts = dtNow - dt;
+                        TimeSpan ts = dtNow - noteStale.dtEvent;
                         // Notes are kept in time order, so the first note inside the limit ends
                         // the purge.
                         if (ts < Collection.HistoryMaximumTimeSpan) {

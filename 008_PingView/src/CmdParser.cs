@@ -27,7 +27,8 @@ namespace PingView
             lstArguments.Clear();
             foreach (string sArg in asArgs)
             {
-                if (sArg.Length > 1 && (sArg[0] == '/' || sArg[0] == '-'))
+                // A '/' word holding a second '/' is an absolute path, not options.
+                if (sArg.Length > 1 && (sArg[0] == '-' || (sArg[0] == '/' && sArg.IndexOf('/', 1) < 0)))
                 {
                     foreach (char ch in sArg.Substring(1))
                     {

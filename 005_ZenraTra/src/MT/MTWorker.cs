@@ -8,7 +8,7 @@ namespace ZenraTra.MT
     /// <summary>
     /// A pool of threads that takes pending items, runs the process delegate on each and hands
     /// every result to the done delegate once. With a notify control the done delegate runs on
-    /// that control's thread; without one it runs on the worker thread.
+    /// that control's thread; without one it runs on the worker thread, one result at a time.
     /// </summary>
     public class MTWorker<TPending, TDone>
         where TPending : MTDelegatedPendingItem
@@ -20,6 +20,7 @@ namespace ZenraTra.MT
         private readonly Control ctrlNotify;
         private readonly Queue<TPending> qPending = new Queue<TPending>();
         private readonly List<Thread> lstThreads = new List<Thread>();
+        private readonly object objDoneLock = new object();
         private volatile bool bStopping;
         private int cStopped;
 
@@ -114,7 +115,8 @@ namespace ZenraTra.MT
                     if (ctrlNotify != null && ctrlNotify.IsHandleCreated)
                         ctrlNotify.BeginInvoke(done, result);
                     else
-                        done(result);
+                        lock (objDoneLock)
+                            done(result);
                 }
             }
             Interlocked.Increment(ref cStopped);
