@@ -1397,10 +1397,12 @@ static private bool IsLocalServerRequest(PingTarget pt)
             throw new ApplicationException("missing proxy server for proxied target");
 
         ProxiedResponse pxyRsp = new ProxiedResponse(psrvr, pxyReq);
+        pxyRsp.ResponseTimeOut = psrvr.TimeOutMS;
         string sResponse = pxyRsp.GetResponse();
 
         PVHttpParser parser = new PVHttpParser(sResponse);
         pngRslt.MSRoundTrip = parser.MsRoundTrip;
+        pngRslt.Error = parser.ErrorMessage;
 
         // The parsed value may carry a scheme or port, so UriBuilder is used to pull out just the
         // host before parsing it.

@@ -3357,6 +3357,9 @@ namespace PingView
 			}
 
 			tvTargets.BeginUpdate();
+			// Under Mono, clearing moves the selection node by node, selecting targets that may
+			// just have been deleted; with no selection it does not.
+			tvTargets.SelectedNode = null;
 			tvTargets.Nodes.Clear();
 
 			PingCollection	pngColl	= Collection;
@@ -4068,6 +4071,7 @@ namespace PingView
 
 			PingCollection		colNew	= PingCollection.Create();
 			SwitchPingCollection(colNew, null);
+			HandleActivation();
 		}
 
 		#endregion
