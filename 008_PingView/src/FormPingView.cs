@@ -3358,6 +3358,9 @@ namespace PingView
 			}
 
 			tvTargets.BeginUpdate();
+			// Under Mono, clearing moves the selection node by node, selecting targets that may
+			// just have been deleted; with no selection it does not.
+			tvTargets.SelectedNode = null;
 			tvTargets.Nodes.Clear();
 
 			PingCollection	pngColl	= Collection;
@@ -3827,6 +3830,7 @@ namespace PingView
 				PingCollection.EScanResult	eRslt	= frmRescan.GetScanResults(out tbl);
 				switch (eRslt)
 				{
+					case PingCollection.EScanResult.CollectionUnchanged:
 					case PingCollection.EScanResult.CollectionChanged:
 						foreach (PingTarget pt in tbl.Keys)
 						{
@@ -4069,6 +4073,7 @@ namespace PingView
 
 			PingCollection		colNew	= PingCollection.Create();
 			SwitchPingCollection(colNew, null);
+			HandleActivation();
 		}
 
 		#endregion
