@@ -673,12 +673,11 @@ namespace PingView
 
 		/// <summary>
 		/// Copies the collapse into the target's Expanded flag so a rebuild restores it. The flag
-		/// check skips the event raised when OpenTree applies the same state. A rebuild's clearing
-		/// of the nodes (Mono collapses the selected one) is not the user's.
+		/// check skips the event raised when OpenTree applies the same state.
 		/// </summary>
 		private void tvTargets_AfterCollapse(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
-			if (e != null && e.Node != null && !Fiddling)
+			if (e != null && e.Node != null)
 			{
 				PingTarget	pt	= e.Node.Tag as PingTarget;
 
