@@ -230,7 +230,8 @@ namespace PingView.Tests
             using (FormTargetEdit frm = new FormTargetEdit(pt, pngColl, true))
             {
                 Click(frm, "FormTargetEdit_Load");
-                Get<TextBox>(frm, "tbxAddress").Text = "nosuchhost.invalid";
+                // A label over 63 characters fails in the resolver, so no query leaves the machine.
+                Get<TextBox>(frm, "tbxAddress").Text = new string('x', 64) + ".invalid";
                 object[] aoArgs = new object[] { null };
                 Assert.False((bool)Call(frm, "HandleValidatingNewIPAddress", aoArgs));
                 Assert.Equal("Unknown host name", aoArgs[0]);
