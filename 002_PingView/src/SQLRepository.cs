@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Net;
 using System.Transactions;
 using System.Diagnostics;
+using System.Data;
+using MySqlConnector;
 
 namespace PingView
 {
@@ -52,9 +54,18 @@ namespace PingView
 		{
 			// A null string uses the settings default, but an empty string is passed through as
 			// given.
+			// The string is handed to a MariaDB/MySQL connection (a string alone would open a
+			// SqlConnection); LINQ to SQL writes SQL Server's dialect, so each opening switches the
+			// session to MariaDB's MSSQL mode.
 			if (sConnectionString != null)
 			{
-				return new PingCollectionDataContext(sConnectionString);
+				MySqlConnection conn = new MySqlConnection(sConnectionString);
+				conn.StateChange += (o, e) =>
+				{
+					if (e.CurrentState == ConnectionState.Open)
+						new MySqlCommand("SET SESSION sql_mode='MSSQL'", conn).ExecuteNonQuery();
+				};
+				return new PingCollectionDataContext(conn);
 			}
 			else
 			{
@@ -115,8 +126,8 @@ namespace PingView
 					{
 						string sGuid = psh.Guid.ToString();
 						var currQuery = from coll in dc.Collections where coll.Guid == sGuid select coll;
-						// Zero rows means the Guid is new and is inserted; otherwise the first
-						// match is updated in place.
+						// Zero rows means the Guid is new and is inserted; otherwise the one
+						// match (the Guid is the key) is updated in place.
 						if (currQuery.Count() == 0)
 						{
 							Collection newColl = Convert(psh);
@@ -124,7 +135,7 @@ namespace PingView
 						}
 						else
 						{
-							Collection updColl = currQuery.First();
+							Collection updColl = currQuery.Single();
 							updColl.IPAddress = psh.AddressString;
 							updColl.EntryDate = psh.DateStamp;
 							updColl.Collection1 = psh.ZippedCollection;
