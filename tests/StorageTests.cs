@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Text;
 using PingView;
+using PVRepositoryClient;
 using Xunit;
 
 namespace PingView.Tests
@@ -63,6 +66,45 @@ namespace PingView.Tests
         public void SqlRepositoryRoundTrip()
         {
             RoundTrip(new SQLRepository(sSql));
+        }
+
+        [Fact]
+        public void WebRepositoryRoundTrip()
+        {
+            string sAddress = "http://127.0.0.1:18731/PVRepository";
+            Process procService = StartService(sAddress, "basicHttpBinding");
+            try
+            {
+                RoundTrip(new WebRepositoryClient(sAddress, "basicHttpBinding"));
+            }
+            finally
+            {
+                procService.Kill();
+            }
+        }
+
+        /// <summary>
+        /// Starts the stand-in service (stubs/PVRepositoryService) and waits until it answers.
+        /// </summary>
+        static Process StartService(string sAddress, string sBinding)
+        {
+            string sExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PVRepositoryService.exe");
+            Process proc = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2}", sExe, sAddress, sBinding)) { UseShellExecute = false, RedirectStandardError = true });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new WebRepositoryClient(sAddress, sBinding);
+                    return proc;
+                }
+                catch
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+            }
+            if (!proc.HasExited)
+                proc.Kill();
+            throw new Exception("PVRepositoryService did not start: " + proc.StandardError.ReadToEnd());
         }
     }
 }

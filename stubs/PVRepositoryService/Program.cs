@@ -1,0 +1,77 @@
+// Stand-in for the web repository service that WebRepositoryClient (PVRepositoryClient) talks to:
+// the PVRepository.IPVRepository contract hosted by WCF, keeping the collections in memory for as
+// long as it runs. Usage: mono PVRepositoryService.exe address [binding]
+// e.g. http://127.0.0.1:8733/PVRepository (basicHttpBinding) or net.tcp://127.0.0.1:8734/PVRepository netTcpBinding
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Threading;
+using PingView;
+using PVRepository;
+using PVRepositoryClient;
+
+namespace PVRepositoryService
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class Repository : IPVRepository
+    {
+        private Dictionary<Guid, StoredCollection> dictGuids = new Dictionary<Guid, StoredCollection>();
+
+        public StoredCollection Fetch(Guid guid)
+        {
+            StoredCollection strc;
+            lock (dictGuids)
+                return dictGuids.TryGetValue(guid, out strc) ? strc : null;
+        }
+
+        public void Store(StoredCollection psh)
+        {
+            lock (dictGuids)
+                dictGuids[psh.Guid] = psh;
+            Console.WriteLine("Stored {0} from {1}", psh.Guid, psh.AddressString);
+        }
+
+        public void Clear(Guid guid)
+        {
+            lock (dictGuids)
+                dictGuids.Remove(guid);
+        }
+
+        public void Prune(DateTime dtStale)
+        {
+            lock (dictGuids)
+            {
+                List<Guid> lstguidRemove = new List<Guid>();
+                foreach (StoredCollection strc in dictGuids.Values)
+                    if (strc.DateStamp < dtStale)
+                        lstguidRemove.Add(strc.Guid);
+                foreach (Guid guid in lstguidRemove)
+                    dictGuids.Remove(guid);
+            }
+        }
+
+        public List<Guid> AllGuids()
+        {
+            lock (dictGuids)
+                return new List<Guid>(dictGuids.Keys);
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("Usage: PVRepositoryService address [basicHttpBinding|netTcpBinding]");
+                return 2;
+            }
+            ServiceHost host = new ServiceHost(new Repository());
+            host.AddServiceEndpoint(typeof(IPVRepository), WebRepositoryClient.MakeBinding(args.Length > 1 ? args[1] : null), args[0]);
+            host.Open();
+            Console.WriteLine("PVRepositoryService listening on {0}", args[0]);
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}
