@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.ServiceModel;
+using System.Threading;
 using System.Xml;
 using PingView;
 using PVRepository;
@@ -101,9 +102,13 @@ namespace PVRepositoryClient
 
         /// <summary>
         /// Each call gets its own channel, so a failed call does not leave a faulted channel behind.
+        /// The call runs without the caller's synchronization context: on the UI thread, Mono's
+        /// channel would post its completion back to the very thread that waits for it.
         /// </summary>
         private T Call<T>(Func<IPVRepository, T> fnCall)
         {
+            SynchronizationContext sctxCaller = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             IPVRepository rpy = chfRepository.CreateChannel();
             ICommunicationObject cobj = (ICommunicationObject)rpy;
             try
@@ -116,6 +121,10 @@ namespace PVRepositoryClient
             {
                 cobj.Abort();
                 throw;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(sctxCaller);
             }
         }
 
