@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using PingView;
 using PVRepositoryClient;
 using Xunit;
@@ -73,14 +75,30 @@ namespace PingView.Tests
         {
             string sAddress = "http://127.0.0.1:18731/PVRepository";
             Process procService = StartService(sAddress, "basicHttpBinding");
+            SynchronizationContext sctxTest = SynchronizationContext.Current;
             try
             {
+                // The collection server calls its store on the UI thread.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 RoundTrip(new WebRepositoryClient(sAddress, "basicHttpBinding"));
             }
             finally
             {
+                SynchronizationContext.SetSynchronizationContext(sctxTest);
                 procService.Kill();
             }
+        }
+
+        /// <summary>
+        /// Creation fails when the service can't be reached or the binding is unknown, so
+        /// GetRepository falls back to the in-memory store with its message.
+        /// </summary>
+        [Fact]
+        public void WebRepositoryCreationFailures()
+        {
+            Assert.ThrowsAny<Exception>(() => new WebRepositoryClient("http://127.0.0.1:18739/PVRepository", null));
+            Assert.ThrowsAny<Exception>(() => new WebRepositoryClient(null, "basicHttpBinding"));
+            Assert.Throws<ApplicationException>(() => new WebRepositoryClient("http://127.0.0.1:18739/PVRepository", "carrierPigeon"));
         }
 
         /// <summary>
@@ -99,7 +117,7 @@ namespace PingView.Tests
                 }
                 catch
                 {
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
                 }
             }
             if (!proc.HasExited)
