@@ -4543,6 +4543,9 @@ namespace PingView
 			}
 			else
 			{
+				// Closing the previous listener set mrevListen; left set, the next tick would
+				// close this one.
+				mrevListen.Reset();
 				frmListen = new FormListener(sfnListenerLogFile, true, mrevListen);
 				frmListen.Show();
 			}
