@@ -92,10 +92,10 @@ namespace ZenraTra.Net
                 sock = null;
                 return;
             }
-            thrListen = new Thread(new ThreadStart(ListenLoop));
+            thrListen = new Thread(new ParameterizedThreadStart(ListenLoop));
             thrListen.IsBackground = true;
             thrListen.Name = "TrapListener";
-            thrListen.Start();
+            thrListen.Start(sock);
         }
 
         public void Stop()
@@ -130,9 +130,9 @@ namespace ZenraTra.Net
             sError = exc.Message;
         }
 
-        private void ListenLoop()
+        private void ListenLoop(object oSocket)
         {
-            Socket sockListen = sock;
+            Socket sockListen = (Socket)oSocket;
             byte[] ab = new byte[65536];
             while (!bStopping)
             {
