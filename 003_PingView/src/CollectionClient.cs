@@ -142,6 +142,7 @@ namespace PingView
                     ac.Flush();
                     CollectionServer.ECollSrvError ecserr = (CollectionServer.ECollSrvError)ac.ReadInt();
                     sErrorMsg = ecserr == CollectionServer.ECollSrvError.None ? null : string.Format("remote collection server returned error: {0}", ecserr.ToString());
+                    ac.Reset();
                     ac.WriteEOF();
                     ac.Flush();
                 }
