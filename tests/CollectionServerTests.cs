@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
-using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using System.Threading;
+using System.Windows.Forms;
 using PingView;
 using Xunit;
+using ZenraTra.Net;
 
 namespace PingView.Tests
 {
@@ -20,7 +20,6 @@ namespace PingView.Tests
         private readonly CollectionDictionary store = new CollectionDictionary();
         private readonly CollectionServer srv;
         private readonly int iPort;
-        private readonly List<string> lstNotified = new List<string>();
 
         public CollectionServerTests()
         {
@@ -28,11 +27,6 @@ namespace PingView.Tests
             srv = new CollectionServer(store, sPassword, iPort);
             srv.PendingPoolMS = 20;
             srv.Enable = CollectionServer.EEnable.EnableAll;
-            srv.CommandNotifyEvent += (sender, escmd, ipa, bResult, sResult) =>
-            {
-                lock (lstNotified)
-                    lstNotified.Add(string.Format("{0} {1} {2}", escmd, bResult, sResult));
-            };
             Assert.True(srv.Start());
         }
 
@@ -134,39 +128,60 @@ namespace PingView.Tests
         }
 
         [Fact]
-        public void ServerNotifiesEachCommand()
+        public void MonitorSeesEachCommandOnTheWindowThread()
         {
             string sErr;
-            Client(sPassword).StoreCollection(Guid.NewGuid(), "<a/>", out sErr);
-            Client("wrong").Prune(out sErr);
-            System.Threading.Thread.Sleep(300);
-            lock (lstNotified)
+            int iPortCtl = FreePort();
+            int idWindow = Thread.CurrentThread.ManagedThreadId;
+            List<string> lstSeen = new List<string>();
+            using (Control ctrl = new Control())
             {
-                Assert.Equal(2, lstNotified.Count);
-                Assert.StartsWith("StoreCollection True", lstNotified[0]);
-                Assert.Equal("Prune False invalid password read from PingView Server", lstNotified[1]);
+                ctrl.CreateControl();
+                ControlCollectionServer csrv = new ControlCollectionServer(sPassword, iPortCtl, ctrl);
+                csrv.PendingPoolMS = 20;
+                csrv.Enable = CollectionServer.EEnable.EnableAll;
+                csrv.ControlCommandNotifyEvent += (sender, escmd, ipa, bResult, sResult) =>
+                    lstSeen.Add(string.Format("{0} {1} {2} {3}", Thread.CurrentThread.ManagedThreadId == idWindow, escmd, bResult, sResult));
+                Assert.True(csrv.Start());
+                try
+                {
+                    Guid guid = Guid.NewGuid();
+                    new CollectionClient("127.0.0.1", sPassword, iPortCtl).StoreCollection(guid, "<a/>", out sErr);
+                    new CollectionClient("127.0.0.1", "wrong", iPortCtl).Prune(out sErr);
+                    for (DateTime dtEnd = DateTime.Now.AddSeconds(5); lstSeen.Count < 2 && DateTime.Now < dtEnd; Thread.Sleep(10))
+                        Application.DoEvents();
+                    Assert.Equal(new[] { "True StoreCollection True " + guid, "True Prune False invalid password read from PingView Server" }, lstSeen);
+                }
+                finally
+                {
+                    csrv.Stop();
+                }
             }
         }
 
         [Fact]
-        public void EncryptedCompressedRoundTrips()
+        public void ProtocolFieldsRoundTrip()
         {
+            string sXml = "<PingCollection>\u00e9\u4e2d" + new string('x', 3000) + "</PingCollection>";
             byte[] abGuid = Guid.NewGuid().ToByteArray();
-            byte[] abEnc = ZenraTra.Encryption.RijndaelStream.EncryptOnce(abGuid, sPassword, true);
-            Assert.NotEqual(abGuid, abEnc);
-            Assert.Equal(abGuid, ZenraTra.Encryption.RijndaelStream.DecryptOnce(abEnc, sPassword, true));
-            // a wrong password fails the padding check or yields other bytes
-            byte[] abWrong = null;
-            try { abWrong = ZenraTra.Encryption.RijndaelStream.DecryptOnce(abEnc, "other", true); }
-            catch (CryptographicException) { }
-            Assert.NotEqual(abGuid, abWrong);
+            BinaryBuffer bbOut = new BinaryBuffer(false);
+            bbOut.StoreEncryptedLengthAndData(abGuid, sPassword);
+            bbOut.StoreCompressedEncryptedString(sXml, sPassword);
+            byte[] abWire = bbOut.SafeBytes();
 
-            string sXml = "<PingCollection>\u00e9\u4e2d</PingCollection>";
-            byte[] abGzip = ZTempStream.CompressFromString(sXml);
-            Assert.Equal(sXml, ZTempStream.DecompressToString(abGzip, Encoding.Unicode));
+            BinaryBuffer bbIn = new BinaryBuffer(abWire, null, false);
+            Assert.Equal(abGuid, bbIn.FetchEncryptedLengthAndData(sPassword));
+            Assert.Equal(sXml, bbIn.FetchCompressedEncryptedString(sPassword));
 
+            // the same bytes under another password do not give the text back
+            bbIn = new BinaryBuffer(abWire, null, false);
+            bbIn.FetchLengthAndData();
+            Assert.ThrowsAny<Exception>(() => bbIn.FetchCompressedEncryptedString("other password"));
+
+            // the stored form is the compressed text
+            Assert.Equal(sXml, new StoredCollection(Guid.Empty, DateTime.Now, IPAddress.Loopback, sXml).Collection);
             Assert.True(TcpBase.ValidPasswordHash(sPassword, TcpBase.PasswordHash(sPassword)));
-            Assert.False(TcpBase.ValidPasswordHash("other", TcpBase.PasswordHash(sPassword)));
+            Assert.False(TcpBase.ValidPasswordHash("other password", TcpBase.PasswordHash(sPassword)));
         }
     }
 }
