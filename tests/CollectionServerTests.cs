@@ -146,7 +146,10 @@ namespace PingView.Tests
                 try
                 {
                     Guid guid = Guid.NewGuid();
+                    // the server notifies once its connection closes, so each command is awaited
                     new CollectionClient("127.0.0.1", sPassword, iPortCtl).StoreCollection(guid, "<a/>", out sErr);
+                    for (DateTime dtEnd = DateTime.Now.AddSeconds(5); lstSeen.Count < 1 && DateTime.Now < dtEnd; Thread.Sleep(10))
+                        Application.DoEvents();
                     new CollectionClient("127.0.0.1", "wrong", iPortCtl).Prune(out sErr);
                     for (DateTime dtEnd = DateTime.Now.AddSeconds(5); lstSeen.Count < 2 && DateTime.Now < dtEnd; Thread.Sleep(10))
                         Application.DoEvents();
