@@ -251,6 +251,25 @@ namespace PingView.Tests
         }
 
         [Fact]
+        public void TargetEditStoresTheServerGuidIntoTheTargetItFills()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            PingTarget pt = pngColl.MakeTarget("127.0.0.2", "server", 1);
+            pt.Type = PingTarget.EType.PingViewServer;
+            Guid guid = Guid.NewGuid();
+            using (FormTargetEdit frm = new FormTargetEdit(pt, pngColl, true))
+            {
+                Click(frm, "FormTargetEdit_Load");
+                Get<TextBox>(frm, "tbxGuid").Text = guid.ToString();
+                // Perform Test fills a new target this way, and must leave the edited one alone.
+                PingTarget ptTest = pngColl.MakeTarget();
+                Call(frm, "StoreFields", ptTest);
+                Assert.Equal(guid, ptTest.RemoteGuid);
+                Assert.Equal(Guid.Empty, pt.RemoteGuid);
+            }
+        }
+
+        [Fact]
         public void TreeAddPromoteReparentAndDelete()
         {
             OnWindowThread(() =>

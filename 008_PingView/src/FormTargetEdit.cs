@@ -896,13 +896,13 @@ namespace PingView
 		}
 
 		/// <returns>True if we had a guid and succeeded in setting it.</returns>
-		private bool SetRemoteGuid(PingTarget.EType eptType, string sGuid)
+		private bool SetRemoteGuid(PingTarget ptOut, PingTarget.EType eptType, string sGuid)
 		{
 			Guid guid = Guid.Empty;
 
 			// Cleared first, so a non-server type or unparsable text leaves Guid.Empty. Empty text
 			// stores Guid.Empty and returns true.
-			pt.RemoteGuid = guid;
+			ptOut.RemoteGuid = guid;
 
 			if (!TargetTypeHasGuid(eptType))
 			{
@@ -923,7 +923,7 @@ namespace PingView
 				return false;
 			}
 
-			pt.RemoteGuid = guid;
+			ptOut.RemoteGuid = guid;
 
 			return true;
 		}
@@ -1061,7 +1061,7 @@ namespace PingView
 
 			ptOut.RemotePassword = tbxPVSPassword.Text;
 
-			SetRemoteGuid(ptOut.Type, tbxGuid.Text);
+			SetRemoteGuid(ptOut, ptOut.Type, tbxGuid.Text);
 
 			// Only ICMP and TCP targets keep a proxy; every other type is stored with Guid.Empty.
 			Guid guidProxy = Guid.Empty;
