@@ -49,7 +49,8 @@ namespace PingView.Tests
                     if (File.Exists(sfnLog))
                         asLines = File.ReadAllLines(sfnLog);
                 }
-                Assert.Equal(new[] { sUrl, BrowserHelper.UrlFromFileName(sfnHelp) }, asLines);
+                // The two browser processes run side by side, so their lines come in either order.
+                Assert.Equal(new[] { sUrl, BrowserHelper.UrlFromFileName(sfnHelp) }.OrderBy(s => s), asLines.OrderBy(s => s));
                 Assert.True(File.Exists(sfnHelp));
             }
             finally
