@@ -21,11 +21,5 @@ namespace ZenraTra.MT
             lock (queue)
                 return queue.Count > 0 ? queue.Dequeue() : null;
         }
-
-        public int Count()
-        {
-            lock (queue)
-                return queue.Count;
-        }
     }
 }
