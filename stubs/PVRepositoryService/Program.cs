@@ -15,45 +15,40 @@ namespace PVRepositoryService
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class Repository : IPVRepository
     {
-        private Dictionary<Guid, StoredCollection> dictGuids = new Dictionary<Guid, StoredCollection>();
+        // The program's own in-memory store; nothing ages out until a client asks to prune.
+        private CollectionDictionary store = new CollectionDictionary(TimeSpan.MaxValue);
 
         public StoredCollection Fetch(Guid guid)
         {
-            StoredCollection strc;
-            lock (dictGuids)
-                return dictGuids.TryGetValue(guid, out strc) ? strc : null;
+            return store.Fetch(guid);
         }
 
         public void Store(StoredCollection psh)
         {
-            lock (dictGuids)
-                dictGuids[psh.Guid] = psh;
+            store.Store(psh);
             Console.WriteLine("Stored {0} from {1}", psh.Guid, psh.AddressString);
         }
 
         public void Clear(Guid guid)
         {
-            lock (dictGuids)
-                dictGuids.Remove(guid);
+            store.Clear(guid);
         }
 
+        /// <summary>
+        /// Setting the span prunes what is older than it; the span then goes back to never.
+        /// </summary>
         public void Prune(DateTime dtStale)
         {
-            lock (dictGuids)
+            lock (store.GuidDictionary)
             {
-                List<Guid> lstguidRemove = new List<Guid>();
-                foreach (StoredCollection strc in dictGuids.Values)
-                    if (strc.DateStamp < dtStale)
-                        lstguidRemove.Add(strc.Guid);
-                foreach (Guid guid in lstguidRemove)
-                    dictGuids.Remove(guid);
+                store.StaleSpan = DateTime.Now - dtStale;
+                store.StaleSpan = TimeSpan.MaxValue;
             }
         }
 
         public List<Guid> AllGuids()
         {
-            lock (dictGuids)
-                return new List<Guid>(dictGuids.Keys);
+            return store.AllGuids();
         }
     }
 
