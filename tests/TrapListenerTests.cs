@@ -124,14 +124,19 @@ namespace PingView.Tests
                 // Traps arrive in order, so the shown line also tells that the first was handled.
                 SendTrap(false, "no firewall line");
                 SendTrap(false, "@out 127.0.0.2 1234 www.example.com 80");
-                Assert.True(PumpUntil(() => lv.Items.Count > 0));
+                SendTrap(false, "@out 127.0.0.2 2345 www.my-site.example 443");
+                Assert.True(PumpUntil(() => lv.Items.Count > 1));
 
-                Assert.Single(lv.Items);
-                string[] asColumns = new string[lv.Items[0].SubItems.Count];
-                for (int i = 0; i < asColumns.Length; i++)
-                    asColumns[i] = lv.Items[0].SubItems[i].Text;
-                Assert.Equal(new[] { "127.0.0.1", "out", "127.0.0.2", "1234", "www.example.com", "80" },
-                             new List<string>(asColumns).GetRange(1, 6).ToArray());
+                Assert.Equal(2, lv.Items.Count);
+                Func<int, string[]> columns = iItem =>
+                {
+                    string[] asColumns = new string[lv.Items[iItem].SubItems.Count];
+                    for (int i = 0; i < asColumns.Length; i++)
+                        asColumns[i] = lv.Items[iItem].SubItems[i].Text;
+                    return new List<string>(asColumns).GetRange(1, 6).ToArray();
+                };
+                Assert.Equal(new[] { "127.0.0.1", "out", "127.0.0.2", "1234", "www.example.com", "80" }, columns(0));
+                Assert.Equal(new[] { "127.0.0.1", "out", "127.0.0.2", "2345", "www.my-site.example", "443" }, columns(1));
                 Assert.Equal(2, frm.UniqueAddresses().Length);
 
                 frm.Close();
@@ -139,7 +144,7 @@ namespace PingView.Tests
 
             string[] asLog = File.ReadAllLines(sfnLog);
             File.Delete(sfnLog);
-            Assert.Equal(2, asLog.Length);
+            Assert.Equal(3, asLog.Length);
             Assert.EndsWith("\t127.0.0.1\tno firewall line", asLog[0]);
         }
 

@@ -55,11 +55,11 @@ namespace PingView {
 
         /// <summary>
         /// The line must begin with '@', followed by a word for the direction, a dotted IPv4
-        /// address, the source port, a host name of word characters and dots, and the target port,
-        /// separated by whitespace.
+        /// address, the source port, a host name of word characters, dots and hyphens, and the
+        /// target port, separated by whitespace.
         /// </summary>
         private const string sreLineLinksys =
-            @"^\@(?<dir>\w+)\s+(?<ip>\d+\.\d+\.\d+\.\d+)\s+(?<pta>\d+)\s+(?<ht>[\w\.]+)\s+(?<ptb>\d+)";
+            @"^\@(?<dir>\w+)\s+(?<ip>\d+\.\d+\.\d+\.\d+)\s+(?<pta>\d+)\s+(?<ht>[\w\.\-]+)\s+(?<ptb>\d+)";
 
         private Regex reLineLinksys = new Regex(sreLineLinksys, RegexOptions.Compiled);
         private ZenraTra.Net.TrapListener listener = new TrapListener();
