@@ -1628,6 +1628,7 @@ namespace PingView
 			// rtbxTrace
 			// 
 			this.rtbxTrace.BackColor = System.Drawing.Color.Thistle;
+			this.rtbxTrace.ContextMenu = this.ctxmnuTrace;
 			this.rtbxTrace.Dock = System.Windows.Forms.DockStyle.Fill;
 			this.rtbxTrace.Location = new System.Drawing.Point(0, 0);
 			this.rtbxTrace.Name = "rtbxTrace";
