@@ -2458,6 +2458,7 @@ namespace PingView
 			iconServerDown = new Icon(GetType(), "ServerOff.ico");
 			iconServerNot = new Icon(GetType(), "ServerNot.ico");
 
+			bool	bLoadCommand	= false;
 			if (asCmdLineArgs != null)
 			{
 				string			sError	= null;
@@ -2488,6 +2489,7 @@ namespace PingView
 						if (File.Exists(sfnCommand))
 						{
 							sfnCollectionLast = sfnCommand;
+							bLoadCommand = true;
 							if (clArgs.OptionPresent('A'))
 								bAutostart = true;
 						}
@@ -2520,7 +2522,7 @@ namespace PingView
 					WriteLogFile(ELogType.AppStart, "Application started.\n");
 				}
 
-				if (bAutoload || bAutostart)
+				if (bAutoload || bAutostart || bLoadCommand)
 				{
 					bWizardRunOnce = true;
 					if (LoadPingCollection(sfnCollectionLast))
