@@ -346,6 +346,7 @@ namespace PingView
 		Point					ptTargetMouseDisplayed	= ptVoid;
 		DateTime				dtTargetMouseMovedLast	= PingTarget.DateTimeVoid;
 		bool					bMinimizeToIcon		= true;
+		bool					bLoaded				= false;
 		Color					clrFlagUp			= Color.PaleTurquoise;
 		Color					clrFlagDown			= Color.Pink;
 		Color					clrFlagTransition	= Color.PaleGoldenrod;
@@ -507,12 +508,17 @@ namespace PingView
 		#region FormPingView event handlers
 
 		/// <summary>
-		/// Any initialization failure is reported and the application exits.
+		/// Any initialization failure is reported and the application exits. Mono raises Load
+		/// again each time a ShowInTaskbar change recreates the window, and leaves a stale copy of
+		/// the window on screen when that happens inside Load; so the form initializes once, and
+		/// ShowInTaskbar follows the setting once Load has returned.
 		/// </summary>
 		private void FormPingView_Load(object sender, System.EventArgs e)
 		{
 			string	sMsg	= null;
 			
+			if (bLoaded)
+				return;
 			try {
 				HandleLoad();
 			}
@@ -520,12 +526,15 @@ namespace PingView
 			{
 				sMsg = string.Format("Initialization Failure: {0}", exc.Message);
 			}
+			bLoaded = true;
 			
 			if (sMsg != null)
 			{
 				ShowMessageBox(sMsg, "Application Initialization Failure");
 				Application.Exit();
 			}
+			else if (!IsDisposed)
+				BeginInvoke(new MethodInvoker(HandleActivation));
 		}
 
 		private void timer1_Tick(object sender, System.EventArgs e)
@@ -2559,8 +2568,6 @@ namespace PingView
 			else
 				this.Location = ptFormLoad;
 
-			ShowInTaskbar = !bMinimizeToIcon;
-
 			SetTreeBackgroundColor();
 			SetTitle();
 			HandleActivation();
@@ -4031,7 +4038,7 @@ namespace PingView
 
 			// Changing ShowInTaskbar recreates the form's window handle, so the stored expansion
 			// state is reapplied afterwards.
-			if (ShowInTaskbar != !bMinimizeToIcon)
+			if (bLoaded && ShowInTaskbar != !bMinimizeToIcon)
 			{
 				ShowInTaskbar = !bMinimizeToIcon;
 				OpenTree(tvTargets.Nodes);
