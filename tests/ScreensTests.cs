@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using PingView;
 using Xunit;
+using ZenraTra.Forms;
 
 namespace PingView.Tests
 {
@@ -356,6 +357,12 @@ namespace PingView.Tests
             Assert.Same(tndNever, walkAll.Next(tndFailed, CheckState.Indeterminate, true));
             Assert.Same(tndVitalFailed, walkAll.Next(tndNever, CheckState.Indeterminate, true));
             Assert.Same(tndNever, walkAll.Next(tndVitalFailed, CheckState.Indeterminate, false));
+
+            // A node stack goes on from the node it last returned.
+            NodeStack ns = new NodeStack(tndUp);
+            Assert.Same(tndFailed, ns.Next(CheckState.Indeterminate, true));
+            Assert.Same(tndNever, ns.Next(CheckState.Indeterminate, true));
+            Assert.Same(tndVitalFailed, ns.Next(CheckState.Indeterminate, true));
         }
 
         [Fact]
@@ -389,6 +396,16 @@ namespace PingView.Tests
                     Assert.True(frmGraphA.IsDisposed);
                 }
             });
+        }
+
+        [Fact]
+        public void FolderWatcherDropsChangesWhileNobodyListens()
+        {
+            using (FSWatcher fsw = new FSWatcher(Path.GetTempPath()))
+            {
+                fsw.Enabled = true;
+                Call(fsw, "OnCreated", fsw, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetTempPath(), "new.txt"));
+            }
         }
 
         [Fact]

@@ -120,8 +120,13 @@ namespace ZenraTra.Forms
         {
             // Each subscriber is dispatched on its own, so with a control every handler gets a
             // separate BeginInvoke. BeginInvoke returns at once and needs the control's handle to
-            // exist.
-            foreach (ChangeNotifyEvent c in ChangeNotify.GetInvocationList())
+            // exist. With no subscriber the change is dropped.
+            ChangeNotifyEvent cne = ChangeNotify;
+            if (cne == null)
+            {
+                return;     // nobody to tell
+            }
+            foreach (ChangeNotifyEvent c in cne.GetInvocationList())
             {
                 if (ctrlInvoke != null)
                 {

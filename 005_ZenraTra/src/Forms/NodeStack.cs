@@ -86,10 +86,9 @@ namespace ZenraTra.Forms
                 if (nw.Node != this.tndStart && (ckst == CheckState.Indeterminate || ckst == ckstFound))
                 {
                     tnd = nw.Node;
-                    break;
                 }
                 TreeNode tndNew = null;
-                // A returned node stays on top unvisited, so the next call goes on into its
+                // A match is stepped past before it is returned, so the next call goes on into its
                 // children. The children are entered only once per entry.
                 if (!nw.Visited)
                 {
