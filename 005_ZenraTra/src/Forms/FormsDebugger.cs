@@ -27,7 +27,11 @@ namespace ZenraTra.Forms
         /// Together with the defaults below, IfTrace plus bTrace true means output is on from
         /// construction.
         /// </summary>
+#if DEBUG
+        protected bool bDebug = true;                       // TRUE if Debug build
+#else
         protected bool bDebug = false;                      // TRUE if Debug build
+#endif
         protected FileStream fsDebug = null;                // Debug output writers
         protected StreamWriter swDebug = null;
         protected bool bDebugDesignModeKnown = false;
