@@ -330,9 +330,12 @@ namespace ZenraTra.Forms
                     // Deletes both HKCR trees before touching the per-user Explorer entry.
                     RegHandler.RegKeyDeleteSubTree(Registry.ClassesRoot, this.sDocExt);
                     RegHandler.RegKeyDeleteSubTree(Registry.ClassesRoot, this.sDocName);
-                    // remove from Explorer context menu "open with" options
-                    RegistryKey rkFileExt = RegHandler.RegKeyOpenSafely(Registry.CurrentUser, ExplorerFileExtKey, true);
-                    rkFileExt.DeleteSubKeyTree(this.sDocExt);
+                    // remove from Explorer context menu "open with" options the value that
+                    // RegisterDocumentClass added, leaving the user's other settings for the extension
+                    using (RegistryKey rkOpenOption = RegHandler.RegKeyOpenSafely(Registry.CurrentUser, this.ExplorerFileExtKeyDocOpenWith(true), true))
+                    {
+                        if (rkOpenOption != null) rkOpenOption.DeleteValue(this.sDocName, false);
+                    }
                     bOk = true;
                 }
                 catch
@@ -414,6 +417,7 @@ namespace ZenraTra.Forms
                         string sCommand = string.Format(@"""{0}"" {1}", sExePathFile, sArgs);
                         RegistryKey rkApp = RegKeyCreateSafely(Registry.ClassesRoot, sKeyPath);
                         rkApp.SetValue(null, sCommand, RegistryValueKind.String);
+                        rkApp.Close();
                         bOk = true;
                     }
                 }
