@@ -120,7 +120,7 @@ namespace PingView.Tests
         }
 
         [Fact]
-        public void ParserReadsPingAndTcpPingReplies()
+        public void ParserReadsPingTcpPingAndPVServerReplies()
         {
             PVHttpParser pPing = new PVHttpParser(
                 "<PVHTTPServer Type=\"Ping\" Host=\"localhost\"><Response RoundTrip=\"3\" Status=\"0\" IPAddress=\"127.0.0.1\" /></PVHTTPServer>");
@@ -141,6 +141,15 @@ namespace PingView.Tests
             // A TCP ping reply must name its port.
             Assert.Throws<Exception>(() => new PVHttpParser(
                 "<PVHTTPServer Type=\"TCPPing\" Host=\"127.0.0.1\"><Response Status=\"0\" /></PVHTTPServer>"));
+
+            // A PV server reply carries the collection, with the times of this and the last major transition.
+            ProxyCollection pc = new PVHttpParser(
+                "<PVHTTPServer Type=\"PVServer\" Host=\"127.0.0.2\" Port=\"8000\"><Response Status=\"0\"><PingCollection>"
+                + "<RunningStatus>Up</RunningStatus><DateTimeThisMajorTransition>2024-05-02T10:00:00</DateTimeThisMajorTransition>"
+                + "<DateTimeLastMajorTransition>2024-05-01T09:00:00</DateTimeLastMajorTransition></PingCollection></Response></PVHTTPServer>").ParsePVServer();
+            Assert.Equal(ProxyCollection.EStatus.Up, pc.Status);
+            Assert.Equal(new DateTime(2024, 5, 2, 10, 0, 0), pc.ThisMajorTransition);
+            Assert.Equal(new DateTime(2024, 5, 1, 9, 0, 0), pc.LastMajorTransition);
         }
     }
 }

@@ -178,9 +178,9 @@ namespace PVHTTPProxyLib
 
             DateTime dtTmp;
             getDateElement(xelTop, "DateTimeThisMajorTransition", out dtTmp);
-            pc.LastMajorTransition = dtTmp;
-            getDateElement(xelTop, "DateTimeLastMajorTransition", out dtTmp);
             pc.ThisMajorTransition = dtTmp;
+            getDateElement(xelTop, "DateTimeLastMajorTransition", out dtTmp);
+            pc.LastMajorTransition = dtTmp;
             getDateElement(xelTop, "DateTimeLastCycle", out dtTmp);
             pc.TimeLastCycle = dtTmp;
 
