@@ -166,7 +166,7 @@ namespace PVHTTPProxyLib
             ProxyCollection pc = new ProxyCollection();
             string sTmp;
             getTextElement(xelTop, "RunningStatus", out sTmp);
-            switch (sTmp.Trim())
+            switch ((sTmp ?? "").Trim())
             {
                 case "None": pc.Status = ProxyCollection.EStatus.None; break;
                 case "Up": pc.Status = ProxyCollection.EStatus.Up; break;

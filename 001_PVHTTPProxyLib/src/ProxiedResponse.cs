@@ -24,9 +24,8 @@ namespace PVHTTPProxyLib
             request.Timeout = ResponseTimeOut;
 
             // Execute the request
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-            return ConvertResponseStream(response);
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                return ConvertResponseStream(response);
         }
 
         protected string ConvertResponseStreamUncompressed(HttpWebResponse Response)
