@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using PingView;
 using Xunit;
@@ -125,6 +126,47 @@ namespace PingView.Tests
             Assert.True(Client(sPassword).ClearCollection(guidCleared, out sErr), sErr);
 
             Assert.Equal(new[] { guidKept }, store.AllGuids());
+        }
+
+        /// <summary>
+        /// A collection server whose first client fails to start.
+        /// </summary>
+        private class FirstClientFailsServer : CollectionServer
+        {
+            private int cClients;
+
+            public FirstClientFailsServer(CollectionStore store, int iPort) : base(store, sPassword, iPort)
+            {
+            }
+
+            protected override void InitiateClient(TcpClient client)
+            {
+                if (cClients++ == 0)
+                {
+                    client.Close();
+                    throw new InvalidOperationException("client not started");
+                }
+                base.InitiateClient(client);
+            }
+        }
+
+        [Fact]
+        public void FailedClientLeavesServerServingAndStoppable()
+        {
+            string sErr;
+            int iPortFail = FreePort();
+            FirstClientFailsServer fsrv = new FirstClientFailsServer(store, iPortFail);
+            fsrv.PendingPoolMS = 20;
+            fsrv.Enable = CollectionServer.EEnable.EnableAll;
+            Assert.True(fsrv.Start());
+
+            Assert.False(new CollectionClient("127.0.0.1", sPassword, iPortFail).Prune(out sErr));
+            Guid guid = Guid.NewGuid();
+            Assert.True(new CollectionClient("127.0.0.1", sPassword, iPortFail).StoreCollection(guid, "<a/>", out sErr), sErr);
+            Assert.Equal(new[] { guid }, store.AllGuids());
+
+            Assert.True(Task.Run(() => fsrv.Stop()).Wait(5000), "Stop did not return");
+            Assert.False(fsrv.Started());
         }
 
         [Fact]

@@ -134,7 +134,13 @@ namespace PingView
                     Thread.Sleep(PendingPoolMS);
                 // if no pending events, just wait and then check again
                 else
-                    InitiateClient(tcpListener.AcceptTcpClient());
+                    try
+                    {
+                        InitiateClient(tcpListener.AcceptTcpClient());
+                    }
+                    catch
+                    { // a client that fails to be accepted or started is dropped; listening goes on
+                    }
                 // else, accept requests and act on them 
             }
             tcpListener.Stop();
