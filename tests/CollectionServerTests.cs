@@ -227,6 +227,25 @@ namespace PingView.Tests
             Assert.Equal(sXml, new StoredCollection(Guid.Empty, DateTime.Now, IPAddress.Loopback, sXml).Collection);
             Assert.True(TcpBase.ValidPasswordHash(sPassword, TcpBase.PasswordHash(sPassword)));
             Assert.False(TcpBase.ValidPasswordHash("other password", TcpBase.PasswordHash(sPassword)));
+
+            // a client made for typed fields keeps them once connected
+            TcpListener tl = new TcpListener(IPAddress.Loopback, 0);
+            tl.Start();
+            try
+            {
+                using (TcpBase.ActiveClient ac = new TcpBase.ActiveClient(true))
+                {
+                    ac.Connect("127.0.0.1", ((IPEndPoint)tl.LocalEndpoint).Port);
+                    ac.WriteString(sXml);
+                    ac.Flush();
+                    using (TcpBase.ActiveClient acSrv = new TcpBase.ActiveClient(tl.AcceptTcpClient(), true))
+                        Assert.Equal(sXml, acSrv.ReadString());
+                }
+            }
+            finally
+            {
+                tl.Stop();
+            }
         }
     }
 }

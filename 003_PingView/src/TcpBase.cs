@@ -127,7 +127,7 @@ namespace PingView
             public void Connect(string sAddress, int iRemotePort)
             {
                 Client.Connect(sAddress, iRemotePort);
-                bb = new BinaryBuffer(Stream, false);
+                bb = new BinaryBuffer(Stream, bb.UseDataTypes);
             }
 
             public TcpClient Client
