@@ -281,6 +281,7 @@ namespace PingView
 			}
 			catch (Exception ex)
 			{
+				eerrRet	= ECollSrvError.UnexpectedError;
 				sResult	= ex.Message;
 			}
 			finally
