@@ -247,5 +247,25 @@ namespace PingView.Tests
                 tl.Stop();
             }
         }
+
+        [Fact]
+        public void BufferFieldsAreReadOnlyAsTheTypeStored()
+        {
+            // with data types, a field of another type is refused, not decoded
+            BinaryBuffer bbOut = new BinaryBuffer(true);
+            bbOut.StoreString("<a/>");
+            Assert.Throws<ApplicationException>(() => new BinaryBuffer(bbOut.SafeBytes(), null, true).FetchInt());
+
+            // a stored value is built only as the type asked for
+            bbOut = new BinaryBuffer(false);
+            bbOut.Store(new Version(1, 2));
+            bbOut.Store<object>(new Version(1, 2));
+            BinaryBuffer bbIn = new BinaryBuffer(bbOut.SafeBytes(), null, false);
+            Version v;
+            object o;
+            Assert.True(bbIn.Fetch(out v));
+            Assert.Equal(new Version(1, 2), v);
+            Assert.False(bbIn.Fetch(out o));
+        }
     }
 }

@@ -50,6 +50,13 @@ namespace ZenraTra.Net
     static int cchStringMax     = 200;
     static int cbIntArray       = BitConverter.GetBytes(0).Length;
     static int cbLongArray      = BitConverter.GetBytes((Int64)0).Length;
+    class TypeBinder<T> : System.Runtime.Serialization.SerializationBinder
+    { public override Type BindToType(string sAssembly, string sType)
+      { if (sType != typeof(T).FullName) // only the asked type is built
+          throw new System.Runtime.Serialization.SerializationException("BinaryBuffer.Fetch: unexpected type " + sType);
+        return typeof(T);
+      }
+    }
     #endregion State
     #region Buffer bookmarking
     public static long ImpossibleBookmark
@@ -198,7 +205,7 @@ namespace ZenraTra.Net
       return ab;
     }
     public byte[] SafeBytes()
-    { return SafeBytes(0, ibWrite); }
+    { return (0 == ibWrite) ? new byte[0] : SafeBytes(0, ibWrite); }
     public void Store(byte[] abNew)
     { rawAppend(abNew, 0, abNew.Length);
       handleAutoFlush(true); 
@@ -390,7 +397,7 @@ namespace ZenraTra.Net
     public string FetchCompressedEncryptedString(string sPassword)
     { if (String.IsNullOrEmpty(sPassword))
         return FetchCompressedString();
-      byte[] abEncrypted = rawFetchTypeAndData(EDataType.EncryptedString);
+      byte[] abEncrypted = rawFetchTypeAndData(EDataType.CompressedEncryptedString);
       byte[] abString    = ZenraTra.Encryption.RijndaelStream.DecryptOnce(
                                                     abEncrypted, sPassword, true);
       string s =
@@ -491,12 +498,13 @@ namespace ZenraTra.Net
                                                            : EDataType.UserEncrypted;
         if (EDataType.UserEncrypted == edtForStore)
           ab = ZenraTra.Encryption.RijndaelStream.EncryptOnce(ab, sPassword, true);
-        rawStoreTypeAndData(EDataType.User, true, ab);
+        rawStoreTypeAndData(edtForStore, true, ab);
         handleAutoFlush(true);
       }
     }
     public bool Fetch<T>(out T t, string sPassword=null)
     { bool bSuccessful = false;
+      int  ibReadStart = ibRead;
       t = default(T);
       try
       { var edtFetch = String.IsNullOrEmpty(sPassword) ? EDataType.User
@@ -506,6 +514,7 @@ namespace ZenraTra.Net
           ab= ZenraTra.Encryption.RijndaelStream.DecryptOnce(ab, sPassword, true);
         using (MemoryStream ms = new MemoryStream(ab))
         { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+          formatter.Binder = new TypeBinder<T>();
           object o      = formatter.Deserialize(ms);
           t             = (T)o;
         }
@@ -513,7 +522,7 @@ namespace ZenraTra.Net
         bSuccessful = true;
       }
       catch
-      { }
+      { ibRead = ibReadStart; }
       return bSuccessful;
     }
     #endregion Buffering workers API
@@ -605,7 +614,9 @@ namespace ZenraTra.Net
     { if (!UseDataTypes)
         return true;
       EDataType edtFetched = fetchType();
-      return edt == edtFetched;
+      if (edt != edtFetched)
+        throw new ApplicationException("BinaryBuffer: data type mismatch");
+      return true;
     }
     protected void rawStoreLength(int i)
     { rawStoreInt(i); }
