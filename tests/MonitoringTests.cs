@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using PingView;
 using Xunit;
 using ZenraTra.MT;
+using ZenraTra.Net;
 
 namespace PingView.Tests
 {
@@ -104,6 +105,17 @@ namespace PingView.Tests
 
             Assert.Equal(2, pt.Notes.Count);
             Assert.True(DateTime.Now - pt.Notes[0].dtEvent < TimeSpan.FromHours(1));
+        }
+
+        [Fact]
+        public void IcmpResolveGivesOnlyAnIPv4Address()
+        {
+            IPAddress ip;
+            string sErr;
+
+            // the ICMP ping sends to IPv4 addresses only
+            Assert.False(IcmpHelper.Resolve("::1", out ip, out sErr));
+            Assert.NotNull(sErr);
         }
 
         class Item : MTDelegatedPendingItem { public int i; }

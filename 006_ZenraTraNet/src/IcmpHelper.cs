@@ -144,6 +144,10 @@ namespace ZenraTra.Net
             hshStatus.Clear();
             AddError(EIPStatus.Success, "Success");
             AddError(EIPStatus.BufferTooSmall, "Buffer too small");
+            AddError(EIPStatus.BadDestination, "Bad destination");
+            AddError(EIPStatus.BadOption, "Bad option");
+            AddError(EIPStatus.BadRequest, "Bad request");
+            AddError(EIPStatus.BadRoute, "Bad route");
             AddError(EIPStatus.DesintationProtocolUnreachable, "Destination protocol unreachable");
             AddError(EIPStatus.DestinationHostUnreachable, "Destination host unreachable");
             AddError(EIPStatus.DestinationNetUnreachable, "Destination network unreachable");
@@ -202,10 +206,9 @@ namespace ZenraTra.Net
             try
             {
                 IPHostEntry iphe = Dns.GetHostEntry(sHost);
-                // Only the first address of the list is used, which may be IPv6 and then does not
-                // fit the IPv4 ping. An empty list throws here and is reported through sError like
-                // any lookup failure.
-                ipAddr = iphe.AddressList[0];
+                // The first IPv4 address of the list is used, as the ping is IPv4 only. A list
+                // without one throws here and is reported through sError like any lookup failure.
+                ipAddr = Array.FindAll(iphe.AddressList, ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)[0];
                 bResolved = true;
             }
             catch (Exception ex)
@@ -256,8 +259,10 @@ namespace ZenraTra.Net
         {
             // GetAddressBytes returns network byte order and BitConverter reads it in machine
             // order, so on little-endian Windows the int carries the bytes unchanged, as
-            // IcmpSendEcho expects. Only an IPv4 address gives the four bytes this needs; a longer
-            // IPv6 array is silently cut to its first four bytes.
+            // IcmpSendEcho expects. Only an IPv4 address gives the four bytes this needs.
+            cmsRoundTrip = -1;
+            if (IP.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                return EIPStatus.BadDestination;
             int iIP = BitConverter.ToInt32(IP.GetAddressBytes(), 0);
             // Payload length is taken from the string, here 1, and passed as requestSize.
             string sDataBuff = "x";                 // 1 byte dummy
@@ -269,12 +274,16 @@ namespace ZenraTra.Net
             // as possible.
             oReqOptions.Ttl = 255;                //Default
 
-            // The return count is not read; the outcome comes only from oRep.Status, which stays 0
-            // (Success) if the call writes nothing into the reply.
+            // A zero return count means no reply was written; the reason is then in the last error.
             int cRx = IcmpSendEcho(ICMPHandle, iIP, sDataBuff, sDataBuff.Length, ref oReqOptions, ref oRep, Marshal.SizeOf(oRep), cmsTimeOut);
             // Copied even when the status is not Success, so callers should check the returned
             // status before trusting this value.
             cmsRoundTrip = oRep.RoundTripTime;
+            if (0 == cRx)
+            {
+                int iError = Marshal.GetLastWin32Error();
+                return (iError > (int)EIPStatus.Base) ? (EIPStatus)iError : EIPStatus.GeneralFailure;
+            }
             return (EIPStatus)(oRep.Status);
         }
 
