@@ -3,6 +3,7 @@ using System.Net;
 using System.Windows.Forms;
 using PingView;
 using Xunit;
+using ZenraTra.Net;
 
 namespace PingView.Tests
 {
@@ -96,6 +97,19 @@ namespace PingView.Tests
             Assert.Null(sMAC);
             Assert.NotEqual(uint.MaxValue, uiError);
             Assert.NotNull(sMsg);
+        }
+
+        [Fact]
+        public void SubnetRangeSpansTheMaskedNetwork()
+        {
+            WMIHelper.NICInfo ni = new WMIHelper.NICInfo();
+            ni.ipAddr = IPAddress.Parse("127.0.1.70");
+            ni.ipSubnet = IPAddress.Parse("255.255.255.192");
+            IPAddress ipStart, ipEnd;
+
+            Assert.True(ni.SubnetRange(out ipStart, out ipEnd));
+            Assert.Equal(IPAddress.Parse("127.0.1.64"), ipStart);
+            Assert.Equal(IPAddress.Parse("127.0.1.127"), ipEnd);
         }
     }
 }

@@ -65,8 +65,7 @@ namespace ZenraTra.Net
 				ipStart =  GetIP (abStart);
 
 				for (int i = 0; i < abStart.Length; i++)
-					if (abStart [i] == 0)
-						abStart [i] = 255;
+					abStart [i] |= (byte) ~abSubnet [i];
 
 				ipEnd = GetIP (abStart);
 
@@ -227,10 +226,10 @@ namespace ZenraTra.Net
 						setGateway["GatewayCostMetric"] = new int[] { 1 };
 
 						// IpAddresses and DnsSearchOrder are comma-separated lists split without
-						// trimming, so "a, b" passes " b" with a leading space. Only one subnet
-						// mask is sent, whatever the number of addresses.
+						// trimming, so "a, b" passes " b" with a leading space. Each address gets
+						// the one subnet mask given.
 						setIP["IPAddress"] = IpAddresses.Split(',');
-						setIP["SubnetMask"] = new string[] {SubnetMask};
+						setIP["SubnetMask"] = Array.ConvertAll(IpAddresses.Split(','), s => SubnetMask);
 
 						setDNS["DNSServerSearchOrder"] = DnsSearchOrder.Split(',');
 
@@ -551,7 +550,7 @@ namespace ZenraTra.Net
 								break;
 							case System.Management.CimType.Real32:					// real types
 							case System.Management.CimType.Real64:
-								double d = (double)oValue;
+								double d = Convert.ToDouble(oValue);
 								sValue = d.ToString ();
 								break;
 							// An embedded object is written as its own indented property list on
@@ -707,6 +706,8 @@ namespace ZenraTra.Net
 				oQuery.Dispose();
 			}
 
+			if (sMsgError != null)
+				sbld.AppendFormat ("{0}Query failed: {1}", sNewLine, sMsgError);
 			sbld.AppendFormat ("{0}End query{0}", sNewLine);
 		}
 
