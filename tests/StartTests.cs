@@ -66,6 +66,11 @@ namespace PingView.Tests
                 Assert.Equal(FormPingView.ERepositoryType.SQL, cnfLoaded.RepositoryType);
                 Assert.Equal(BrowserHelper.EBrowser.Firefox, cnfLoaded.Browser);
                 Assert.Equal(FormPingView.EUIOptions.NoFindWarning, cnfLoaded.UIOptions);
+
+                // A save that fails while serializing keeps the settings saved before.
+                cnfLoaded.Browser = (BrowserHelper.EBrowser)9;
+                Assert.False(cnfLoaded.Save(out sError));
+                Assert.Equal(BrowserHelper.EBrowser.Firefox, Configurator.Load().Browser);
             }
             finally
             {

@@ -37,7 +37,7 @@ namespace ZenraTra.Config
         protected static FileStream OutputFileStream(string sFile)
         {
             // OpenOrCreate does not truncate an existing file, so the caller has to trim it to the
-            // written length; Save does this with SetLength in its finally block.
+            // written length; Save does this with SetLength once the document is written.
             FileStream fs = new FileStream(sFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 
             return fs;
@@ -497,17 +497,10 @@ namespace ZenraTra.Config
                     throw new ApplicationException("SerializedDocument: Unable to open output XML document file.");
                 }
 
-                // With a password, the XML is buffered in memory so it can be encrypted as a whole
-                // before any bytes reach the file.
-                if (bCrypt)
-                {
-                    memory = new MemoryStream();
-                    textwriter = new StreamWriter(memory);
-                }
-                else
-                {
-                    textwriter = new StreamWriter(fsOutput);
-                }
+                // The XML is buffered in memory, so it can be encrypted as a whole and no bytes
+                // reach the file before the whole document is serialized.
+                memory = new MemoryStream();
+                textwriter = new StreamWriter(memory);
 
                 enterSerialization();
 
@@ -517,13 +510,15 @@ namespace ZenraTra.Config
                 // still leaves it set.
                 LoadedDocumentPath = sPath;
 
+                byte[] final = memory.ToArray();
                 if (bCrypt)
                 {
-                    byte[] memBytes = memory.ToArray();
-                    byte[] final = ZenraTra.Encryption.RijndaelStream.EncryptOnce(memBytes, sPassword);
-                    fsOutput.Write(final, 0, final.Length);
-                    memory.Dispose();
+                    final = ZenraTra.Encryption.RijndaelStream.EncryptOnce(final, sPassword);
                 }
+                fsOutput.Write(final, 0, final.Length);
+                // This cuts off leftover bytes from a longer earlier file.
+                fsOutput.SetLength(fsOutput.Position);
+                memory.Dispose();
 
                 OnAfterSaving();
             }
@@ -536,10 +531,6 @@ namespace ZenraTra.Config
             {
                 if (fsOutput != null)
                 {
-                    // This cuts off leftover bytes from a longer earlier file. Without a password
-                    // the StreamWriter is never flushed, so Position may not include buffered text
-                    // when this runs.
-                    fsOutput.SetLength(fsOutput.Position);
                     fsOutput.Close();
                     fsOutput.Dispose();
                 }
