@@ -81,6 +81,24 @@ namespace PingView.Tests
         }
 
         [Fact]
+        public void DocumentNamedAtCreationLoadsBack()
+        {
+            string sFile = Path.Combine(Path.GetTempPath(), "pvdoc" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                SerializedDocument doc = new SerializedDocument(Path.GetFileName(sFile));
+                string sError;
+                Assert.True(doc.Save(sFile, null, out sError), sError);
+                SerializedDocument docLoaded;
+                Assert.True(UtilitySerializer.Load(sFile, null, out docLoaded, out sError), sError);
+            }
+            finally
+            {
+                File.Delete(sFile);
+            }
+        }
+
+        [Fact]
         public void CollectionXmlSavesAndLoadsBack()
         {
             PingCollection pngColl = PingCollection.Create();

@@ -836,6 +836,7 @@ namespace ZenraTra.Config
         public SerializedDocument(string sDocumentFileName)
             : base(sDocumentFileName)
         {
+            DocumentTypeName = IdentityAssembly.GetName().Name;
         }
 
         #endregion
