@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace ZenraTra.Config
 {
@@ -28,7 +29,7 @@ namespace ZenraTra.Config
 
 		public void Save( string sKey, object o )
 		{
-			Save( sKey, o.ToString() );
+			Save( sKey, o==null ? null : Convert.ToString(o,CultureInfo.InvariantCulture) );
 		}
 
 		public string Get( string sKey )
@@ -62,7 +63,8 @@ namespace ZenraTra.Config
 		}
 
 		/// <summary>
-		/// Returns double.MinValue in the same cases.
+		/// Returns double.MinValue in the same cases. Values are read in the invariant culture,
+		/// as the object overload of Save writes them, whatever the current culture.
 		/// </summary>
 		public double GetDouble( string sKey )
 		{
@@ -71,7 +73,7 @@ namespace ZenraTra.Config
 				return double.MinValue;
 			} else {
 				double rc;
-				if( double.TryParse(str,out rc) ) {
+				if( double.TryParse(str,NumberStyles.Float,CultureInfo.InvariantCulture,out rc) ) {
 					return rc;
 				} else {
 					return double.MinValue;
