@@ -82,7 +82,8 @@ namespace ZenraTra.Config
 					return null;
 				}
 				Extension ext;
-				if( TryGetValue(sText.ToLower(),out ext) ) {
+				// Tested as bit flags, as in Filter, so a Both entry is found for either mode.
+				if( TryGetValue(sText.ToLower(),out ext) && (ext.Mode & md)!=0 ) {
 					return ext;
 				}
 				return null;
