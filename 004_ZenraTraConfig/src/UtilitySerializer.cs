@@ -173,10 +173,18 @@ namespace ZenraTra.Config
             {
                 return null;
             }
-            Image img = Image.FromStream(strm);
+            // GDI+ images loaded from a stream need it to stay open for the image's lifetime, so
+            // when this stream is to be disposed the image is loaded from a copy in memory.
+            Stream strmImage = strm;
+            if (bDisposeStream)
+            {
+                strmImage = new MemoryStream();
+                strm.CopyTo(strmImage);
+                strmImage.Position = 0;
+            }
+            Image img = Image.FromStream(strmImage);
 
-            // When bDisposeStream is false the caller owns the stream; GDI+ images loaded from a
-            // stream may need it to stay open for the image's lifetime.
+            // When bDisposeStream is false the caller owns the stream.
             if (bDisposeStream)
             {
                 strm.Close();
