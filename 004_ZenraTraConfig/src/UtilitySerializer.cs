@@ -742,19 +742,22 @@ namespace ZenraTra.Config
 
                 if (bCrypt)
                 {
-                    FileStream fsOutput = new FileStream(sPath, FileMode.Create, FileAccess.Write);
-                    if (fsOutput == null)
-                    {
-                        throw new ApplicationException("UtilitySerializer: unable to create encrypted and compressed output file");
-                    }
-
                     // The compressed payload is encoded as Unicode before encryption, so
-                    // LoadCompressed has to decode it the same way.
+                    // LoadCompressed has to decode it the same way. The file is created only once
+                    // the bytes are ready, so a failure before leaves an earlier file as it was.
                     byte[] abCompressed = ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZStreamer<TXML>.SaveBinaryCompresssed(tx, Encoding.Unicode);
                     byte[] abEnc = ZenraTra.Encryption.RijndaelStream.EncryptOnce(abCompressed, sPassword);
-                    fsOutput.Write(abEnc, 0, abEnc.Length);
-                    fsOutput.Flush();
-                    fsOutput.Close();
+                    using (FileStream fsOutput = new FileStream(sPath, FileMode.Create, FileAccess.Write))
+                    {
+                        if (fsOutput == null)
+                        {
+                            throw new ApplicationException("UtilitySerializer: unable to create encrypted and compressed output file");
+                        }
+
+                        fsOutput.Write(abEnc, 0, abEnc.Length);
+                        fsOutput.Flush();
+                        fsOutput.Close();
+                    }
                 }
                 else
                 {
