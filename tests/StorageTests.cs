@@ -68,6 +68,9 @@ namespace PingView.Tests
         public void SqlRepositoryRoundTrip()
         {
             RoundTrip(new SQLRepository(sSql));
+
+            // A store that can't reach the server fails, so the caller doesn't count the collection as kept.
+            Assert.ThrowsAny<Exception>(() => new SQLRepository(sSql + ";Port=1").Store(MakeCollection("lost", DateTime.Now)));
         }
 
         [Fact]

@@ -149,6 +149,7 @@ namespace PingView
 			}
 			catch
 			{
+				throw;
 			}
 		}
 

@@ -4735,7 +4735,16 @@ namespace PingView
 				if (Collection != null && Collection.SafeForCapture && Collection.State != PingCollection.EState.Idle && Server.Started())
 				{
 					string	sXml	= Collection.SaveToSanitizedString();
-					Server.SetLocalCollection(Collection.CollectionGuid, sXml);
+					// A store that fails is reported here, so the cycle still ends and monitoring
+					// goes on.
+					try
+					{
+						Server.SetLocalCollection(Collection.CollectionGuid, sXml);
+					}
+					catch (Exception exc)
+					{
+						AddToTrace(string.Format("Collection Server: the collection was not stored ({0})\n", exc.Message));
+					}
 				}
 				else
 					Server.ResetLocalCollection();
