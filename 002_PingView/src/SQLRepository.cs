@@ -90,9 +90,8 @@ namespace PingView
 				using (PingCollectionDataContext dc = GetContext())
 				{
 					string sGuid = guid.ToString();
-					// Single throws when no row or several rows match, so the null test below
-					// never fires; the catch turns both cases into a null result.
-					coll = (from x in dc.Collections where x.Guid == sGuid select x).Single();
+					// No matching row gives null; any other failure is passed to the caller.
+					coll = (from x in dc.Collections where x.Guid == sGuid select x).SingleOrDefault();
 
 					if (coll != null)
 					{
@@ -103,9 +102,9 @@ namespace PingView
 
 			catch
 			{
+				throw;
 			}
-			// Reached on any failure, including a missing row or a row whose stored address will
-			// not parse.
+			// Reached when no row matches.
 			return null;
 		}
 
@@ -285,11 +284,11 @@ namespace PingView
 		{
 			Guid guid = new Guid(coll.Guid);
 			IPAddress ipaddr;
-			// Parse failure throws inside the Fetch try, so the record reads as not found.
+			// Parse failure throws, and Fetch passes it to its caller.
 			if (!IPAddress.TryParse(coll.IPAddress, out ipaddr))
 				throw new ApplicationException("SQLRepository: invalid IP addresss while converting");
 
-			// A null blob column makes ToArray throw, which Fetch also reports as null.
+			// A null blob column makes ToArray throw, which Fetch also passes on.
 			StoredCollection sc = new StoredCollection(guid, coll.EntryDate, ipaddr, coll.Collection1.ToArray());
 			return sc;
 		}
