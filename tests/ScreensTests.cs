@@ -252,6 +252,20 @@ namespace PingView.Tests
         }
 
         [Fact]
+        public void TargetEditKeepsTheStoredMacWhenOkIsPressedWithoutChanges()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            PingTarget pt = pngColl.MakeTarget("127.0.0.1", "loop", 1);
+            pt.MACAddress = "00-11-22-33-44-55";
+            using (FormTargetEdit frm = new FormTargetEdit(pt, pngColl, true))
+            {
+                Click(frm, "FormTargetEdit_Load");
+                Click(frm, "butnOK_Click");
+            }
+            Assert.Equal("00-11-22-33-44-55", pt.MACAddress);
+        }
+
+        [Fact]
         public void TargetEditStoresTheServerGuidIntoTheTargetItFills()
         {
             PingCollection pngColl = PingCollection.Create();

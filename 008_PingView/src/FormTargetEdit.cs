@@ -952,7 +952,7 @@ namespace PingView
 			ckbxVital.Checked = pt.Vital;
 			nudPings.Value = (decimal)pt.Pings;
 			HandleIPAddressDNSUpdate(pt.IPAddressDNS);
-			sMacAddressSave = tbxMac.Text;
+			sMacAddressSave = pt.MACAddress;
 
 			ckbxPassThru.Checked = (PingTarget.EType.PingViewServer == pt.Type) ? pt.ServerPassStatus : false;
 			tbxGuid.Text = GetRemoteGuid(pt.Type);
