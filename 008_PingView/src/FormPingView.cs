@@ -2393,6 +2393,11 @@ namespace PingView
 		/// </summary>
 		void ShutdownApplication()
 		{
+			// File > Exit comes here before Application.Exit raises Closing, which would save the
+			// settings again after the log is closed and store logging as off.
+			if (Wrapper.Closing)
+				return;
+
 			timer1.Enabled = false;
 
 			SetConfiguration();
@@ -2519,7 +2524,7 @@ namespace PingView
 			// first instance's files.
 			if (bSingleInstance)
 			{
-				bAutolog = !string.IsNullOrEmpty(sfnLog);
+				bAutolog = bLogging && !string.IsNullOrEmpty(sfnLog);
 
 				// Autoload and autostart need a remembered file. A failed load turns both off.
 				if (sfnCollectionLast == null)
