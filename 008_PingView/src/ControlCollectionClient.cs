@@ -51,11 +51,13 @@ namespace PingView
         private void RaiseCommandControlNotifyEvent(TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult,
                                                            string sResult)
         {
-            if (ControlRequestNotifyEvent == null || ctrlNotify == null)
+            // Read once, so a handler removed on the UI thread meanwhile cannot leave it null.
+            ControlRequestNotify evt = ControlRequestNotifyEvent;
+            if (evt == null || ctrlNotify == null)
                 return;
             // Each subscriber is posted separately rather than invoking the multicast delegate
             // once.
-            Delegate[] aDelegates = ControlRequestNotifyEvent.GetInvocationList();
+            Delegate[] aDelegates = evt.GetInvocationList();
             foreach (Delegate tdelegate in aDelegates)
             {
                 var handler = (ControlRequestNotify) tdelegate;
