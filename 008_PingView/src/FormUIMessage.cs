@@ -61,6 +61,7 @@ public partial class FormUIMessage : Form {
 
         if ((ckbxUI.Visible = uidet.bShowCheckbox) && uidet.sCheckboxMessage != null)
             ckbxUI.Text = uidet.sCheckboxMessage;
+        ckbxUI.Checked = bUIChecked;
     }
 
     private void FormUIMessage_Load(object sender, EventArgs e) {
