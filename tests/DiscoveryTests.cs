@@ -1,5 +1,8 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using PingView;
 using Xunit;
@@ -85,6 +88,25 @@ namespace PingView.Tests
             Assert.Equal(PingCollection.EScanResult.CollectionChanged, pngColl.RescanNetwork(hshFound, null, false, out tbl));
             Assert.Equal(PingCollection.EUpdParams.IP, tbl[pt]);
             Assert.Equal("127.0.0.7", pt.Address);
+        }
+
+        [Fact]
+        public void RescanAddsANetBiosNameOnce()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            pngColl.IPScanStart = IPAddress.Parse("127.0.0.1");
+            pngColl.IPScanStop = IPAddress.Parse("127.0.0.3");
+            List<string> lstNetBios = new List<string> { "LOOPHOST" };
+            Hashtable tbl;
+
+            Assert.Equal(PingCollection.EScanResult.CollectionChanged, pngColl.RescanNetwork(new Hashtable(), lstNetBios, false, out tbl));
+            PingTarget pt = (PingTarget)Assert.Single(pngColl.Branches);
+            Assert.Equal(PingCollection.EUpdParams.Added, tbl[pt]);
+            Assert.Equal("LOOPHOST", pt.Address);
+            Assert.Equal(139, pt.Port);
+
+            Assert.Equal(PingCollection.EScanResult.CollectionUnchanged, pngColl.RescanNetwork(new Hashtable(), lstNetBios, false, out tbl));
+            Assert.Single(pngColl.Branches);
         }
 
         [Fact]

@@ -2045,6 +2045,7 @@ protected void CycleDone()
         if ( !hshHostname.ContainsKey(sNetBiosName) )
         {
           PingTarget ptNew = MakeNetBiosTarget(sNetBiosName);
+          Add(ptNew);
           hshChanges[ptNew] = EUpdParams.Added;
           hshMatched[ptNew] = true;
         }
