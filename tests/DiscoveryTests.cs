@@ -37,6 +37,54 @@ namespace PingView.Tests
             Assert.False(pngFind.DiscoveryActive);
         }
 
+        /// <summary>
+        /// Holds up the discovering thread right after it queues the end address, until the workers
+        /// have finished all the items it had queued.
+        /// </summary>
+        class HoldAfterQueuingTheEnd : TraceListener
+        {
+            public string sEnd;
+            public int cItems;
+            ManualResetEvent evntAllDone = new ManualResetEvent(false);
+            public override bool IsThreadSafe { get { return true; } }
+            public override void Write(string sMessage) { }
+            public override void WriteLine(string sMessage)
+            {
+                if (sMessage.StartsWith("Discover: processed ") && sMessage.Contains(", " + cItems + " of "))
+                    evntAllDone.Set();
+                else if (sMessage == "Discover: start " + sEnd)
+                {
+                    evntAllDone.WaitOne(10000);
+                    Thread.Sleep(200);  // lets the last worker make its completion check
+                }
+            }
+        }
+
+        [Fact]
+        public void DiscoverEndsWhenTheEndAddressIsDoneBeforeItIsCounted()
+        {
+            // One address and the item that fetches the NetBIOS names.
+            HoldAfterQueuingTheEnd lsnr = new HoldAfterQueuingTheEnd { sEnd = "127.0.0.1", cItems = 2 };
+            bool bGlobalLock = Trace.UseGlobalLock;
+            Trace.UseGlobalLock = false;
+            Trace.Listeners.Add(lsnr);
+            try
+            {
+                PingDiscoverer pngFind = new PingDiscoverer(IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.1"), null);
+                Thread thrd = new Thread(pngFind.Discover);
+                thrd.IsBackground = true;
+                thrd.Start();
+
+                Assert.True(thrd.Join(20000));
+                Assert.Equal(1, pngFind.Discoveries.Count);
+            }
+            finally
+            {
+                Trace.Listeners.Remove(lsnr);
+                Trace.UseGlobalLock = bGlobalLock;
+            }
+        }
+
         [Fact]
         public void RescanAddsNewHostsThenReportsUnchanged()
         {

@@ -444,9 +444,9 @@ namespace PingView
                 }
                 DiscoveryPendingItem dpiRepeat = new DiscoveryPendingItem();
                 dpiRepeat.ipAddr = ipLoop;
+                IncrementPending();
                 mtdgDiscover.PutPending(dpiRepeat);
                 Trace.WriteLine(String.Format("Discover: start {0}", ipLoop));
-                IncrementPending();
                 if (cComp == 0)
                     break;  // no wrap-around here
                 ipLoop = PingCollection.IPIncrement(ipLoop);
