@@ -118,6 +118,22 @@ namespace PingView.Tests
             Assert.NotNull(sErr);
         }
 
+        [Fact]
+        public void ResetHistoryOnStartClearsHistoryAndKeepsStatistics()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            pngColl.CycleSeconds = 0;
+            pngColl.ResetHistoryOnStart = true;
+            PingTarget pt = AddTcp(pngColl, "closed", ClosedPort());
+            pt.HistoricalPings = 5;
+            pt.Notes.Add(new PingNote(true, DateTime.Now.AddMinutes(-1), 1));
+
+            pngColl.Process();
+
+            Assert.Equal(1f, pt.HistoricalPings);
+            Assert.Equal(2, pt.Notes.Count);
+        }
+
         class Item : MTDelegatedPendingItem { public int i; }
         class Done : MTDelegatedDoneItem { public int i; }
 

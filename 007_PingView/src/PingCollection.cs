@@ -1131,7 +1131,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
 
         // History is cleared at start only when ResetHistoryOnStart is set. Statistics are always
         // kept here.
-        Reset(ResetHistoryOnStart, false);
+        Reset(false, ResetHistoryOnStart);
 
         ProcessBranches();
 
