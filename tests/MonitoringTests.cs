@@ -134,6 +134,15 @@ namespace PingView.Tests
             Assert.Equal(2, pt.Notes.Count);
         }
 
+        [Fact]
+        public void AHostNameAddressResolvesToItsIPv4Address()
+        {
+            PingCollection pngColl = PingCollection.Create();
+            PingTarget pt = pngColl.MakeTarget("localhost", "by name", 1);
+
+            Assert.Equal(IPAddress.Parse("127.0.0.1"), pt.GetIPAddress());
+        }
+
         class Item : MTDelegatedPendingItem { public int i; }
         class Done : MTDelegatedDoneItem { public int i; }
 

@@ -536,8 +536,8 @@ namespace PingView {
 
         /// <summary>
         /// Order of lookup: the cached DNS result, then the address as a literal IPv4 value, then a
-        /// DNS query for the host part. The query runs only when the address parses as a URI, so a
-        /// bare host name with no scheme returns the void address.
+        /// DNS query for the host part of a URI, or for the whole address when it is a bare host
+        /// name with no scheme.
         /// </summary>
         public IPAddress GetIPAddress() {
             if (!IsVoidAddress(ipAddrDNS)) {
@@ -550,6 +550,9 @@ namespace PingView {
             }
 
             string sDomain = ExtractDomain(Address);
+            if (sDomain == null) {
+                sDomain = PingCollection.NullIfEmpty(Address);
+            }
             if (sDomain == null) {
                 return (IPAddressVoid);
             }
