@@ -253,7 +253,7 @@ public class PingCollection : PingTargetHolder
             EnableRemote &&
             !string.IsNullOrEmpty(RemotePassword) &&
             (RemotePort >= 1) &&
-            (RemotePort <= 65536)
+            (RemotePort <= 65535)
         );
     }
 
@@ -672,6 +672,8 @@ public class PingCollection : PingTargetHolder
     {
         ExceptionIfRunning();
 
+        FileStream stm = null;
+
         try
         {
             // Nested enter/leave pairs keep the per-thread depth above zero for the whole save,
@@ -682,7 +684,7 @@ public class PingCollection : PingTargetHolder
 
             XmlSerializer xmlSer = new XmlSerializer(typeof(PingCollection));
 
-            FileStream stm = CreateCollection(sFileNew);
+            stm = CreateCollection(sFileNew);
             if ( stm == null )
                 throw new ApplicationException("unable to open output image collection file");
 
@@ -701,6 +703,9 @@ public class PingCollection : PingTargetHolder
         }
         finally
         {
+            if ( stm != null )
+                stm.Close();
+
             leaveSerialization();
         }
     }
@@ -1587,7 +1592,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
         DateTime start = System.DateTime.Now;
         string sError = null;
 
-        TcpClient tcpClient;
+        TcpClient tcpClient = null;
 
         try
         {
@@ -1614,6 +1619,11 @@ static private bool IsLocalServerRequest(PingTarget pt)
         catch ( Exception exc )
         {
             sError = exc.Message;
+        }
+        finally
+        {
+            if ( tcpClient != null )
+                tcpClient.Close();
         }
 
         DateTime done = System.DateTime.Now;

@@ -897,9 +897,8 @@ namespace PingView {
             get { return sProxyExtension; }
             set {
                 string sValue = value;
-                // Null and empty become null; other values are trimmed, so whitespace-only text
-                // becomes an empty string rather than null.
-                if (string.IsNullOrEmpty(sValue)) {
+                // Null, empty and whitespace-only text become null; other values are trimmed.
+                if (string.IsNullOrWhiteSpace(sValue)) {
                     sValue = null;
                 } else {
                     sValue = sValue.Trim();
@@ -1346,13 +1345,14 @@ namespace PingView {
         public void RaiseStateChangeEvent(EChange echg) {
             // With no subscribers there is nothing to notify, so property changes made during
             // deserialization raise no events.
-            if (scnHandlers == null) {
+            StateChangeNotify scn = scnHandlers;
+            if (scn == null) {
                 return;
             }
 
             // The invocation list is taken as a snapshot, so handlers added or removed while
             // handlers run do not change this round of calls.
-            Delegate[] alEventMethods = scnHandlers.GetInvocationList();
+            Delegate[] alEventMethods = scn.GetInvocationList();
             foreach (StateChangeNotify scnEventMethod in alEventMethods) {
                     scnEventMethod(this, echg);
             }
