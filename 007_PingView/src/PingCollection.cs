@@ -697,7 +697,6 @@ public class PingCollection : PingTargetHolder
             // would otherwise leave 2 KB of the old XML.
             long cPos = stm.Position;
             stm.SetLength(cPos);
-            stm.Close();
         
             Dirty = false;
         }
@@ -1609,8 +1608,6 @@ static private bool IsLocalServerRequest(PingTarget pt)
             {
                 sError = "Unable to connect";
             }
-
-            tcpClient.Close();
         }
         catch ( SocketException exc )
         {
