@@ -13,7 +13,7 @@ namespace PingView.Tests
 {
     /// <summary>
     /// The collection stores against real back ends: the MariaDB that .ci/run starts (see
-    /// 002_PingView/src/PingCollections.sql) and the web repository stand-in of stubs/.
+    /// PingView/PingCollections.sql) and the web repository stand-in of stubs/.
     /// </summary>
     public class StorageTests
     {

@@ -1,6 +1,6 @@
 -- Schema of the SQL collection repository (SQLRepository, PingCollectionDataContext) for MariaDB or MySQL.
 -- The context maps table "dbo.Collections", so the database is named dbo.
--- Create it with: mariadb < 002_PingView/src/PingCollections.sql
+-- Create it with: mariadb < PingView/PingCollections.sql
 CREATE DATABASE IF NOT EXISTS dbo;
 CREATE TABLE IF NOT EXISTS dbo.Collections (
     Guid varchar(50) NOT NULL PRIMARY KEY,
