@@ -40,9 +40,7 @@ namespace PVHTTPProxyLib
             IPAddress = null;
             ExtensionToken = null;
 
-            XDocument xdoc = new XDocument();
-
-            xdoc = XDocument.Parse(sXml);
+            XDocument xdoc = XDocument.Parse(sXml);
 
             XElement xelRoot = xdoc.Root;
             if (xelRoot.Name != NodeNameRoot)
