@@ -467,13 +467,13 @@ namespace PVHTTPProxyLib
         }
 
 
-        protected bool getDateElement(XElement xel, string sAttr, out DateTime dt)
+        protected bool getDateElement(XElement xel, string sFind, out DateTime dt)
         {
             bool bRet = false;
             dt = ProxyTarget.dtNever;
 
             string sTmp;
-            if (getTextElement(xel, sAttr, out sTmp))
+            if (getTextElement(xel, sFind, out sTmp))
             {
                 bRet = DateTime.TryParse(sTmp, out dt);
             }
@@ -481,13 +481,13 @@ namespace PVHTTPProxyLib
             return bRet;
         }
 
-        protected bool getGuidElement(XElement xel, string sAttr, out Guid guid)
+        protected bool getGuidElement(XElement xel, string sFind, out Guid guid)
         {
             bool bRet = false;
             guid = Guid.Empty;
 
             string sTmp;
-            if (getTextElement(xel, sAttr, out sTmp))
+            if (getTextElement(xel, sFind, out sTmp))
             {
                 bRet = Guid.TryParse(sTmp, out guid);
             }
