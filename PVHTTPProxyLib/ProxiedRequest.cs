@@ -29,7 +29,7 @@ namespace PVHTTPProxyLib
         protected ProxiedRequest() // don't create directly
         {
             RequestType = ERequestType.Unknown;
-            Hostname = "localhost";
+            Hostname = NameOfLocalHost;
             Port = 0;
             ExtensionToken = TargetPassword = null;
             RemoteGuid = guidVoid;
@@ -90,8 +90,7 @@ namespace PVHTTPProxyLib
 
         static ProxiedRequest()
         {
-            byte[] bytes = new byte[16];
-            guidVoid = new Guid(bytes);    // all zeros
+            guidVoid = new Guid(new byte[16]);    // all zeros
         }
     }
 }
