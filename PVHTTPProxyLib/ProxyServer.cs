@@ -14,7 +14,7 @@ namespace PVHTTPProxyLib
         { 
             this.Hostname = sHostname;
             this.Port = iPort;
-            this.TimeOutMS = 10000;
+            this.TimeOutMS = ProxiedResponse.DefaultResponseTimeOut;
             this.ProxyPassword = sPassword;
         }
         public ProxyServer(string sHostname, int iPort) : this(sHostname, iPort, null) { }
