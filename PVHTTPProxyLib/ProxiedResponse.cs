@@ -63,9 +63,9 @@ namespace PVHTTPProxyLib
                 //  in .Net proxy - thus, open it raw then do the decompress here
 
                 Encoding encoding = Encoding.GetEncoding(Response.CharacterSet);
-                Stream stm1 = Response.GetResponseStream();
+                Stream stmRaw = Response.GetResponseStream();
 
-                using (Stream stmDcomp = new System.IO.Compression.GZipStream(stm1, System.IO.Compression.CompressionMode.Decompress, true)) 
+                using (Stream stmDcomp = new System.IO.Compression.GZipStream(stmRaw, System.IO.Compression.CompressionMode.Decompress, true)) 
                 {
                     using ( var reader = new StreamReader(stmDcomp, encoding))
                     {
@@ -75,7 +75,7 @@ namespace PVHTTPProxyLib
                 }
 
                 // close the stream we opened
-                stm1.Close();
+                stmRaw.Close();
             }
 
             return sResponse;
