@@ -129,8 +129,7 @@ namespace PingView
 						// match (the Guid is the key) is updated in place.
 						if (currQuery.Count() == 0)
 						{
-							Collection newColl = Convert(psh);
-							dc.Collections.InsertOnSubmit(newColl);
+							dc.Collections.InsertOnSubmit(Convert(psh));
 						}
 						else
 						{
@@ -289,8 +288,7 @@ namespace PingView
 				throw new ApplicationException("SQLRepository: invalid IP addresss while converting");
 
 			// A null blob column makes ToArray throw, which Fetch also passes on.
-			StoredCollection sc = new StoredCollection(guid, coll.EntryDate, ipaddr, coll.Collection1.ToArray());
-			return sc;
+			return new StoredCollection(guid, coll.EntryDate, ipaddr, coll.Collection1.ToArray());
 		}
 
 		#endregion
