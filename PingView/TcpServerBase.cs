@@ -31,16 +31,16 @@ namespace PingView
             tcpListener = new TcpListener(IPAddress.Any, iPort);
         }
 
-        public int PendingPoolMS
+        public int PendingPollMS
         {
             get
             {
-                int iPoolMS;
+                int iPollMS;
                 lock (this)
                 {
-                    iPoolMS = imsPendingPoll;
+                    iPollMS = imsPendingPoll;
                 }
-                return (iPoolMS);
+                return (iPollMS);
             }
             set
             {
@@ -131,7 +131,7 @@ namespace PingView
             {
                 // check for pending events, dispatching as necessary
                 if (!tcpListener.Pending())
-                    Thread.Sleep(PendingPoolMS);
+                    Thread.Sleep(PendingPollMS);
                 // if no pending events, just wait and then check again
                 else
                     try

@@ -26,7 +26,7 @@ namespace PingView.Tests
         {
             iPort = FreePort();
             srv = new CollectionServer(store, sPassword, iPort);
-            srv.PendingPoolMS = 20;
+            srv.PendingPollMS = 20;
             srv.Enable = CollectionServer.EEnable.EnableAll;
             Assert.True(srv.Start());
         }
@@ -156,7 +156,7 @@ namespace PingView.Tests
             string sErr;
             int iPortFail = FreePort();
             FirstClientFailsServer fsrv = new FirstClientFailsServer(store, iPortFail);
-            fsrv.PendingPoolMS = 20;
+            fsrv.PendingPollMS = 20;
             fsrv.Enable = CollectionServer.EEnable.EnableAll;
             Assert.True(fsrv.Start());
 
@@ -180,7 +180,7 @@ namespace PingView.Tests
             {
                 ctrl.CreateControl();
                 ControlCollectionServer csrv = new ControlCollectionServer(sPassword, iPortCtl, ctrl);
-                csrv.PendingPoolMS = 20;
+                csrv.PendingPollMS = 20;
                 csrv.Enable = CollectionServer.EEnable.EnableAll;
                 csrv.ControlCommandNotifyEvent += (sender, escmd, ipa, bResult, sResult) =>
                     lstSeen.Add(string.Format("{0} {1} {2} {3}", Thread.CurrentThread.ManagedThreadId == idWindow, escmd, bResult, sResult));
