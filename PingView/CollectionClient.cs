@@ -11,7 +11,7 @@ namespace PingView
     {
         protected string sAddress;
         protected int iRemotePort= PVHelperDefaults.RemotePortDefault;
-        protected IPAddress ipEndPoint = TcpBase.ipVoid;
+        protected IPAddress ipaRemote = TcpBase.ipVoid;
         protected string sPassword;
 
         public delegate void RequestNotify(object sender, EServerCommand escmd, IPAddress ipaClient, bool bResult, string sResult);
@@ -25,7 +25,7 @@ namespace PingView
             this.sPassword = sPassword;
         }
 
-        public IPAddress ClientAddress { get { return (ipEndPoint); } }
+        public IPAddress ClientAddress { get { return (ipaRemote); } }
 
         public StoredCollection RequestStoredCollection(Guid guid, out string sErr)
         {
@@ -59,7 +59,7 @@ namespace PingView
                     // record where the request came from
                     IPEndPoint ipe = ac.Client.Client.RemoteEndPoint as IPEndPoint;
                     if (ipe != null)
-                        ipEndPoint = ipe.Address;
+                        ipaRemote = ipe.Address;
 
                     ac.WriteCompatibleVersion();
                     ac.WriteServerCommand(EServerCommand.FetchCollection);
@@ -92,7 +92,7 @@ namespace PingView
                 }
             }
 
-            RaiseRequestNotifyEvent(EServerCommand.FetchCollection, ipEndPoint, sErrorMsg == null, sErrorMsg);
+            RaiseRequestNotifyEvent(EServerCommand.FetchCollection, ipaRemote, sErrorMsg == null, sErrorMsg);
 
             if (sErrorMsg != null)
             {
@@ -128,7 +128,7 @@ namespace PingView
                     // record where the request came from
                     IPEndPoint ipe = ac.Client.Client.RemoteEndPoint as IPEndPoint;
                     if (ipe != null)
-                        ipEndPoint = ipe.Address;
+                        ipaRemote = ipe.Address;
 
                     ac.WriteCompatibleVersion();
                     ac.WriteServerCommand(EServerCommand.StoreCollection);
@@ -154,7 +154,7 @@ namespace PingView
                         sErrorMsg = string.Format("{0}, {1} ({2})", sErrorMsg, ex.Message, ex.GetType().ToString());
                 }
             }
-            RaiseRequestNotifyEvent(EServerCommand.StoreCollection, ipEndPoint, sErrorMsg == null, sErrorMsg);
+            RaiseRequestNotifyEvent(EServerCommand.StoreCollection, ipaRemote, sErrorMsg == null, sErrorMsg);
 
             return (sErrorMsg == null);
         }
@@ -190,7 +190,7 @@ namespace PingView
                         sErrorMsg = string.Format("{0}, {1} ({2})", sErrorMsg, ex.Message, ex.GetType().ToString());
                 }
             }
-            RaiseRequestNotifyEvent(EServerCommand.ClearCollection, ipEndPoint, sErrorMsg == null, sErrorMsg);
+            RaiseRequestNotifyEvent(EServerCommand.ClearCollection, ipaRemote, sErrorMsg == null, sErrorMsg);
 
             return (sErrorMsg == null);
         }
@@ -224,7 +224,7 @@ namespace PingView
                         sErrorMsg = string.Format("{0}, {1} ({2})", sErrorMsg, ex.Message, ex.GetType().ToString());
                 }
             }
-            RaiseRequestNotifyEvent(EServerCommand.Prune, ipEndPoint, sErrorMsg == null, sErrorMsg);
+            RaiseRequestNotifyEvent(EServerCommand.Prune, ipaRemote, sErrorMsg == null, sErrorMsg);
 
             return (sErrorMsg == null);
         }
@@ -276,7 +276,7 @@ namespace PingView
 
                 }
             }
-            RaiseRequestNotifyEvent(EServerCommand.AllGuids, ipEndPoint, sErrorMsg == null, sErrorMsg);
+            RaiseRequestNotifyEvent(EServerCommand.AllGuids, ipaRemote, sErrorMsg == null, sErrorMsg);
 
             return ((sErrorMsg==null)? lstGuids: null);
         }
