@@ -437,9 +437,9 @@ namespace PingView
 		{
 			// Only the byte count of a fresh guid is used, always 16, to check that the decrypted
 			// identifier can be passed to the Guid constructor.
-			byte[]	GuidLength	= Guid.NewGuid().ToByteArray();
+			byte[]	abNewGuid	= Guid.NewGuid().ToByteArray();
 			byte[]	abRead		= aclient.ReadEncryptedLengthAndData(sPassword);
-			if (GuidLength.Length != abRead.Length)
+			if (abNewGuid.Length != abRead.Length)
 				throw new ServerException(ECollSrvError.GuidWrongLength, "Collection Server: GUID length wrong");
 
 			return new Guid(abRead);
