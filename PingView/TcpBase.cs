@@ -315,10 +315,10 @@ namespace PingView
 
             public bool ReadVerifyCompatibleVersion()
             {
-                int i1 = TcpBase.GetCompatibleAssemblyVersion();
-                int i2 = Buffer.FetchInt();
+                int iLocalVersion = TcpBase.GetCompatibleAssemblyVersion();
+                int iRemoteVersion = Buffer.FetchInt();
 
-                return (i1 == i2);
+                return (iLocalVersion == iRemoteVersion);
             }
 
             public EServerCommand ReadServerCommand()
