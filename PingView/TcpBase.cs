@@ -47,9 +47,8 @@ namespace PingView
         {
             Assembly ass = Assembly.GetAssembly(typeof(TcpBase));
             AssemblyName an = ass.GetName();
-            int iVers = an.Version.Major * 256 + an.Version.Minor;
 
-            return (iVers);
+            return (an.Version.Major * 256 + an.Version.Minor);
         }
 
         public static int ReceiveTimeoutDefault
@@ -309,8 +308,7 @@ namespace PingView
 
             public void WriteCompatibleVersion()
             {
-                int i = TcpBase.GetCompatibleAssemblyVersion();
-                Buffer.StoreInt(i);
+                Buffer.StoreInt(TcpBase.GetCompatibleAssemblyVersion());
             }
 
             public bool ReadVerifyCompatibleVersion()
