@@ -217,8 +217,7 @@ namespace PingView
 
 		public void Store(Guid guid, IPAddress ipaddr, byte[] abGzip)
 		{
-			StoredCollection	psh	= new StoredCollection(guid, ipaddr, abGzip);
-			Store(psh);
+			Store(new StoredCollection(guid, ipaddr, abGzip));
 		}
 
 		public void Prune()

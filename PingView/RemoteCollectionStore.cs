@@ -48,8 +48,7 @@ namespace PingView
 
         public override void Store(Guid guid, IPAddress ipAddr, byte[] abGzip)
         {
-            StoredCollection strc = new StoredCollection(guid, ipAddr, abGzip);
-            Store(strc);
+            Store(new StoredCollection(guid, ipAddr, abGzip));
         }
 
         public override void Clear(Guid guid)
