@@ -105,8 +105,7 @@ namespace PingView
 
         public StoredCollection Clone()
         {
-            StoredCollection strc = (StoredCollection)this.MemberwiseClone();
-            return (strc);
+            return ((StoredCollection)this.MemberwiseClone());
         }
     }
 }
