@@ -15,7 +15,7 @@ namespace PingView
             if (string.IsNullOrEmpty(sAddress) || string.IsNullOrEmpty(sPassword))
                 throw new ApplicationException("CollectionRepository: invalid constructor call (1)");
             // -1 selects the default remote port
-            if ((iRemotePort < 1 && iRemotePort != -1) || iRemotePort > 65535)
+            if ((iRemotePort < 1 && iRemotePort != -1) || iRemotePort > IPEndPoint.MaxPort)
                 throw new ApplicationException("CollectionRepository: invalid constructor call (2)");
 
             this.sAddress = sAddress;
