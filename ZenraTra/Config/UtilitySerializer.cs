@@ -38,9 +38,7 @@ namespace ZenraTra.Config
         {
             // OpenOrCreate does not truncate an existing file, so the caller has to trim it to the
             // written length; Save does this with SetLength once the document is written.
-            FileStream fs = new FileStream(sFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-
-            return fs;
+            return new FileStream(sFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
 
         /// <summary>
@@ -103,8 +101,7 @@ namespace ZenraTra.Config
             DefaultApplicationVersion = ApplicationAssembly.GetName().Version;
             DefaultVersion = DefaultApplicationVersion.ToString();
             string sFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
-            string sApp = DefaultApplicationName.ToString();
-            DefaultPath = Path.Combine(sFolder, sApp);
+            DefaultPath = Path.Combine(sFolder, DefaultApplicationName);
             DefaultDocumentExtension = ".xml";
             DefaultDocumentExtensionCompressed = ".zxml";
 
@@ -142,8 +139,7 @@ namespace ZenraTra.Config
         /// </summary>
         public static string ResourceName(string sName, string sFolder = null) 
         {
-            string sAsm = DefaultApplicationName;
-            return ResourceName(sAsm, sName, sFolder); 
+            return ResourceName(DefaultApplicationName, sName, sFolder); 
         }
 
         public static string ResourceName(string sAssembly, string sName, string sFolder = null)
@@ -258,9 +254,8 @@ namespace ZenraTra.Config
                     }
                 }
             }
-            catch (Exception x)
+            catch (Exception)
             {
-                string s = x.Message;
             }
 
             return result;
@@ -624,8 +619,7 @@ namespace ZenraTra.Config
 
                 enterSerialization();
 
-                object document = serializer.Deserialize(textreader);
-                txout = (TXML)document;
+                txout = (TXML)serializer.Deserialize(textreader);
 
                 // The path is set before VerifyIdentity, so an identity failure still records
                 // where the document came from, but the result is then discarded at the end.
