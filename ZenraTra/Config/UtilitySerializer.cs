@@ -569,7 +569,7 @@ namespace ZenraTra.Config
 
             try
             {
-                MemoryStream enc = null;
+                MemoryStream msDecrypted = null;
 
                 if (string.IsNullOrEmpty(sPath))
                 {
@@ -594,21 +594,21 @@ namespace ZenraTra.Config
                     fsCrypt = null;
 
                     byte[] decrypted = ZenraTra.Encryption.RijndaelStream.DecryptOnce(abEnc, sPassword);
-                    enc = new MemoryStream(decrypted);
-                    textreader = new StreamReader(enc);
-                    string sBytes = textreader.ReadToEnd();
+                    msDecrypted = new MemoryStream(decrypted);
+                    textreader = new StreamReader(msDecrypted);
+                    string sText = textreader.ReadToEnd();
 
                     // A wrong password usually yields bytes that do not start with the XML
                     // declaration, so it is reported as a decryption failure instead of a parse
                     // error. This relies on the serializer writing that declaration first.
-                    if (string.Compare(sBytes, 0, "<?xml version=\"1.0\"", 0, "<?xml version=\"1.0\"".Length) != 0)
+                    if (string.Compare(sText, 0, "<?xml version=\"1.0\"", 0, "<?xml version=\"1.0\"".Length) != 0)
                     {
                         throw new ApplicationException("UtilitySerializer: decryption failed.");
                     }
 
                     // Rewinding is needed because ReadToEnd consumed the stream during the check.
-                    enc.Seek(0, SeekOrigin.Begin);
-                    textreader = new StreamReader(enc);
+                    msDecrypted.Seek(0, SeekOrigin.Begin);
+                    textreader = new StreamReader(msDecrypted);
                 }
                 else
                 {
@@ -627,7 +627,7 @@ namespace ZenraTra.Config
                 txout.VerifyIdentity();
                 txout.OnAfterLoading();
                 textreader.Close();
-                if (enc != null) enc.Dispose();
+                if (msDecrypted != null) msDecrypted.Dispose();
             }
             catch (Exception x)
             {
