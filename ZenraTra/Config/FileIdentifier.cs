@@ -22,10 +22,10 @@ namespace ZenraTra.Config
 			public string		Description { get; private set; }
 			public bool			IsDefault { get; private set; }
 
-			public Extension(EMode md, EStore str, string sText, string sDescription, bool bDefault = false )
+			public Extension(EMode md, EStore store, string sText, string sDescription, bool bDefault = false )
 			{
 				Mode = md;
-				Store = str;
+				Store = store;
 				// The text must be a dot followed by at least one character, so "." and "xml" both
 				// throw.
 				if( string.IsNullOrEmpty(sText) || sText.Length<2 || sText[0]!='.' ) {
@@ -62,9 +62,9 @@ namespace ZenraTra.Config
 				this[ext.Text] = ext;
 			}
 
-			public void Add( Extension.EMode md, Extension.EStore str, string sText, string sDescription )
+			public void Add( Extension.EMode md, Extension.EStore store, string sText, string sDescription )
 			{
-				Add( new Extension(md,str,sText,sDescription,false) );
+				Add( new Extension(md,store,sText,sDescription,false) );
 			}
 
 			public Extension Find( Extension.EMode md, string sText )
