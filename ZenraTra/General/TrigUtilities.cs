@@ -56,14 +56,14 @@ namespace ZenraTra.General
         {
             // Both deltas are taken in double, so the subtraction cannot overflow int for points
             // far apart.
-            double dy = (double)ptb.Y - (double)pta.Y;
-            double dx = (double)ptb.X - (double)pta.X;
+            double dy = (double)ptb.Y - pta.Y;
+            double dx = (double)ptb.X - pta.X;
             double cdy = System.Math.Abs(dy);
             double cdx = System.Math.Abs(dx);
-            double drad = 0.0F;
+            double drad;
 
             // compute the angle from the absolute deltas, then place it in its quadrant
-            drad = (double)System.Math.Atan((double)cdy / (double)cdx);
+            drad = System.Math.Atan(cdy / cdx);
             // Coincident points are treated as vertical, pi/2. That keeps the throw below from
             // firing on equal points.
             if (double.IsNaN(drad)) drad = System.Math.PI * 0.5F;
