@@ -104,11 +104,9 @@ namespace ZenraTra.General
         /// </summary>
         public Rectangle Bounds()
         {
-            Point pt = Start;
-            Rectangle rc = new Rectangle(
-                new Point(Math.Min(pt.X, this.End.X), Math.Min(this.Start.Y, this.End.Y)),
+            return new Rectangle(
+                new Point(Math.Min(this.Start.X, this.End.X), Math.Min(this.Start.Y, this.End.Y)),
                 new Size(Math.Abs(XLength), Math.Abs(YLength)));
-            return rc;
         }
 
     }
