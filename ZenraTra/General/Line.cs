@@ -10,7 +10,7 @@ namespace ZenraTra.General
     /// <summary>
     /// This is a structure meant to completely describe a Line.
     /// This line class otherwise acts like any other C# data structure -- there is
-    /// Min figuring in this class except in the obvious places (i.e. construction/accessors).
+    /// no figuring in this class except in the obvious places (i.e. construction/accessors).
     /// Obviously the constructor may normalize internal values into canonical 
     /// form (actually it always does since it's just a copy). 
     /// March 2010, converted to C#.
