@@ -50,8 +50,7 @@ namespace ZenraTra.Forms
             // requests 38.
             while (MeasureDisplayStringWidth(g, font, s) > iWidth)
             {
-                int ich = s.Length - cchTrialSize;
-                s = ZenraTra.General.TextHelpers.TruncatePath(sTextStart, ich);
+                s = ZenraTra.General.TextHelpers.TruncatePath(sTextStart, s.Length - cchTrialSize);
 
                 // We can get stuck where the lengths are the same, so bail out
                 // if that happens.
