@@ -21,16 +21,16 @@ namespace ZenraTra.Forms
             }
 
             tndStart = tnd;
-            Stack<TreeNode> sPath = new Stack<TreeNode>();
+            Stack<TreeNode> stkPath = new Stack<TreeNode>();
             // Collects from the start node up to the root; popping them pushes the root first,
             // leaving the start node on top.
             for (TreeNode tn = tnd; tn != null; tn = tn.Parent)
             {
-                sPath.Push(tn);
+                stkPath.Push(tn);
             }
-            while (sPath.Count > 0)
+            while (stkPath.Count > 0)
             {
-                Push(sPath.Pop());
+                Push(stkPath.Pop());
             }
         }
 
@@ -96,8 +96,8 @@ namespace ZenraTra.Forms
                     if (nw.Node.Nodes.Count > 0)
                     {
                         // The first child when going forward, the last child when going backward.
-                        int ich = bForward ? 0 : nw.Node.Nodes.Count - 1;
-                        tndNew = nw.Node.Nodes[ich];                // look below this branch
+                        int iChild = bForward ? 0 : nw.Node.Nodes.Count - 1;
+                        tndNew = nw.Node.Nodes[iChild];             // look below this branch
                     }
                 }
                 if (tndNew != null)
