@@ -17,38 +17,38 @@ namespace ZenraTra.Forms
         /// </summary>
         protected UpdateBarrier() : base() { }
 
-        public static UpdateBarrier GetBarrier(TreeView t)
+        public static UpdateBarrier GetBarrier(TreeView tv)
         {
-            UpdateBarrier v = new UpdateBarrier();
+            UpdateBarrier ubar = new UpdateBarrier();
             // The delegates are bound to this control's BeginUpdate and EndUpdate, so the barrier
             // holds a reference to the control.
-            v.dbu = t.BeginUpdate;
-            v.deu = t.EndUpdate;
-            return v;
+            ubar.dbu = tv.BeginUpdate;
+            ubar.deu = tv.EndUpdate;
+            return ubar;
         }
 
-        public static UpdateBarrier GetBarrier(ListView t)
+        public static UpdateBarrier GetBarrier(ListView lv)
         {
-            UpdateBarrier v = new UpdateBarrier();
-            v.dbu = t.BeginUpdate;
-            v.deu = t.EndUpdate;
-            return v;
+            UpdateBarrier ubar = new UpdateBarrier();
+            ubar.dbu = lv.BeginUpdate;
+            ubar.deu = lv.EndUpdate;
+            return ubar;
         }
 
-        public static UpdateBarrier GetBarrier(ComboBox t)
+        public static UpdateBarrier GetBarrier(ComboBox cbo)
         {
-            UpdateBarrier v = new UpdateBarrier();
-            v.dbu = t.BeginUpdate;
-            v.deu = t.EndUpdate;
-            return v;
+            UpdateBarrier ubar = new UpdateBarrier();
+            ubar.dbu = cbo.BeginUpdate;
+            ubar.deu = cbo.EndUpdate;
+            return ubar;
         }
 
-        public static UpdateBarrier GetBarrier(ListBox t)
+        public static UpdateBarrier GetBarrier(ListBox lbx)
         {
-            UpdateBarrier v = new UpdateBarrier();
-            v.dbu = t.BeginUpdate;
-            v.deu = t.EndUpdate;
-            return v;
+            UpdateBarrier ubar = new UpdateBarrier();
+            ubar.dbu = lbx.BeginUpdate;
+            ubar.deu = lbx.EndUpdate;
+            return ubar;
         }
 
     }
