@@ -198,12 +198,12 @@ namespace ZenraTra.Forms
         public List<Barrier> GuardList(EGuard egd)
         {
             EGuard egdall = EGuard.None;
-            List<Barrier> ll = new List<Barrier>();
+            List<Barrier> lstBarriers = new List<Barrier>();
             foreach (KeyValuePair<EGuard, Barrier> kvpair in Barriers)
             {
                 if ((kvpair.Key & egd) != 0)
                 {
-                    ll.Add(kvpair.Value);
+                    lstBarriers.Add(kvpair.Value);
                     egdall |= kvpair.Key;
                 }
             }
@@ -211,7 +211,7 @@ namespace ZenraTra.Forms
             // a manager built without it.
             if (egdall != egd) throw new ApplicationException(
                    "BarrierManager: unknown barrier requested");
-            return ll;
+            return lstBarriers;
         }
         /// <summary>
         /// find a barrier set given the discrete selector
