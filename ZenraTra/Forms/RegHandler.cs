@@ -39,10 +39,9 @@ namespace ZenraTra.Forms
             try
             {
                 string sKey = string.Format(@"{0}\shell\open\command", sSubKey);
-                RegistryKey rkRoot = Registry.ClassesRoot;
                 // A missing key returns null, and the GetValue call below then throws. The catch
                 // turns that into a null result.
-                RegistryKey rkCmd = rkRoot.OpenSubKey(sKey);
+                RegistryKey rkCmd = Registry.ClassesRoot.OpenSubKey(sKey);
                 // Passing null as the name reads the key's default value.
                 sOpenCmd = (string)rkCmd.GetValue(null, null);
                 rkCmd.Close();
