@@ -813,10 +813,10 @@ namespace ZenraTra.Net
 			ExecuteQuery(@"root\cimv2", "select * from Win32_NetworkAdapterConfiguration", ref sbld);
 			// This InstanceName query only returns data on a machine whose adapter has exactly
 			// this name.
-			string sWsPacketView = "Wireless-G Notebook Adapter with SpeedBooster";
-			string sWsPkt = string.Format("select * from MSNdis_80211_BaseServiceSetIdentifier WHERE InstanceName=\"{0}\"", 
-				sWsPacketView);
-			ExecuteQuery (@"root\WMI", sWsPkt, ref sbld);
+			string sInstanceName = "Wireless-G Notebook Adapter with SpeedBooster";
+			string sQuery = string.Format("select * from MSNdis_80211_BaseServiceSetIdentifier WHERE InstanceName=\"{0}\"", 
+				sInstanceName);
+			ExecuteQuery (@"root\WMI", sQuery, ref sbld);
 
 			// MSNdis_80211_ServiceSetIdentifier - origin bad WMI schema?
 			GetSSID (ref sbld);
