@@ -192,8 +192,8 @@ namespace ZenraTra.Net
 						ManagementBaseObject setDNS = oManagetObject.GetMethodParameters("SetDNSServerSearchOrder");
 						setDNS["DNSServerSearchOrder"] = null;
 
-						ManagementBaseObject 	enableDHCP = oManagetObject.InvokeMethod("EnableDHCP", null, null);
-						ManagementBaseObject 	setDnsRet = oManagetObject.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
+						oManagetObject.InvokeMethod("EnableDHCP", null, null);
+						oManagetObject.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
 					}
 				}
 			}
@@ -235,9 +235,9 @@ namespace ZenraTra.Net
 
 						// The result objects of these three calls are not inspected, so a failure
 						// reported through a WMI return code raises no error here.
-						ManagementBaseObject 	enableStatic = oManagetObject.InvokeMethod("EnableStatic", setIP, null);
-						ManagementBaseObject 	setGateways = oManagetObject.InvokeMethod("SetGateways", setGateway, null);
-						ManagementBaseObject 	setDnsRet = oManagetObject.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
+						oManagetObject.InvokeMethod("EnableStatic", setIP, null);
+						oManagetObject.InvokeMethod("SetGateways", setGateway, null);
+						oManagetObject.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
 
 						break;		// out of foreach()
 					}
