@@ -805,7 +805,7 @@ namespace ZenraTra.Net
 			ExecuteQuery(@"root\cimv2", "select * from Win32_DiskDrive", ref sbld);
 			ExecuteQuery(@"root\cimv2", "select * from Win32_LogicalDisk", ref sbld);
 
-			// MSNdis_80211_* WMI classes appear in Windows XP and Windohs 2000 SP3, only
+			// MSNdis_80211_* WMI classes appear in Windows XP and Windows 2000 SP3, only
 			ExecuteQuery(@"root\WMI", "select * from MSNdis_80211_BaseServiceSetIdentifier", ref sbld);
 			ExecuteQuery(@"root\WMI", "select * from MSNdis", ref sbld);
 
