@@ -319,8 +319,7 @@ namespace ZenraTra.Net
       byte   bUseDataTypes= rawFetchByte();
       byte[] abBuf        = rawFetchLengthAndData();
       handleAutoFlush(false);
-      BinaryBuffer bb     = new BinaryBuffer(abBuf, strmUse, Convert.ToBoolean(bUseDataTypes));
-      return bb;
+      return new BinaryBuffer(abBuf, strmUse, Convert.ToBoolean(bUseDataTypes));
     }
     public void StoreEncryptedLengthAndData(byte[] abData, string sPassword)
     { if (String.IsNullOrEmpty(sPassword))
@@ -358,8 +357,7 @@ namespace ZenraTra.Net
     public string FetchString()
     { byte[] abString   = rawFetchTypeAndData(EDataType.String);
       handleAutoFlush(false);
-      string   s        = Encoding.Unicode.GetString(abString);
-      return s;
+      return Encoding.Unicode.GetString(abString);
     }
     public void StoreEncryptedString(string s, string sPassword)
     { if (String.IsNullOrEmpty(sPassword))
@@ -379,8 +377,7 @@ namespace ZenraTra.Net
       byte[] abString    = ZenraTra.Encryption.RijndaelStream.DecryptOnce(
                                             abEncrypted, sPassword, true);
       handleAutoFlush(false);
-      string s = Encoding.Unicode.GetString(abString);
-      return s;
+      return Encoding.Unicode.GetString(abString);
     }
     public void StoreCompressedEncryptedString(string s, string sPassword)
     { if (String.IsNullOrEmpty(sPassword))
@@ -515,8 +512,7 @@ namespace ZenraTra.Net
         using (MemoryStream ms = new MemoryStream(ab))
         { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
           formatter.Binder = new TypeBinder<T>();
-          object o      = formatter.Deserialize(ms);
-          t             = (T)o;
+          t             = (T)formatter.Deserialize(ms);
         }
         handleAutoFlush(false);
         bSuccessful = true;
@@ -583,8 +579,7 @@ namespace ZenraTra.Net
     }
     protected byte[] rawFetchTypeAndData(EDataType edt)
     { verifyType(edt);
-      byte[] abData = rawFetchLengthAndData();
-      return abData;
+      return rawFetchLengthAndData();
     }
     protected byte[] rawFetchLengthAndData()
     { int   cb = rawFetchLength();
@@ -602,8 +597,7 @@ namespace ZenraTra.Net
     protected EDataType fetchType()
     { if (!UseDataTypes)
         throw new ApplicationException("BinaryBuffer: invalid type fetch");
-      EDataType edt = (EDataType)rawFetchByte();
-      return edt;
+      return (EDataType)rawFetchByte();
     }
     protected EDataType peekType()
     { if (!UseDataTypes)
@@ -635,8 +629,7 @@ namespace ZenraTra.Net
     { byte[] ab = new byte[cbIntArray];
       readAhead(ab.Length);
       Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
-      int i = BitConverter.ToInt32(ab, 0);
-      return i;
+      return BitConverter.ToInt32(ab, 0);
     }
     protected Int64 rawFetchLong()
     { Int64 l = rawPeekLong();
@@ -647,8 +640,7 @@ namespace ZenraTra.Net
     { byte[] ab = new byte[cbLongArray];
       readAhead(ab.Length);
       Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
-      Int64 l = BitConverter.ToInt64(ab, 0);
-      return l;
+      return BitConverter.ToInt64(ab, 0);
     }
     protected void rawStoreByte(byte b)
     { rawAppend(b); }
