@@ -721,10 +721,10 @@ namespace ZenraTra.Net
 		{
 			string sMsgError = null; 
 
-			ManagementScope mgtSurrScope = new ManagementScope(sScope);
+			ManagementScope mgtScope = new ManagementScope(sScope);
 			ManagementPath mgtPath = new ManagementPath(sPath);
 
-			ManagementClass mgtClass = new ManagementClass(mgtSurrScope, mgtPath, null);
+			ManagementClass mgtClass = new ManagementClass(mgtScope, mgtPath, null);
 
 			try
 			{
