@@ -734,12 +734,12 @@ namespace PingView
 			PingTarget	pt	= SelectedTarget();
 			bool		bExists
 							= pt != null;
-			bool		bRealTarget
+			bool		bLocalTarget
 							= bExists && !pt.IsRemote;
 			bool		bTarget
-							= bRealTarget && pt.IsRealTarget;
+							= bLocalTarget && pt.IsRealTarget;
 			bool		bEditable
-							= bRealTarget && !Running;
+							= bLocalTarget && !Running;
 			bool		bWorkingTarget
 							= bTarget && !Running;
 
@@ -2960,8 +2960,8 @@ namespace PingView
 						clrRslt = NodeColor(ENodeColor.Inactive);
 					else
 					{
-						ENodeColor	enclrLocal	= pt.IsRemote ? ENodeColor.RemoteSuccess : ENodeColor.Success;
-						ENodeColor	enclrRemote	= pt.IsRemote ? ENodeColor.RemoteFailure : ENodeColor.Failure;
+						ENodeColor	enclrSuccess	= pt.IsRemote ? ENodeColor.RemoteSuccess : ENodeColor.Success;
+						ENodeColor	enclrFailure	= pt.IsRemote ? ENodeColor.RemoteFailure : ENodeColor.Failure;
 
 						bool		bSuccess	
 													= pt.Success;
@@ -2971,7 +2971,7 @@ namespace PingView
 						if (pt.Type == PingTarget.EType.Group)
 							bSuccess = tndNode.IsExpanded || (pt.IsSuccessful && pt.SubtreeSuccessful());
 
-						clrRslt = NodeColor(bSuccess ? enclrLocal : enclrRemote);
+						clrRslt = NodeColor(bSuccess ? enclrSuccess : enclrFailure);
 					}
 				}
 			}
@@ -4924,14 +4924,14 @@ namespace PingView
 				}
 
 				// Top-level and failed entries are shown in bold.
-				bool	bNoStats	= pt.Parent == null || !bSuccess;
+				bool	bBold	= pt.Parent == null || !bSuccess;
 
                 rtfbld.Mark();
 				rtfbld.Append(sIndentString);
 				if (pt.Vital && !bSuccess)
 					rtfbld.Color(RTFBuilder.EColor.Red);
 				
-				if (bNoStats)
+				if (bBold)
 					rtfbld.Bold();
 		
 				if (pt.IsRealTarget)
