@@ -583,15 +583,15 @@ namespace PingView
 
 			if (true == e.Data.GetDataPresent("System.Windows.Forms.TreeNode", false))
 			{
-				TreeNode tndTarget	= e.Data.GetData("System.Windows.Forms.TreeNode") as TreeNode;
+				TreeNode tndDragged	= e.Data.GetData("System.Windows.Forms.TreeNode") as TreeNode;
 
-				if (tndTarget != null)
+				if (tndDragged != null)
 				{
 					// Dropping a node onto itself does nothing.
-					if (tndTarget == tndDrop)
+					if (tndDragged == tndDrop)
 						return;
 
-					HandleTargetDragDrop(tndDrop, tndTarget);
+					HandleTargetDragDrop(tndDrop, tndDragged);
 					e.Effect = DragDropEffects.None;
 				}
 			}
@@ -3441,15 +3441,15 @@ namespace PingView
 
 		/// <summary>
 		/// tndTarget is the node under the drop point, the new parent, or null when dropped on
-		/// empty space, meaning the collection root. tndDrop is the dragged node. Both must be
+		/// empty space, meaning the collection root. tndDragged is the dragged node. Both must be
 		/// local targets.
 		/// </summary>
-		private void HandleTargetDragDrop(TreeNode tndTarget, TreeNode tndDrop)
+		private void HandleTargetDragDrop(TreeNode tndTarget, TreeNode tndDragged)
 		{
 			PingTarget	ptTarget	= GetSafeTarget(tndTarget);
-			PingTarget	ptDrop		= GetSafeTarget(tndDrop);
+			PingTarget	ptDragged	= GetSafeTarget(tndDragged);
 
-			bool		bLocal		= (ptTarget == null || !ptTarget.IsRemote) && ptDrop != null && !ptDrop.IsRemote;
+			bool		bLocal		= (ptTarget == null || !ptTarget.IsRemote) && ptDragged != null && !ptDragged.IsRemote;
 			if (!bLocal)
 			{
 				MessageBox.Show(this, "Remote targets cannot be used in a drag-and-drop operation.", "Node/Target Drag-and-Drop");
@@ -3458,15 +3458,15 @@ namespace PingView
 
 			// Refuses the move when IsAncestor links the two targets; the message describes this
 			// as dropping onto a descendant of the dragged node.
-			if (ptTarget != null && ptDrop != null && ptTarget.IsAncestor(ptDrop))
+			if (ptTarget != null && ptDragged != null && ptTarget.IsAncestor(ptDragged))
 			{
 				MessageBox.Show(this, "Drop target is descendent of dragged target.", "Node/Target Drag-and-Drop");
 				return;
 			}
 
 			object		oParent		= tndTarget == null ? (object)Collection : tndTarget.Tag;
-			ReparentTarget(ptDrop, oParent);
-			tndDrop.EnsureVisible();
+			ReparentTarget(ptDragged, oParent);
+			tndDragged.EnsureVisible();
 		}
 
 		/// <summary>
