@@ -3825,7 +3825,7 @@ namespace PingView
 				return(false);
 
 			PingCollection	col		= Collection;
-			string			osCaption		= "Rescan Network";
+			string			sCaption		= "Rescan Network";
 			string			sMessage		= null;   
 			bool			bCollChanged	= false;
                      
@@ -3916,7 +3916,7 @@ namespace PingView
 			Cursor.Current = Cursors.Default;
                         
 			if (sMessage != null)
-				MessageBox.Show(this, sMessage, osCaption);
+				MessageBox.Show(this, sMessage, sCaption);
 
 			return(bCollChanged);
 		}
@@ -5558,11 +5558,11 @@ namespace PingView
 				bool		bRemote		= pt.HasRemoteCollection;
 				bool		bReadOnly	= Running || pt.IsRemote;
 
-				PingCollection	proparent	= pt.Collection;
-				if (proparent == null)
-					proparent = Wrapper.Collection;
+				PingCollection	pngCollParent	= pt.Collection;
+				if (pngCollParent == null)
+					pngCollParent = Wrapper.Collection;
 
-				using (FormTargetEdit frmEdit = new FormTargetEdit(pt, proparent, !bReadOnly))
+				using (FormTargetEdit frmEdit = new FormTargetEdit(pt, pngCollParent, !bReadOnly))
 				{
 					if (frmEdit.ShowDialog(this) == DialogResult.OK)
 					{
@@ -5802,7 +5802,7 @@ namespace PingView
 			if (cnf == null)
 				throw new ApplicationException("Unable to load/create configuration file");
 
-			int			cDrop					= cnf.TreeWidth;
+			int			cTreeWidth				= cnf.TreeWidth;
 			int			cX						= cnf.FormWidth;
 			int			cY						= cnf.FormHeight;
 			int			iLocX					= cnf.LocationX;
@@ -5847,8 +5847,8 @@ namespace PingView
 				Width = cX;
 			if (cY != 0)
 				Height = cY;
-			if (cDrop != 0)
-				panelLeft.Width = cDrop;
+			if (cTreeWidth != 0)
+				panelLeft.Width = cTreeWidth;
 			ResumeLayout();
 		}
 
