@@ -2348,7 +2348,6 @@ namespace PingView
 			{
 				while (lstGraphs.Count > 0)
 				{
-					int		cGraphs	= lstGraphs.Count;
 					FormGraph	frmGraph	= lstGraphs[0];
 
 					frmGraph.Close();
@@ -3464,7 +3463,7 @@ namespace PingView
 				return;
 			}
 
-			object		oParent		= tndTarget == null ? (object)Collection : tndTarget.Tag;
+			object		oParent		= tndTarget == null ? Collection : tndTarget.Tag;
 			ReparentTarget(ptDragged, oParent);
 			tndDragged.EnsureVisible();
 		}
@@ -4836,11 +4835,10 @@ namespace PingView
 		{
 			for (;;)
 			{
-				object	oInfo	= mtqNotify.Get();
-				if (oInfo == null)
+				PingCollection.PingEventInfo	pngInfo	= mtqNotify.Get();
+				if (pngInfo == null)
 					return;
 
-				PingCollection.PingEventInfo	pngInfo	= (PingCollection.PingEventInfo)oInfo;
 				// Entries queued by PingNotify are processed here, on the UI timer, in the order
 				// they were put.
 				HandlePingNotify(pngInfo);
@@ -5213,7 +5211,6 @@ namespace PingView
 				if (pngColl.IsRemoteOutgoingEnabled())
 				{
 					string	sXml	= pngColl.SaveToSanitizedString();
-					Guid	guid	= pngColl.CollectionGuid;
 					OutgoingNotificationThread	ont	= new OutgoingNotificationThread(pngColl.CollectionGuid, sXml, pngColl.RemoteAddressOutgoing, pngColl.RemoteOutgoingPort, pngColl.RemoteOutgoingPassword, this);
 					if (bMonitorRemote)
 						ont.Client.ControlRequestNotifyEvent += new ControlCollectionClient.ControlRequestNotify(Client_ControlRequestNotifyEvent);
@@ -5961,7 +5958,6 @@ namespace PingView
 
 			FormRescan	frmRescan	= new FormRescan(col);
 			frmRescan.Show(this);
-			DialogResult	dlgRslt	= frmRescan.DialogResult;
 		}
 
 		private void ActionTestServer()
