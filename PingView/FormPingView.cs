@@ -186,14 +186,14 @@ namespace PingView
 
 			/// <summary>
 			/// Shows the modal stop form, then polls until the collection reports Idle.
-			/// TimeSpan(10000) is 10000 ticks, which is 1 ms between checks.
+			/// It waits one millisecond between checks.
 			/// </summary>
 			void StopCollectionThread()
 			{
 				ShowStopForm();
 				thrdRun = null;
 				while (pngColl.State != PingCollection.EState.Idle)
-					Thread.Sleep(new TimeSpan(10000));
+					Thread.Sleep(new TimeSpan(TimeSpan.TicksPerMillisecond));
 			}
 
 
@@ -3577,7 +3577,7 @@ namespace PingView
 			Info				= 0x02,
 			Target				= 0x04,
 			Trace				= 0x08,
-			All					= 0x02 | 0x04 | 0x08
+			All					= Info | Target | Trace
 		};
 
 		private void ClearText(Clear eclr)
@@ -3655,11 +3655,11 @@ namespace PingView
 			{
 				case PingTarget.EType.TCP:
 				case PingTarget.EType.PingViewServer:
-					iRet += 4;
+					iRet += (int)EImages.TcpActive;
 					break;
 
 				case PingTarget.EType.Group:
-					iRet += 8;
+					iRet += (int)EImages.Group;
 					// For groups, vitality comes from IsVital() rather than the Vital flag.
 					bVital = pt.IsVital();
 					break;
