@@ -4691,8 +4691,8 @@ namespace PingView
 				Server = new ControlCollectionServer(store, Collection.RemotePassword, Collection.RemotePort, this);
 
 				CollectionServer.EEnable	eEnable	= CollectionServer.EEnable.None;
-				// Execute is granted for remote queries. EnableRemoteStorage sets All on top of
-				// it.
+				// FetchCollection is granted for remote queries. EnableRemoteStorage sets EnableAll
+				// on top of it.
 				if (Collection.EnableRemote)
 					eEnable |= CollectionServer.EEnable.FetchCollection;
 				if (Collection.EnableRemoteStorage)
@@ -4986,7 +4986,7 @@ namespace PingView
 		#region Notify from PingCollection
 
 		/// <summary>
-		/// Only CycleComplete is handled; other notifications are only traced.
+		/// Only CycleEnd is handled; other notifications are only traced.
 		/// </summary>
 		void CycleNotify(PingCollection pngColl, PingCollection.ENotify entfy)
 		{
