@@ -73,19 +73,19 @@ namespace PingView
                 ckbxAdd.Enabled = false;
             }
 
-            IPAddress x4 = null;
-            IPAddress x5 = null;
+            IPAddress ipStart = null;
+            IPAddress ipEnd = null;
             ArrayList alTemp = new ArrayList();
             int i = 0;
             cbxRanges.Items.Clear();
             // PrivateIPRange returning false ends the list of offered ranges.
-            while (PingCollection.PrivateIPRange(i, out x4, out x5))
+            while (PingCollection.PrivateIPRange(i, out ipStart, out ipEnd))
             {
                 IPPair pr;
-                string s = string.Format("{0} - {1}", x4.ToString(), x5.ToString());
+                string s = string.Format("{0} - {1}", ipStart.ToString(), ipEnd.ToString());
                 cbxRanges.Items.Add(s);
-                pr.ipStart = x4;
-                pr.ipEnd = x5;
+                pr.ipStart = ipStart;
+                pr.ipEnd = ipEnd;
                 alTemp.Add(pr);
                 i++;
             }
@@ -402,14 +402,14 @@ namespace PingView
         IPAddress GetAddress(string sText)
         {
             // Unparsable or null text yields AddressVoid instead of an exception.
-            IPAddress x = PingDiscoverer.AddressVoid;
+            IPAddress ipa = PingDiscoverer.AddressVoid;
             try
             {
-                x = IPAddress.Parse(sText);
+                ipa = IPAddress.Parse(sText);
             }
             catch
             {}
-            return x;
+            return ipa;
         }
         bool ValidAddresses()
         {
@@ -488,12 +488,12 @@ namespace PingView
                 lblTally.Text = "";
                 return;
             }
-            int tGood;
-            int tBad;
+            int tPending;
+            int tDone;
             int tActive;
-            pngFind.Tallies(out tGood, out tBad, out tActive);
+            pngFind.Tallies(out tPending, out tDone, out tActive);
             lblTally.Text = string.Format("{0} completed out of {1} ({2} in process)",
-                tBad,
+                tDone,
                 lIPRangeSize,
                 tActive);
             return;
