@@ -167,7 +167,7 @@ namespace PingView
 		private System.Windows.Forms.CheckBox ckbxPassThru;
 		private System.Windows.Forms.Label lblIpa;
 		private System.Windows.Forms.Label lblTcpPort2;
-		private System.Windows.Forms.Label lbllPSPassword;
+		private System.Windows.Forms.Label lblPVSPassword;
 		private System.Windows.Forms.TextBox tbxPVSPassword;
 		private System.Windows.Forms.Button butnSetDefaults;
 		private IPAddressControlLib.IPAddressControl ipaAddress;
@@ -246,7 +246,7 @@ namespace PingView
 			this.ckbxPassThru = new System.Windows.Forms.CheckBox();
 			this.lblIpa = new System.Windows.Forms.Label();
 			this.lblTcpPort2 = new System.Windows.Forms.Label();
-			this.lbllPSPassword = new System.Windows.Forms.Label();
+			this.lblPVSPassword = new System.Windows.Forms.Label();
 			this.tbxPVSPassword = new System.Windows.Forms.TextBox();
 			this.butnSetDefaults = new System.Windows.Forms.Button();
 			this.ipaAddress = new IPAddressControlLib.IPAddressControl();
@@ -548,14 +548,14 @@ namespace PingView
 			this.lblTcpPort2.TabIndex = 38;
 			this.lblTcpPort2.Text = "Port:";
 			// 
-			// lbllPSPassword
+			// lblPVSPassword
 			// 
-			this.lbllPSPassword.AutoSize = true;
-			this.lbllPSPassword.Location = new System.Drawing.Point(22, 324);
-			this.lbllPSPassword.Name = "lbllPSPassword";
-			this.lbllPSPassword.Size = new System.Drawing.Size(137, 13);
-			this.lbllPSPassword.TabIndex = 39;
-			this.lbllPSPassword.Text = "PingView Server Password:";
+			this.lblPVSPassword.AutoSize = true;
+			this.lblPVSPassword.Location = new System.Drawing.Point(22, 324);
+			this.lblPVSPassword.Name = "lblPVSPassword";
+			this.lblPVSPassword.Size = new System.Drawing.Size(137, 13);
+			this.lblPVSPassword.TabIndex = 39;
+			this.lblPVSPassword.Text = "PingView Server Password:";
 			// 
 			// tbxPVSPassword
 			// 
@@ -575,7 +575,7 @@ namespace PingView
 			this.butnSetDefaults.Text = "Set Defaults";
 			this.toolTip1.SetToolTip(this.butnSetDefaults, "Set standard remote PingView server default values.");
 			this.butnSetDefaults.UseVisualStyleBackColor = true;
-			this.butnSetDefaults.Click += new System.EventHandler(this.button1_Click);
+			this.butnSetDefaults.Click += new System.EventHandler(this.butnSetDefaults_Click);
 			// 
 			// ipaAddress
 			// 
@@ -666,7 +666,7 @@ namespace PingView
 			this.Controls.Add(this.ipaAddress);
 			this.Controls.Add(this.butnSetDefaults);
 			this.Controls.Add(this.tbxPVSPassword);
-			this.Controls.Add(this.lbllPSPassword);
+			this.Controls.Add(this.lblPVSPassword);
 			this.Controls.Add(this.lblTcpPort2);
 			this.Controls.Add(this.lblIpa);
 			this.Controls.Add(this.ckbxPassThru);
@@ -1286,7 +1286,7 @@ namespace PingView
 			ckbxPassThru.Enabled = bUpdateAllowed ? bServerActive : false;
 			tbxPVSPassword.Enabled = ckbxPassThru.Enabled;
 			butnSetDefaults.Enabled = ckbxPassThru.Enabled;
-			lbllPSPassword.Visible = ckbxPassThru.Visible = tbxPVSPassword.Visible = butnSetDefaults.Visible = bServerActive;
+			lblPVSPassword.Visible = ckbxPassThru.Visible = tbxPVSPassword.Visible = butnSetDefaults.Visible = bServerActive;
 
 			lblTcpPort.Visible = lblTcpPort2.Visible = cbxPortNames.Visible = tbxMgmt.Visible = lblMgmt.Visible = nudPings.Visible = lblPings.Visible = butnTest.Visible = lblMAC.Visible = tbxMac.Visible = tbxMgmt.Visible = tbxPort.Visible = bAddressable;
 			lblPushed.Visible = tbxGuid.Visible = TargetTypeHasGuid(ept);
@@ -1741,7 +1741,7 @@ namespace PingView
 			}
 		}
 
-		private void button1_Click(object sender, EventArgs e)
+		private void butnSetDefaults_Click(object sender, EventArgs e)
 		{
 			// Inside cFiddle, and programmatic text changes do not raise Validating, so neither
 			// default value is validated here.
