@@ -27,12 +27,12 @@ namespace PingView
 			}
 
 			private int iPort;
-			private string sPort;
+			private string sName;
 
-			public KnownPort(int iPort, string sPort)
+			public KnownPort(int iPort, string sName)
 			{
 				this.iPort = iPort;
-				this.sPort = sPort;
+				this.sName = sName;
 			}
 
 			public int Port
@@ -42,7 +42,7 @@ namespace PingView
 
 			public string Name
 			{
-				get { return sPort; }
+				get { return sName; }
 			}
 
 			public override string ToString()
@@ -50,7 +50,7 @@ namespace PingView
 				// Ports outside [0..65535], such as the -1 placeholder, display as the
 				// non-standard text instead of "port / name".
 				if (iPort < 0 || iPort >= 65536) return NonStandard;
-				return string.Format("{0} / {1}", iPort, sPort);
+				return string.Format("{0} / {1}", iPort, sName);
 			}
 		}
 
@@ -850,21 +850,21 @@ namespace PingView
 				+ "You may also use a Windows machine (NetBIOS) name, such as COMPUTER3."
 				+ "  The ICMP connection type only verifies the presence of the machine.";
 
-			string s1 = "To test for service on a particular port, choose TCP and the desired port number.\r\n"
+			string sTcp = "To test for service on a particular port, choose TCP and the desired port number.\r\n"
 				+ "You may choose a standard TCP port number from the list or enter a specific value.";
 
-			string s2 = "Enter the domain name or IP address and port number of the PingView instance where the collection you wish to retrieve is stored.\r\n\r\n"
+			string sServer = "Enter the domain name or IP address and port number of the PingView instance where the collection you wish to retrieve is stored.\r\n\r\n"
 				+ "You also need the remote instance's server password and the unique identifier (GUID) of that collection.\r\n\r\n"
 				+ "If you use 'localhost' as the domain name, the collection will be retrieved form those stored in this running instance of PingView.  See the 'Collection Properties' window for more information.";
 
-			string s3 = "A group target is a placeholder for organizing large sets of targets.";
+			string sGroup = "A group target is a placeholder for organizing large sets of targets.";
 
 			string[] saTypes = new string[] 
 				{
 					sTargetOnly
-					, s1
-					, s2
-					, s3
+					, sTcp
+					, sServer
+					, sGroup
 				};
 
 			// Indexed by the target type, so this array must follow the same order as the type
@@ -1474,17 +1474,17 @@ namespace PingView
 
 		private string GetMACAddress(IPAddress ip)
 		{
-			string s;
-			uint i;
-			string sVendor;
+			string sMAC;
+			uint uiError;
+			string sError;
 
-			bool b = PingCollection.GetMACAddressFromARP(ip, out s, out i, out sVendor);
+			bool b = PingCollection.GetMACAddressFromARP(ip, out sMAC, out uiError, out sError);
 			if (!b)
 			{
-				s = null;
+				sMAC = null;
 			}
 
-			return s;
+			return sMAC;
 		}
 
 		private void HandleMACAddressUpdate(string sMac)
