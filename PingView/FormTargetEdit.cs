@@ -730,9 +730,8 @@ namespace PingView
 					, "Group"
 				};
 
-			int l = sTypes.Length;
 			cbxType.Items.Clear();
-			for (int i = 0; i < l; i++)
+			for (int i = 0; i < sTypes.Length; i++)
 			{
 				cbxType.Items.Add(sTypes[i]);
 			}
@@ -748,8 +747,7 @@ namespace PingView
 			cbxProxy.Items.Add(new PxyHold());
 			foreach (Guid guid in pngColl.ProxyDictionary.Keys)
 			{
-				PxyHold pxyh = new PxyHold(guid, pngColl.ProxyDictionary[guid]);
-				cbxProxy.Items.Add(pxyh);
+				cbxProxy.Items.Add(new PxyHold(guid, pngColl.ProxyDictionary[guid]));
 			}
 
 			cbxProxy.EndUpdate();
@@ -768,8 +766,7 @@ namespace PingView
 				return null;
 			}
 
-			PxyHold pxyh = (PxyHold)cbxProxy.SelectedItem;
-			return pxyh;
+			return (PxyHold)cbxProxy.SelectedItem;
 		}
 
 		private Guid GetProxyGuid()
@@ -1124,8 +1121,7 @@ namespace PingView
 					sb.AppendFormat("Connection successful. IP address is '{0}'.  Response time was {1} milliseconds", sAddr, result.MSRoundTrip);
 					if (pt.IsProxied)
 					{
-						PVHTTPProxyLib.ProxyServer pxys = pt.Proxy;
-						sb.AppendFormat("  Proxied via '{0}'.", pxys);
+						sb.AppendFormat("  Proxied via '{0}'.", pt.Proxy);
 						if (pt.IsProxyExtension)
 						{
 							sb.AppendFormat(" Extension name is '{0}'", pt.ProxyExtension);
@@ -1317,8 +1313,7 @@ namespace PingView
 				}
 				butnCancel.Enabled = true; // The only thing we CAN do.
 
-				string s = this.Text;
-				this.Text = string.Format("{0} (read only)", s);
+				this.Text = string.Format("{0} (read only)", this.Text);
 			}
 
 			LoadExplanation();
@@ -1478,8 +1473,7 @@ namespace PingView
 			uint uiError;
 			string sError;
 
-			bool b = PingCollection.GetMACAddressFromARP(ip, out sMAC, out uiError, out sError);
-			if (!b)
+			if (!PingCollection.GetMACAddressFromARP(ip, out sMAC, out uiError, out sError))
 			{
 				sMAC = null;
 			}
