@@ -128,11 +128,11 @@ namespace PingView
             ckbxEnableRemoteStorage = AddCheck(tp, "Accept collections pushed by remote instances");
             tbxRemotePassword = AddText(tp, "Server password:", null);
             tbxRemotePassword.PasswordChar = '*';
-            nudRemotePort = AddNumber(tp, "Server port:", 1, 65535, null);
+            nudRemotePort = AddNumber(tp, "Server port:", 1, IPEndPoint.MaxPort, null);
             nudRemoteStale = AddNumber(tp, "Pushed collections stale after (s):", 20, 10000, null);
             ckbxEnableRemoteOutgoing = AddCheck(tp, "Push this collection to a remote instance");
             tbxRemoteAddressOutgoing = AddText(tp, "Push to address:", "Host name or address of the PingView instance receiving the collection.");
-            nudRemoteOutgoingPort = AddNumber(tp, "Push to port:", 1, 65535, null);
+            nudRemoteOutgoingPort = AddNumber(tp, "Push to port:", 1, IPEndPoint.MaxPort, null);
             tbxRemoteOutgoingPassword = AddText(tp, "Push password:", null);
             tbxRemoteOutgoingPassword.PasswordChar = '*';
             nudRemoteOutgoingStale = AddNumber(tp, "Pushed copy stale after (s):", 20, 10000, null);

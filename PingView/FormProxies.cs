@@ -104,7 +104,7 @@ namespace PingView
             this.nudPort.Location = new System.Drawing.Point(352, 172);
             this.nudPort.Size = new System.Drawing.Size(80, 20);
             this.nudPort.Minimum = 1;
-            this.nudPort.Maximum = 65535;
+            this.nudPort.Maximum = System.Net.IPEndPoint.MaxPort;
             this.nudPort.Value = PVHelperDefaults.DefaultProxyServerPort;
             this.nudPort.TabIndex = 2;
             this.lblPassword.Text = "Password:";
