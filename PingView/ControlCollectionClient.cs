@@ -45,10 +45,10 @@ namespace PingView
         {
             if (ctrlNotify == null)
                 return; // There's nothing to marshal back to
-            RaiseCommandControlNotifyEvent(escmd, ipaClient, bResult, sResult);
+            RaiseControlRequestNotifyEvent(escmd, ipaClient, bResult, sResult);
         }
 
-        private void RaiseCommandControlNotifyEvent(TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult,
+        private void RaiseControlRequestNotifyEvent(TcpBase.EServerCommand escmd, IPAddress ipaClient, bool bResult,
                                                            string sResult)
         {
             // Read once, so a handler removed on the UI thread meanwhile cannot leave it null.
