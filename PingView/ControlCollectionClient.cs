@@ -57,8 +57,7 @@ namespace PingView
                 return;
             // Each subscriber is posted separately rather than invoking the multicast delegate
             // once.
-            Delegate[] aDelegates = evt.GetInvocationList();
-            foreach (Delegate tdelegate in aDelegates)
+            foreach (Delegate tdelegate in evt.GetInvocationList())
             {
                 var handler = (ControlRequestNotify) tdelegate;
                 // BeginInvoke posts without waiting, so the network thread never blocks on the UI;

@@ -82,8 +82,7 @@ namespace PingView
             while (PingCollection.PrivateIPRange(i, out ipStart, out ipEnd))
             {
                 IPPair pr;
-                string s = string.Format("{0} - {1}", ipStart.ToString(), ipEnd.ToString());
-                cbxRanges.Items.Add(s);
+                cbxRanges.Items.Add(string.Format("{0} - {1}", ipStart.ToString(), ipEnd.ToString()));
                 pr.ipStart = ipStart;
                 pr.ipEnd = ipEnd;
                 alTemp.Add(pr);

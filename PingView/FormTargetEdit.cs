@@ -1504,9 +1504,7 @@ namespace PingView
 
 		private void HandleMACAddress(IPAddress ip)
 		{
-			string sMac = GetMACAddress(ip);
-
-			HandleMACAddressUpdate(sMac);
+			HandleMACAddressUpdate(GetMACAddress(ip));
 		}
 
 		/// <summary>

@@ -81,8 +81,7 @@ namespace PingView
                 cbRead += cb;
 
                 // Lines are written with "\n"; the text box needs "\r\n".
-                string s = Encoding.UTF8.GetString(ab, 0, cb).Replace("\r\n", "\n").Replace("\n", "\r\n");
-                tbxLog.AppendText(s);
+                tbxLog.AppendText(Encoding.UTF8.GetString(ab, 0, cb).Replace("\r\n", "\n").Replace("\n", "\r\n"));
             }
         }
 
