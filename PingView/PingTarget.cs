@@ -46,7 +46,7 @@ namespace PingView {
                     StateChangeNotify dgNew = (StateChangeNotify)
                         Delegate.Remove(dgCmp, value);
                     dg = System.Threading.Interlocked.CompareExchange
-                        <StateChangeNotify>(ref scnHandlers, dgNew as StateChangeNotify, dgCmp);
+                        <StateChangeNotify>(ref scnHandlers, dgNew, dgCmp);
                 } while (dg != dgCmp);
             }
         }
