@@ -82,8 +82,7 @@ namespace PingView {
             if (sAddress == null || sAddress.Length == 0) {
                 return null;
             }
-            var sSchema = "http";
-            UriBuilder ub = new UriBuilder(sSchema, sAddress);
+            UriBuilder ub = new UriBuilder(Uri.UriSchemeHttp, sAddress);
             if (iPort >= 0) {
                 ub.Port = iPort;
             }
