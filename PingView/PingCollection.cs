@@ -253,7 +253,7 @@ public class PingCollection : PingTargetHolder
             EnableRemote &&
             !string.IsNullOrEmpty(RemotePassword) &&
             (RemotePort >= 1) &&
-            (RemotePort <= 65535)
+            (RemotePort <= IPEndPoint.MaxPort)
         );
     }
 
@@ -280,7 +280,7 @@ public class PingCollection : PingTargetHolder
             bEnableRemoteStorage &&
             !string.IsNullOrEmpty(RemotePassword) &&
             (RemotePort >= 1) &&
-            (RemotePort <= 65535)
+            (RemotePort <= IPEndPoint.MaxPort)
         );
     }
 
@@ -289,7 +289,7 @@ public class PingCollection : PingTargetHolder
         return (
             bEnableRemoteOutgoing &&
             (RemoteOutgoingPort >= 1) &&
-            (RemoteOutgoingPort <= 65535) &&
+            (RemoteOutgoingPort <= IPEndPoint.MaxPort) &&
             !string.IsNullOrEmpty(RemoteOutgoingPassword) &&
             !string.IsNullOrEmpty(RemoteAddressOutgoing)
         );

@@ -273,7 +273,7 @@ namespace PingView {
                     }
                 } else {
                     // sanity check port number
-                    if (value < 0 || value > 65535) {
+                    if (value < 0 || value > IPEndPoint.MaxPort) {
                         throw new ApplicationException("invalid port number assigned to target");
                     }
                     iPort = value;
