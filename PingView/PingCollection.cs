@@ -1220,7 +1220,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
       if ( cDispatched == 0 ) break;
 
       // Index 0 is s4Done (cycle complete) and index 1 is s4Stop.
-      iTimeout = WaitHandle.WaitAny(waits0, -1, false);	        // wait for cycle complete or thread stopping
+      iTimeout = WaitHandle.WaitAny(waits0, Timeout.Infinite, false);	        // wait for cycle complete or thread stopping
       if ( iTimeout == 1 ) break;      	    	                // stopping
 
       if ( EnableRemoteOutgoing )
