@@ -1196,13 +1196,13 @@ static private bool IsLocalServerRequest(PingTarget pt)
 
     private void ProcessBranches()
   {
-    Semaphore[] waits0 = { s4Done, s4Stop };
-    Semaphore[] waits1 = { s4Arouse, s4Stop };
+    Semaphore[] waitsCycle = { s4Done, s4Stop };
+    Semaphore[] waitsSleep = { s4Arouse, s4Stop };
 
     cCycle = 1;
     cCycleLastCompleted = -1;
 
-    int iTimeout = (-1);
+    int iSignaled = (-1);
     string sSound;
 
     do
@@ -1220,8 +1220,8 @@ static private bool IsLocalServerRequest(PingTarget pt)
       if ( cDispatched == 0 ) break;
 
       // Index 0 is s4Done (cycle complete) and index 1 is s4Stop.
-      iTimeout = WaitHandle.WaitAny(waits0, Timeout.Infinite, false);	        // wait for cycle complete or thread stopping
-      if ( iTimeout == 1 ) break;      	    	                // stopping
+      iSignaled = WaitHandle.WaitAny(waitsCycle, Timeout.Infinite, false);	        // wait for cycle complete or thread stopping
+      if ( iSignaled == 1 ) break;      	    	                // stopping
 
       if ( EnableRemoteOutgoing )
         RaiseOutgoingNotifyEvent();
@@ -1259,13 +1259,13 @@ static private bool IsLocalServerRequest(PingTarget pt)
       if ( CycleSeconds == 0 ) break;
       // s4Arouse ends the sleep early and starts the next cycle at once. s4Stop, index 1, ends the
       // loop.
-      iTimeout = WaitHandle.WaitAny(waits1, CycleSeconds * 1000, false);   // wait for interval expiration or stop
-      if ( iTimeout == 1 ) break;
+      iSignaled = WaitHandle.WaitAny(waitsSleep, CycleSeconds * 1000, false);   // wait for interval expiration or stop
+      if ( iSignaled == 1 ) break;
 
       ++cCycle;
     } while ( eState != EState.Stopping );
 
-    if ( iTimeout == 1 )
+    if ( iSignaled == 1 )
       Trace.WriteLine("PingCollection.ProcessBranches: stop s4 seen");
   }
 
