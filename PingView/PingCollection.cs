@@ -2234,11 +2234,11 @@ protected int DispatchBranches(ArrayList alBranches)
 
     private void RaiseCycleNotifyEvent(bool bUseControl, ENotify entfy)
     {
-        CycleNotify PingCollectionCycle = evCycleNotify;
-        if ( PingCollectionCycle == null ) return;
+        CycleNotify cycNotify = evCycleNotify;
+        if ( cycNotify == null ) return;
         if ( eState == EState.Stopping ) return;
 
-        Delegate[] dels = PingCollectionCycle.GetInvocationList();
+        Delegate[] dels = cycNotify.GetInvocationList();
 
         foreach( Delegate del in dels)
         {
@@ -2253,10 +2253,10 @@ protected int DispatchBranches(ArrayList alBranches)
 
     public void RaiseStateChangeEvent(EState estOld, EState estNew)
     {
-        StateChangeNotify StateNotify = evStateChangeNotify;
-        if ( StateNotify == null ) return;
+        StateChangeNotify stateNotify = evStateChangeNotify;
+        if ( stateNotify == null ) return;
 
-        Delegate[] dels = StateNotify.GetInvocationList();
+        Delegate[] dels = stateNotify.GetInvocationList();
 
         foreach( Delegate del in dels)
         {
@@ -2273,10 +2273,10 @@ protected int DispatchBranches(ArrayList alBranches)
 
     public void RaiseOutgoingNotifyEvent()
     {
-        OutgoingNotify OutgoingNotify = evOutgoingNotify;
-        if ( OutgoingNotify == null ) return;
+        OutgoingNotify outNotify = evOutgoingNotify;
+        if ( outNotify == null ) return;
 
-        Delegate[] dels = OutgoingNotify.GetInvocationList();
+        Delegate[] dels = outNotify.GetInvocationList();
 
         foreach( Delegate del in dels )
         {
