@@ -2517,14 +2517,14 @@ protected int DispatchBranches(ArrayList alBranches)
 
   public void PruneFailedRemoteCollections()
   {
-    PrunedFailedRemotes(Branches, true);
+    PruneFailedRemotes(Branches, true);
   }
 
   /// <summary>
   /// When any non-remote ancestor failed this cycle, attached remote collections below it are
   /// dropped. Remote targets are not descended into.
   /// </summary>
-  private void PrunedFailedRemotes(ArrayList alBranches, bool bParentOK)
+  private void PruneFailedRemotes(ArrayList alBranches, bool bParentOK)
   {
     foreach ( PingTarget pngTarg in alBranches )
     {
@@ -2534,7 +2534,7 @@ protected int DispatchBranches(ArrayList alBranches)
           pngTarg.RemoteCollection = null;
       }
       else
-        PrunedFailedRemotes(pngTarg.Branches, bParentOK && pngTarg.Success);
+        PruneFailedRemotes(pngTarg.Branches, bParentOK && pngTarg.Success);
     }
   }
 
