@@ -1017,7 +1017,7 @@ namespace PingView {
             return dtLastOK.ToString();
         }
 
-        public TimeSpan ElaspedSinceLastSuccessfulPing() {
+        public TimeSpan ElapsedSinceLastSuccessfulPing() {
             TimeSpan ts;
             lock (this) {
                 DateTime dtNow = DateTime.Now;
@@ -1120,11 +1120,11 @@ namespace PingView {
         }
 
         public PingTarget BranchParent() {
-            PingTarget ptParent = this;
-            while (ptParent.Parent != null) {
-                ptParent = ptParent.Parent;
+            PingTarget ptRoot = this;
+            while (ptRoot.Parent != null) {
+                ptRoot = ptRoot.Parent;
             }
-            return ptParent;
+            return ptRoot;
         }
 
         /// <summary>
