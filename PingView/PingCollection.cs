@@ -695,8 +695,7 @@ public class PingCollection : PingTargetHolder
             // The file is opened with OpenOrCreate, which keeps old content. Cutting the length at
             // the write position drops any leftover tail: a new 3 KB image over an old 5 KB file
             // would otherwise leave 2 KB of the old XML.
-            long cPos = stm.Position;
-            stm.SetLength(cPos);
+            stm.SetLength(stm.Position);
         
             Dirty = false;
         }
@@ -727,9 +726,8 @@ public string SaveToString()
 
         StringWriter sw = new StringWriter();
         XmlSerializer xmlSer = new XmlSerializer(typeof(PingCollection));
-        TextWriter tw = sw;
 
-        xmlSer.Serialize(tw, this);
+        xmlSer.Serialize(sw, this);
 
         sXmlText = sw.ToString();
     }
@@ -759,9 +757,7 @@ public string SaveToSanitizedString()
     if ( sXmlText == null )
         return null;
 
-    string sXmlTextSanitized = SanitizeXml(sXmlText);
-
-    return sXmlTextSanitized;
+    return SanitizeXml(sXmlText);
 }
 
 public static string SanitizeXml(string sXml)
@@ -2144,28 +2140,24 @@ protected int DispatchBranches(ArrayList alBranches)
 
     static protected FileStream CreateCollection(string sFile)
     {
-        FileStream fstreamCollection = new FileStream
+        return new FileStream
         (
             sFile,
             FileMode.OpenOrCreate,
             FileAccess.ReadWrite,
             FileShare.None
         );
-
-        return fstreamCollection;
     }
 
     static protected FileStream OpenCollection(string sFile)
     {
-        FileStream fstreamCollection = new FileStream
+        return new FileStream
         (
             sFile,
             FileMode.Open,
             FileAccess.ReadWrite,
             FileShare.None
         );
-
-        return fstreamCollection;
     }
 
     public bool IsSuccessful()
@@ -2366,9 +2358,7 @@ protected int DispatchBranches(ArrayList alBranches)
         // Only the first four bytes are used, so the result is always an IPv4 address.
         string sIP = string.Format("{0}.{1}.{2}.{3}", add[0], add[1], add[2], add[3]);
 
-        System.Net.IPAddress ipInc = IPAddress.Parse(sIP);
-
-        return ipInc;
+        return IPAddress.Parse(sIP);
     }
 
   public static long IPRangeSize(IPAddress ipa, IPAddress ipb)
