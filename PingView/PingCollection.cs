@@ -456,7 +456,7 @@ public class PingCollection : PingTargetHolder
     /// </summary>
     protected EState SetState(EState estNew)
     {
-        EState estOld = EState.Void;
+        EState estOld;
 
         lock (this)
         {
@@ -1499,8 +1499,8 @@ static private bool IsLocalServerRequest(PingTarget pt)
         {
             // Request collection.
 
-            DateTime dtRequestStamp = new DateTime();
-            IPAddress ipServer = new IPAddress(0);
+            DateTime dtRequestStamp;
+            IPAddress ipServer;
 
             // On failure the client puts its error message into sXML, which is why that string
             // becomes the exception text.
