@@ -81,8 +81,8 @@ namespace PingView
             public override string ToString()
             {
                 string s = "{0}: {1} ({2} ms) {3}";
-                object[] osSvar = new object[] {ipAddr, sHost, cMsDelay, sMACAddress };
-                s = string.Format(s, osSvar);
+                object[] aoArgs = new object[] {ipAddr, sHost, cMsDelay, sMACAddress };
+                s = string.Format(s, aoArgs);
                 // Trim removes the trailing space when there is no MAC address; a missing host
                 // name still leaves an empty slot in the middle.
                 s = s.Trim();
@@ -366,19 +366,19 @@ namespace PingView
         {
             get
             {
-                List<string> sr;
+                List<string> lstCopy;
                 // Getter returns a copy so callers can enumerate it while workers replace the
                 // list.
                 lock (this)
                 {
-                    sr = new List<string>();
+                    lstCopy = new List<string>();
                     if (lstNetbiosNames != null)
                     {
                         foreach (string s in lstNetbiosNames)
-                            sr.Add(s);
+                            lstCopy.Add(s);
                     }
                 }
-                return sr;
+                return lstCopy;
             }
             set { lock (this) lstNetbiosNames = value; }
         }
@@ -473,10 +473,10 @@ namespace PingView
         /// <summary>
         /// Helper to ease calls to ping class.  Return result and IP address of server and round-trip time.
         /// </summary>
-        IPStatus TryPing(string sHost, out IPAddress ipanb, out long rTripTime)
+        IPStatus TryPing(string sHost, out IPAddress ipAddrReply, out long rTripTime)
         {
             rTripTime = -1;
-            ipanb = ipVoid;
+            ipAddrReply = ipVoid;
             IPStatus ipstatus = IPStatus.DestinationUnreachable;
             try
             {
@@ -491,7 +491,7 @@ namespace PingView
                     ipstatus = prly.Status;
                     if (ipstatus == IPStatus.Success)
                     {
-                        ipanb = prly.Address;
+                        ipAddrReply = prly.Address;
                         rTripTime = prly.RoundtripTime;
                     }
                 }
@@ -543,19 +543,19 @@ namespace PingView
                 if(!String.IsNullOrEmpty(hi.HostName))
                     hshKnownNames[hi.HostName.ToUpper()] = hi;
             }
-            List<String> sa = new List<string>();
+            List<String> lstStandaloneNames = new List<string>();
             foreach (string sNetBiosName in NetBiosNames)
             {
                 // A name already matching a DNS host name counts as known, so it is kept out of
                 // the returned list unless the IP lookup below says otherwise.
                 bool bKnownByName = hshKnownNames.ContainsKey(sNetBiosName.ToUpper());
-                bool bKnownByIP = !bKnownByName;
+                bool bStandalone = !bKnownByName;
                 // try name to IP
                 System.Net.IPAddress ipAddrPing;
-                long l;
+                long cmsRoundTrip;
                 // Pings by name so the resolved reply address can be matched to a host found by
                 // address scanning.
-                System.Net.NetworkInformation.IPStatus ipstatus = TryPing(sNetBiosName, out ipAddrPing, out l);
+                System.Net.NetworkInformation.IPStatus ipstatus = TryPing(sNetBiosName, out ipAddrPing, out cmsRoundTrip);
                 if (ipstatus == IPStatus.Success)
                 {
                     PingDiscoverer.HostInfo hiPing = FindHostInfo(ipAddrPing); 
@@ -563,16 +563,16 @@ namespace PingView
                     {
                         // A name whose ping reply maps to a discovered host is attached to that
                         // host and dropped from the standalone list.
-                        bKnownByIP = false;
+                        bStandalone = false;
                         hiPing.NetBIOSName = sNetBiosName;
                     }
                 }
-                if (bKnownByIP)
-                    sa.Add(sNetBiosName);
+                if (bStandalone)
+                    lstStandaloneNames.Add(sNetBiosName);
                 // only add discoveries by netbios name that do NOT also appear by their IP addresses
             }
             // Replaces the list with only names not tied to any discovered host.
-            NetBiosNames = sa;
+            NetBiosNames = lstStandaloneNames;
         }
         /// <summary>
         /// ARP cache returns duplicate MAC entries (some of them zeroes).  We want to delete the MAC address of the duplicate entries.
@@ -634,18 +634,18 @@ namespace PingView
                     }
 
                     // make try and if it fails, try again
-                    long l = 0;
-                    System.Net.NetworkInformation.IPStatus ipstatus = TryPing(dpi.ipAddr, out l);
+                    long cmsRoundTrip = 0;
+                    System.Net.NetworkInformation.IPStatus ipstatus = TryPing(dpi.ipAddr, out cmsRoundTrip);
                     if (ipstatus == IPStatus.Success)
                     {
-                        byte[] bytL = dpi.ipAddr.GetAddressBytes();
+                        byte[] abAddr = dpi.ipAddr.GetAddressBytes();
                         // An address ending in 255 that answers is not recorded, even though it
                         // replied.
-                        if (bytL[bytL.Length - 1] == 255)   // don't attempt to harvest broadcast address
+                        if (abAddr[abAddr.Length - 1] == 255)   // don't attempt to harvest broadcast address
                             break;
                         Trace.WriteLine("Discover: store " + dpi.ipAddr.ToString());
                         HostInfo hi = new HostInfo(dpi.ipAddr);    // success - record this IP address
-                        hi.MsDelay = (int)l;
+                        hi.MsDelay = (int)cmsRoundTrip;
                         hi.HostName = GetHostName(dpi.ipAddr);
                         if (bUseARP)
                             GetMACAddress(hi);
@@ -717,15 +717,15 @@ namespace PingView
                 return;
             // Each subscriber is invoked separately; with a notify control set, calls are queued
             // onto its UI thread via BeginInvoke and are not awaited.
-            Delegate[] d = evntDiscoverNotify.GetInvocationList();
-            DiscoverNotify d1;
-            foreach (Delegate d2 in d)
+            Delegate[] dels = evntDiscoverNotify.GetInvocationList();
+            DiscoverNotify deli;
+            foreach (Delegate del in dels)
             {
-                d1 = (DiscoverNotify)d2;
+                deli = (DiscoverNotify)del;
                 if (ControlNotify != null)
-                    ControlNotify.BeginInvoke(d1, new object[2] { this, hi });
+                    ControlNotify.BeginInvoke(deli, new object[2] { this, hi });
                 else
-                    d1(this, hi);
+                    deli(this, hi);
             }
         }
     }
