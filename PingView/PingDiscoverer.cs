@@ -688,10 +688,10 @@ namespace PingView
                 return;
             }
             string sError;
-            UInt32 uiLastUse = 0xFFFFFFFF;          // unknown client use in the ARP cache
+            UInt32 uiError;
             string sMAC = null;
             // On lookup failure the existing MAC value is left unchanged.
-            if (PingCollection.GetMACAddressFromARP(hi.Address, out sMAC, out uiLastUse, out sError))
+            if (PingCollection.GetMACAddressFromARP(hi.Address, out sMAC, out uiError, out sError))
             {
                 hi.MACAddress = sMAC;
             }
