@@ -2375,7 +2375,7 @@ protected int DispatchBranches(ArrayList alBranches)
     for ( int i = 0; i < dataA.Length; ++i ) 
     {
       B *= 256;
-      A *= 256;;
+      A *= 256;
       B += dataB[i];
       A += dataA[i];
     }
