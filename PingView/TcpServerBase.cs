@@ -55,12 +55,12 @@ namespace PingView
         {
             get
             {
-                bool bListenThreadRunning;
+                bool bRunning;
                 lock (this)
                 {
-                    bListenThreadRunning = this.bListenThreadRunning;
+                    bRunning = bListenThreadRunning;
                 }
-                return (bListenThreadRunning);
+                return (bRunning);
             }
 
             set
