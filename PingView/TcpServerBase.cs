@@ -102,7 +102,7 @@ namespace PingView
         {
             if (!Started())
                 return;
-            // set event telling server to pause/stopp accepting connections
+            // set event telling server to pause/stop accepting connections
             mrevStop.Reset();
             while (ListenThreadRunning)
                 Thread.Sleep(100);
