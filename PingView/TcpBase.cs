@@ -45,8 +45,7 @@ namespace PingView
         // servers and clients have the same executable, so this value will typically be the PVHelpers.dll assembly version
         public static int GetCompatibleAssemblyVersion()
         {
-            Assembly ass = Assembly.GetAssembly(typeof(TcpBase));
-            AssemblyName an = ass.GetName();
+            AssemblyName an = Assembly.GetAssembly(typeof(TcpBase)).GetName();
 
             return (an.Version.Major * 256 + an.Version.Minor);
         }
@@ -254,8 +253,7 @@ namespace PingView
             {
                 if (string.IsNullOrEmpty(sPassword))
                     throw (new ApplicationException("invalid arg in ActiveClient.ReadPassword"));
-                string s = Buffer.FetchShortString();
-                return (s == sPassword);
+                return (Buffer.FetchShortString() == sPassword);
             }
 
             public void WritePassword(string sPassword)
@@ -302,8 +300,7 @@ namespace PingView
 
             public bool ReadEOF()
             {
-                byte[] ab = Buffer.Fetch(abEOFDefault.Length);
-                return (BinaryBuffer.ArraysEqual(abEOFDefault, ab));
+                return (BinaryBuffer.ArraysEqual(abEOFDefault, Buffer.Fetch(abEOFDefault.Length)));
             }
 
             public void WriteCompatibleVersion()
