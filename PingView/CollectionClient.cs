@@ -65,8 +65,7 @@ namespace PingView
                     ac.WriteServerCommand(EServerCommand.FetchCollection);
                     string sHash = PasswordHash(sPassword);
                     ac.WriteString(sHash);
-                    byte[] ab = guid.ToByteArray();
-                    ac.WriteEncryptedLengthAndData(ab, sPassword);
+                    ac.WriteEncryptedLengthAndData(guid.ToByteArray(), sPassword);
                     ac.Flush();
                     CollectionServer.ECollSrvError ecserr = (CollectionServer.ECollSrvError)ac.ReadInt();
                     if (ecserr == CollectionServer.ECollSrvError.None)
@@ -134,8 +133,7 @@ namespace PingView
                     ac.WriteServerCommand(EServerCommand.StoreCollection);
                     string sHash = PasswordHash(sPassword);
                     ac.WriteString(sHash);
-                    byte[] ab = guidCollection.ToByteArray();
-                    ac.WriteEncryptedLengthAndData(ab, sPassword);
+                    ac.WriteEncryptedLengthAndData(guidCollection.ToByteArray(), sPassword);
                     ac.WriteDateTime(dtStamp);
                     ac.WriteIPAddress(ipaddr);
                     ac.WriteCompressedEncryptedString(sXml, sPassword);
@@ -173,8 +171,7 @@ namespace PingView
                     ac.WriteServerCommand(EServerCommand.ClearCollection);
                     string sHash = PasswordHash(sPassword);
                     ac.WriteString(sHash);
-                    byte[] ab = guidCollection.ToByteArray();
-                    ac.WriteEncryptedLengthAndData(ab, sPassword);
+                    ac.WriteEncryptedLengthAndData(guidCollection.ToByteArray(), sPassword);
                     ac.Flush();
                     CollectionServer.ECollSrvError ecserr = (CollectionServer.ECollSrvError)ac.ReadInt();
                     sErrorMsg = ecserr == CollectionServer.ECollSrvError.None ? null : string.Format("remote collection server returned error: {0}", ecserr.ToString());
@@ -257,8 +254,7 @@ namespace PingView
 
                             foreach( string sGuid in asguids )
                             {
-                                Guid guid = Guid.Parse(sGuid);
-                                lstGuids.Add(guid);
+                                lstGuids.Add(Guid.Parse(sGuid));
                             }
                         }
                     }
