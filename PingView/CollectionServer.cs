@@ -149,9 +149,7 @@ namespace PingView
 		{
 			guidLocal	= guid;
 
-			IPAddress	ipaddr	= PVHelperDefaults.LocalHostAddress;
-			StoredCollection	coll	= new StoredCollection(guid, DateTime.Now, ipaddr, sCollectionString);
-			Store(coll);
+			Store(new StoredCollection(guid, DateTime.Now, PVHelperDefaults.LocalHostAddress, sCollectionString));
 		}
 
 		/// <summary>
