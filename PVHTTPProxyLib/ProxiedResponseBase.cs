@@ -31,7 +31,7 @@ namespace PVHTTPProxyLib
             if (sProxHost == null)
                 throw new Exception("invalid/empty proxy hostname");
 
-            System.UriBuilder bld = new UriBuilder("http", sProxHost.Trim());
+            System.UriBuilder bld = new UriBuilder(Uri.UriSchemeHttp, sProxHost.Trim());
             bld.Port = Server.Port;
 
             string sHost = Request.Hostname;

@@ -33,7 +33,7 @@ namespace PVHTTPProxyLib
                 if (!IsValid)
                     return null;
 
-                UriBuilder bld = new UriBuilder("http", Hostname);
+                UriBuilder bld = new UriBuilder(Uri.UriSchemeHttp, Hostname);
                 bld.Port = Port;
                 return bld.Uri;
             }
