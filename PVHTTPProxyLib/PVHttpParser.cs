@@ -74,9 +74,9 @@ namespace PVHTTPProxyLib
             Document = xdoc;
 
             // host is optional on root only for Ping
-            xatType = xelRoot.Attribute(AttrHost);
-            if (xatType != null)
-                Hostname = xatType.Value;
+            XAttribute xatHost = xelRoot.Attribute(AttrHost);
+            if (xatHost != null)
+                Hostname = xatHost.Value;
 
             int iTmp;
             if (bPortInAttr)
