@@ -238,9 +238,9 @@ namespace PingView
 				{
 					// Whole rows, including the blob column, are loaded even though only the Guid
 					// is used.
-					var collGuids = from coll in dc.Collections select coll;
+					var allColls = from coll in dc.Collections select coll;
 
-					foreach (var x in collGuids)
+					foreach (var x in allColls)
 					{
 						// A malformed Guid string throws and ends the loop; the Guids already
 						// added are still returned.
