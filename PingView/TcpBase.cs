@@ -154,7 +154,7 @@ namespace PingView
                 if (client != null)
                 {
                     client.Close();
-                    ((IDisposable)client).Dispose();
+                    client.Dispose();
                     client = null;
                 }
             }
