@@ -590,8 +590,7 @@ namespace PingView
 
 			// Handlers are called one by one from a copied invocation list, so subscribing or
 			// unsubscribing during the loop does not affect this call.
-			Delegate[]	adel	= CommandNotifyEvent.GetInvocationList();
-			foreach (Delegate del in adel)
+			foreach (Delegate del in CommandNotifyEvent.GetInvocationList())
 			{
 				CommandNotify	delHandler	= (CommandNotify) del;
 				delHandler(this, escmd, ipaClient, bResult, sResult);
