@@ -195,14 +195,14 @@ namespace ZenraTra.Net
       return ab;
     }
     public byte[] SafeBytes(int iOffset, int cbLength)
-    { byte[] ab;
+    { byte[] abCopy;
       if ((iOffset < 0) || (cbLength < 1))
         throw new ApplicationException("BinaryBuffer.SafeBytes: offset must be >= 0 and length must be > 0");
       if (iOffset + cbLength > ibWrite)
         throw new ApplicationException("BinaryBuffer.SafeBytes: offset and/or length out of range");
-      ab = new byte[cbLength];
-      Array.Copy(this.ab, iOffset, ab, 0, ab.Length);
-      return ab;
+      abCopy = new byte[cbLength];
+      Array.Copy(ab, iOffset, abCopy, 0, abCopy.Length);
+      return abCopy;
     }
     public byte[] SafeBytes()
     { return (0 == ibWrite) ? new byte[0] : SafeBytes(0, ibWrite); }
@@ -216,11 +216,11 @@ namespace ZenraTra.Net
     }
     public byte[] Fetch(int cb)
     { readAhead(cb);
-      byte[] ab       = new byte[cb];
-      Array.Copy(this.ab, ibRead, ab, 0, cb);
+      byte[] abFetched= new byte[cb];
+      Array.Copy(ab, ibRead, abFetched, 0, cb);
       ibRead += cb;
       handleAutoFlush(false);
-      return ab;
+      return abFetched;
     }
     public int ReadChunked(int cbDataMax)
     { return ReadChunked(cbDataMax, false); }
@@ -404,13 +404,13 @@ namespace ZenraTra.Net
       return s;
     }
     public void StoreShortString(string s)
-    { byte[] ab         = Encoding.Unicode.GetBytes(s);
-      if (ab.Length >= 255)
+    { byte[] abString   = Encoding.Unicode.GetBytes(s);
+      if (abString.Length >= 255)
         throw new ApplicationException("BinaryBuffer.StoreShortString: overlength string write");
       storeType(EDataType.ShortString);
-      grow(ab.Length + 1);
-      this.ab[ibWrite++]= Convert.ToByte(ab.Length);
-      rawAppend(ab);            
+      grow(abString.Length + 1);
+      ab[ibWrite++] = Convert.ToByte(abString.Length);
+      rawAppend(abString);            
       handleAutoFlush(true);
     }
     public string FetchShortString()
@@ -428,13 +428,13 @@ namespace ZenraTra.Net
     public void StoreDateTime(DateTime dt)
     { DateTime dtGMT = dt.ToUniversalTime();
       long     i     = dtGMT.Ticks;
-      byte[]   ab    = BitConverter.GetBytes(i);
-      rawStoreTypeAndData(EDataType.DateTime, true, ab);
+      byte[]   abTicks = BitConverter.GetBytes(i);
+      rawStoreTypeAndData(EDataType.DateTime, true, abTicks);
       handleAutoFlush(true);
     }
     public DateTime FetchDateTime()
-    { byte[]   ab      = rawFetchTypeAndData(EDataType.DateTime);
-      long     i       = BitConverter.ToInt64(ab, 0);
+    { byte[]   abTicks = rawFetchTypeAndData(EDataType.DateTime);
+      long     i       = BitConverter.ToInt64(abTicks, 0);
       DateTime dtGMT   = new DateTime(i);
       handleAutoFlush(false);
       return dtGMT.ToLocalTime();
@@ -444,9 +444,9 @@ namespace ZenraTra.Net
       handleAutoFlush(true);
     }
     public IPAddress FetchIPAddress()
-    { byte[] ab = rawFetchTypeAndData(EDataType.IPAddress);
+    { byte[] abAddress = rawFetchTypeAndData(EDataType.IPAddress);
       handleAutoFlush(false);
-      return new IPAddress(ab);
+      return new IPAddress(abAddress);
     }
     public void StoreCompressedString(string s)
     { byte[] abString = ICSharpCode.SharpZipLib.Zip.Compression.Streams.ZTempStream
@@ -490,12 +490,12 @@ namespace ZenraTra.Net
     { using (MemoryStream ms = new MemoryStream())
       { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
         formatter.Serialize(ms, t);
-        byte[] ab = ms.ToArray();
+        byte[] abObject = ms.ToArray();
         var edtForStore = String.IsNullOrEmpty(sPassword) ? EDataType.User
                                                            : EDataType.UserEncrypted;
         if (EDataType.UserEncrypted == edtForStore)
-          ab = ZenraTra.Encryption.RijndaelStream.EncryptOnce(ab, sPassword, true);
-        rawStoreTypeAndData(edtForStore, true, ab);
+          abObject = ZenraTra.Encryption.RijndaelStream.EncryptOnce(abObject, sPassword, true);
+        rawStoreTypeAndData(edtForStore, true, abObject);
         handleAutoFlush(true);
       }
     }
@@ -506,10 +506,10 @@ namespace ZenraTra.Net
       try
       { var edtFetch = String.IsNullOrEmpty(sPassword) ? EDataType.User
                                                        : EDataType.UserEncrypted;
-        byte[] ab      = rawFetchTypeAndData(edtFetch);
+        byte[] abObject= rawFetchTypeAndData(edtFetch);
         if (EDataType.UserEncrypted == edtFetch)
-          ab= ZenraTra.Encryption.RijndaelStream.DecryptOnce(ab, sPassword, true);
-        using (MemoryStream ms = new MemoryStream(ab))
+          abObject= ZenraTra.Encryption.RijndaelStream.DecryptOnce(abObject, sPassword, true);
+        using (MemoryStream ms = new MemoryStream(abObject))
         { var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
           formatter.Binder = new TypeBinder<T>();
           t             = (T)formatter.Deserialize(ms);
@@ -584,10 +584,10 @@ namespace ZenraTra.Net
     protected byte[] rawFetchLengthAndData()
     { int   cb = rawFetchLength();
       readAhead(cb);
-      byte[] ab = new byte[cb];
-      Array.Copy(this.ab, ibRead, ab, 0, cb);
+      byte[] abData = new byte[cb];
+      Array.Copy(ab, ibRead, abData, 0, cb);
       ibRead+= cb;
-      return ab;
+      return abData;
     }
     protected void storeType(EDataType edt)
     { if (!UseDataTypes)
@@ -617,8 +617,8 @@ namespace ZenraTra.Net
     protected int rawFetchLength()
     { return rawFetchInt(); }
     protected void rawStoreInt(int i)
-    { byte[] ab = BitConverter.GetBytes(i);
-      rawAppend(ab);
+    { byte[] abInt = BitConverter.GetBytes(i);
+      rawAppend(abInt);
     }
     protected int rawFetchInt()
     { int i = rawPeekInt();
@@ -626,10 +626,10 @@ namespace ZenraTra.Net
       return i;
     }
     protected int rawPeekInt()
-    { byte[] ab = new byte[cbIntArray];
-      readAhead(ab.Length);
-      Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
-      return BitConverter.ToInt32(ab, 0);
+    { byte[] abInt = new byte[cbIntArray];
+      readAhead(abInt.Length);
+      Array.Copy(ab, ibRead, abInt, 0, abInt.Length);
+      return BitConverter.ToInt32(abInt, 0);
     }
     protected Int64 rawFetchLong()
     { Int64 l = rawPeekLong();
@@ -637,10 +637,10 @@ namespace ZenraTra.Net
       return l;
     }
     protected Int64 rawPeekLong()
-    { byte[] ab = new byte[cbLongArray];
-      readAhead(ab.Length);
-      Array.Copy(this.ab, ibRead, ab, 0, ab.Length);
-      return BitConverter.ToInt64(ab, 0);
+    { byte[] abLong = new byte[cbLongArray];
+      readAhead(abLong.Length);
+      Array.Copy(ab, ibRead, abLong, 0, abLong.Length);
+      return BitConverter.ToInt64(abLong, 0);
     }
     protected void rawStoreByte(byte b)
     { rawAppend(b); }
