@@ -225,24 +225,24 @@ namespace ZenraTra.Net
     public int ReadChunked(int cbDataMax)
     { return ReadChunked(cbDataMax, false); }
     public int ReadChunked(int cbDataMax, bool bAllowUnderrun)
-    { int cbRead, cbThisRead;
+    { int cbChunkRead, cbThisRead;
       grow(cbDataMax);
       if ((cbDataMax > 0) && (null == strm))
         throw new ApplicationException("BinaryBuffer: no stream on read");
-      for (cbRead = 0;
-           cbRead < cbDataMax;
+      for (cbChunkRead = 0;
+           cbChunkRead < cbDataMax;
            )
-      { cbThisRead    = strm.Read(ab, ibWrite, cbDataMax - cbRead); 
+      { cbThisRead    = strm.Read(ab, ibWrite, cbDataMax - cbChunkRead); 
         if (cbThisRead < 1)
         { if (!bAllowUnderrun)
             throw new ApplicationException("BinaryBuffer.ReadChunked error");
           break;
         }
+        cbChunkRead   += cbThisRead;
         cbRead        += cbThisRead;
-        this.cbRead   += cbThisRead;
         ibWrite       += cbThisRead;
       }
-      return cbRead;
+      return cbChunkRead;
     }
     public void UpdateInt(int i, long iBookmark)
     { bool bWrite;
@@ -316,10 +316,10 @@ namespace ZenraTra.Net
     }
     public BinaryBuffer FetchBuffer(Stream strmUse)
     { verifyType(EDataType.BinaryBuffer);
-      byte   bUseDataTypes= rawFetchByte();
+      byte   bBufUseDataTypes= rawFetchByte();
       byte[] abBuf        = rawFetchLengthAndData();
       handleAutoFlush(false);
-      return new BinaryBuffer(abBuf, strmUse, Convert.ToBoolean(bUseDataTypes));
+      return new BinaryBuffer(abBuf, strmUse, Convert.ToBoolean(bBufUseDataTypes));
     }
     public void StoreEncryptedLengthAndData(byte[] abData, string sPassword)
     { if (String.IsNullOrEmpty(sPassword))
@@ -547,8 +547,8 @@ namespace ZenraTra.Net
     { if (Avail >= cb)
         return;
       int cbNeed  = cb - Avail;
-      int cbRead  = ReadChunked(cbNeed);
-      if (cbNeed != cbRead)
+      int cbChunkRead = ReadChunked(cbNeed);
+      if (cbNeed != cbChunkRead)
         throw new ApplicationException("BinaryBuffer.readAhead: underflow");
     }
     protected void rawAppend(byte[] abNew)
