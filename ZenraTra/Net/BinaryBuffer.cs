@@ -416,11 +416,11 @@ namespace ZenraTra.Net
     public string FetchShortString()
     { verifyType(EDataType.ShortString);
       string s  = String.Empty;
-      int    uc = rawFetchByte();
-      if (uc > 0)
-      { readAhead(uc);
-        s = Encoding.Unicode.GetString(ab, Offset, uc);
-        Offset += uc;
+      int    cb = rawFetchByte();
+      if (cb > 0)
+      { readAhead(cb);
+        s = Encoding.Unicode.GetString(ab, Offset, cb);
+        Offset += cb;
       }
       handleAutoFlush(false);
       return s;
