@@ -527,15 +527,13 @@ namespace ZenraTra.Net
     { return ((long)iCycle << 33) + ((long)((bWrite) ? 1 : 0) << 32);
     }
     protected bool isValidBookmark(long lBookmark, out bool bWrite, out int iOffset)
-    { bool bValid;
-      bWrite  = (0 != ((lBookmark >> 32)&1));
+    { bWrite  = (0 != ((lBookmark >> 32)&1));
       iOffset = (int)(lBookmark & 0xffffffff);
       int iCycleBookmark = (int)(lBookmark >> 33); 
       int iMax = (bWrite) ? ibWrite : ibRead;
-      bValid = (iCycle == iCycleBookmark)
+      return (iCycle == iCycleBookmark)
             && (iOffset >= 0)
             && (iOffset <= iMax);
-      return bValid;
     }
     protected void handleAutoFlush(bool bAfterWrite)
     { if (bAfterWrite)
