@@ -272,7 +272,7 @@ namespace ZenraTra.Net
 
             // 255 is the largest value the byte field holds, so the request may cross as many hops
             // as possible.
-            oReqOptions.Ttl = 255;                //Default
+            oReqOptions.Ttl = byte.MaxValue;      //Default
 
             // A zero return count means no reply was written; the reason is then in the last error.
             int cRx = IcmpSendEcho(ICMPHandle, iIP, sDataBuff, sDataBuff.Length, ref oReqOptions, ref oRep, Marshal.SizeOf(oRep), cmsTimeOut);
