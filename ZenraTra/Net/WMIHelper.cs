@@ -428,8 +428,6 @@ namespace ZenraTra.Net
 
 		protected static void GetSSID(ref StringBuilder sbld)
 		{
-			string sMsgError = null; 
-
 			try
 			{
 				ManagementClass oMClass = new ManagementClass("root\\WMI", 
@@ -441,9 +439,8 @@ namespace ZenraTra.Net
 					GetProperties (oManageObject,"", ref sbld);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				sMsgError = ex.Message;
 			}
 		}
 
@@ -570,9 +567,8 @@ namespace ZenraTra.Net
 						} // switch()
 					} // if (not an array)
 				} // try
-				catch (Exception e)
+				catch (Exception)
 				{
-					string s = e.Message;
 					sValue = "???fail???";
 				} // catch()
 
@@ -657,8 +653,6 @@ namespace ZenraTra.Net
 		/// <param name="sClass">name of class to identify</param>
 		protected static void GetClassProperties(string sScope, string sClass, ref StringBuilder sbld)
 		{
-			string sMsgError = null; 
-
 			try
 			{
 				ManagementClass oMClass = new ManagementClass(sScope, sClass, null);
@@ -669,9 +663,8 @@ namespace ZenraTra.Net
 					GetProperties (oManageObject,"", ref sbld);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				sMsgError = ex.Message;
 			}
 		}
 
@@ -719,8 +712,6 @@ namespace ZenraTra.Net
 		/// <param name="cDepth">recursion depth (used for indentation)</param>
 		protected static void HandleChild(string sScope, string sPath, int cDepth, ref StringBuilder sbld)
 		{
-			string sMsgError = null; 
-
 			ManagementScope mgtScope = new ManagementScope(sScope);
 			ManagementPath mgtPath = new ManagementPath(sPath);
 
@@ -745,9 +736,8 @@ namespace ZenraTra.Net
 					mo.Dispose();
 				} // foreach()
 			} // try
-			catch (Exception ex)
+			catch (Exception)
 			{
-				sMsgError = ex.Message;
 			} // catch()
 			finally
 			{
