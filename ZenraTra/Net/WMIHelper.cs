@@ -538,8 +538,7 @@ namespace ZenraTra.Net
 									// UInt64 is printed as a string so values above long.MaxValue
 									// do not overflow the long conversion.
 									case System.Management.CimType.UInt64:
-										ulong ulong64 = (ulong) oValue;
-										sValueOverride = ulong64.ToString();
+										sValueOverride = ((ulong) oValue).ToString();
 										break;
 								} // inner switch() - integer types
 
@@ -547,18 +546,15 @@ namespace ZenraTra.Net
 								break;
 							case System.Management.CimType.Real32:					// real types
 							case System.Management.CimType.Real64:
-								double d = Convert.ToDouble(oValue);
-								sValue = d.ToString ();
+								sValue = Convert.ToDouble(oValue).ToString ();
 								break;
 							// An embedded object is written as its own indented property list on
 							// new lines, so the value text is not appended after it.
 							case System.Management.CimType.Object:					// ManagementBaseObject
 								bNewLine = false;
 								System.Management.ManagementBaseObject mbo = oValue as System.Management.ManagementBaseObject;
-								string sManagementBase;
-								sManagementBase = sPrefix + "\t";
 								sbld.Append (sNewLine);
-								GetBaseProperties(mbo, sManagementBase, ref sbld);
+								GetBaseProperties(mbo, sPrefix + "\t", ref sbld);
 								break;
 							default:
 								System.Diagnostics.Debug.Assert(false, "missing CIM value type case label");
