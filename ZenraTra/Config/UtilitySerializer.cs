@@ -217,8 +217,7 @@ namespace ZenraTra.Config
             // The resource name is always built with DefaultApplicationName, not with the name of
             // asm, so the resource must sit under the entry assembly's name prefix even when
             // another assembly is searched.
-            string sResName = ResourceName(sRes);
-            return asm.GetManifestResourceStream(sResName);
+            return asm.GetManifestResourceStream(ResourceName(sRes));
         }
 
         /// <summary>
@@ -233,8 +232,7 @@ namespace ZenraTra.Config
         {
             // As in the overload above, the prefix comes from the entry assembly's name, not from
             // typeBase.Assembly.
-            string sResName = ResourceName(sRes);
-            return typeBase.Assembly.GetManifestResourceStream(sResName);
+            return typeBase.Assembly.GetManifestResourceStream(ResourceName(sRes));
         }
 
         /// <summary>
@@ -451,11 +449,7 @@ namespace ZenraTra.Config
                 return LoadedDocumentPath;
             }
 
-            string filePath = DefaultDocumentFileNamePath();
-
-            filePath = Path.ChangeExtension(filePath, bCompressed ? DefaultExtensionCompressed : DefaultExtension);
-
-            return filePath;
+            return Path.ChangeExtension(DefaultDocumentFileNamePath(), bCompressed ? DefaultExtensionCompressed : DefaultExtension);
         }
 
         #endregion
@@ -575,8 +569,7 @@ namespace ZenraTra.Config
                 {
                     // A throwaway instance supplies the default path, so a subclass constructor
                     // runs even when no document is loaded yet.
-                    TXML tx = new TXML();
-                    sPath = tx.CurrentDocumentFileNamePath(false);
+                    sPath = new TXML().CurrentDocumentFileNamePath(false);
                 }
 
                 if (!File.Exists(sPath))
@@ -666,8 +659,7 @@ namespace ZenraTra.Config
                 enterSerialization();
                 if (string.IsNullOrEmpty(sPath))
                 {
-                    TXML tx = new TXML();
-                    sPath = tx.CurrentDocumentFileNamePath(true);
+                    sPath = new TXML().CurrentDocumentFileNamePath(true);
                 }
 
                 if (!File.Exists(sPath))
@@ -865,10 +857,7 @@ namespace ZenraTra.Config
                 return LoadedDocumentPath;
             }
 
-            string sPath = FolderPathDefault();
-            sPath = Path.Combine(sPath, DocumentFileName);
-
-            return sPath;
+            return Path.Combine(FolderPathDefault(), DocumentFileName);
         }
 
         protected override void VerifyIdentity()

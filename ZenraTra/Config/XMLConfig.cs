@@ -68,8 +68,7 @@ namespace ZenraTra.Config
                 return LoadedDocumentPath;
             }
 
-            string sPath = FolderPathDefault();
-            return Path.Combine(sPath, DocumentFileName);
+            return Path.Combine(FolderPathDefault(), DocumentFileName);
         }
 
         protected override bool IsCompatibleVersion()
