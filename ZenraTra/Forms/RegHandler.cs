@@ -270,10 +270,10 @@ namespace ZenraTra.Forms
                 try
                 {
                     string sPath = Path.GetDirectoryName(sExePathFile);
-                    string sIconFile = this.IconPath(sPath);
+                    string sIconPathFile = this.IconPath(sPath);
                     // Fails before any registry write, so a missing icon leaves the registry
                     // untouched.
-                    if (!File.Exists(sIconFile)) throw new ApplicationException("invalid document type icon path or missing file");
+                    if (!File.Exists(sIconPathFile)) throw new ApplicationException("invalid document type icon path or missing file");
                     string sIconPath = this.IconPathIndex(sPath);
 
                     rkExt = RegKeyCreateSafely(Registry.ClassesRoot, this.sDocExt);
