@@ -136,17 +136,17 @@ namespace ZenraTra.General
             // Computes the bounding box of both rectangles. Example: (0,0,10,10) and (20,5,5,5)
             // give (0,0,25,10), even though they do not touch.
             Point ptOrigin;
-            int cx, cy, cdx, cdy;
+            int cxA, cyA, cxB, cyB;
             Size sz;
 
             ptOrigin = new Point(Math.Min(ra.Location.X, rb.Location.X), Math.Min(ra.Location.Y, rb.Location.Y));
             // Each extent is a far edge measured from the shared origin. The wider one becomes the
             // size.
-            cx = ra.Width + ra.Location.X - ptOrigin.X;
-            cdx = rb.Width + rb.Location.X - ptOrigin.X;
-            cy = ra.Height + ra.Location.Y - ptOrigin.Y;
-            cdy = rb.Height + rb.Location.Y - ptOrigin.Y;
-            sz = new Size(Math.Max(cx, cdx), Math.Max(cy, cdy));
+            cxA = ra.Width + ra.Location.X - ptOrigin.X;
+            cxB = rb.Width + rb.Location.X - ptOrigin.X;
+            cyA = ra.Height + ra.Location.Y - ptOrigin.Y;
+            cyB = rb.Height + rb.Location.Y - ptOrigin.Y;
+            sz = new Size(Math.Max(cxA, cxB), Math.Max(cyA, cyB));
             return new Rectangle(ptOrigin, sz);
         }
 
