@@ -157,7 +157,6 @@ namespace ZenraTra.General
         /// <returns>true if contained within parent container</returns>
         public static bool IsEntirelyVisible(Control ctl)
         {
-            bool bEntire = false;
             Rectangle rcTest, rcPrnt, rcUnion;
 
             // nest rectangles
@@ -169,9 +168,7 @@ namespace ZenraTra.General
             rcUnion = Union(rcPrnt, rcTest);
             // The child is fully inside only when the bounding box grows no larger than the
             // parent. Touching the right or bottom edge still counts as inside.
-            bEntire = ((rcUnion.Location == rcPrnt.Location) && (rcUnion.Size == rcPrnt.Size));
-
-            return bEntire;
+            return ((rcUnion.Location == rcPrnt.Location) && (rcUnion.Size == rcPrnt.Size));
         }
 
         /// <summary>
