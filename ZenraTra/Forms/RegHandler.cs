@@ -380,14 +380,12 @@ namespace ZenraTra.Forms
 
             protected string ApplicationKeyName()
             {
-                string sExe = Path.GetFileName(this.sExePathFile);
-                return string.Format(@"Applications\{0}", sExe);
+                return string.Format(@"Applications\{0}", Path.GetFileName(this.sExePathFile));
             }
 
             protected string ApplicationCommandKeyName()
             {
-                string sKey = ApplicationKeyName();
-                return string.Format(@"{0}\shell\open\command", sKey);
+                return string.Format(@"{0}\shell\open\command", ApplicationKeyName());
             }
 
             // Register the application in the "Applications" section with shell commands
@@ -500,8 +498,7 @@ namespace ZenraTra.Forms
             {
                 // first one represents all for our lazy purposes
                 if (this.aDocTypes.Length == 0) return true;
-                DocType dt = this.aDocTypes[0];
-                return dt.AlreadyRegistered();
+                return this.aDocTypes[0].AlreadyRegistered();
             }
 
             protected void UnregisterDocuments()
