@@ -63,8 +63,7 @@ namespace ZenraTra.Forms
             string s=null;
             foreach( Form form in Application.OpenForms )
             {
-                Type tp = form.GetType();
-                s = tp.Namespace;
+                s = form.GetType().Namespace;
                 // Only the first open form counts; later forms from other namespaces are ignored.
                 break;
             }
@@ -94,8 +93,7 @@ namespace ZenraTra.Forms
             string sn = ResourceName( sRes );
             // A fresh manager is built for every call, so nothing is cached across lookups of the
             // same resource.
-            ResourceManager myRm = new ResourceManager(sn, this.asm);
-            return StringResource(myRm, sKey);
+            return StringResource(new ResourceManager(sn, this.asm), sKey);
         }
 
         /// <summary>
