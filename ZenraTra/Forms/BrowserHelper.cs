@@ -68,8 +68,7 @@ namespace ZenraTra.Forms
         /// <returns></returns>
         public static string UrlFromFileName(string sfnIn)
         {
-            string s = sfnIn.Replace('\\', '/');
-            return string.Format("file:///{0}", s);
+            return string.Format("file:///{0}", sfnIn.Replace('\\', '/'));
         }
 
         public enum EBrowser
