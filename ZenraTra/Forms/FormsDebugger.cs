@@ -267,8 +267,7 @@ namespace ZenraTra.Forms
 
             if (swDebug != null)
             {
-                string sTime = string.Format("[{0}]", DateTime.Now);
-                swDebug.Write(sTime);
+                swDebug.Write(string.Format("[{0}]", DateTime.Now));
                 swDebug.WriteLine(sb.ToString());
                 // Flushed after each line so the file holds every message even if Dispose never
                 // runs.
