@@ -893,9 +893,7 @@ public static PingCollection LoadFromString(string sXmlText)
 
         TextReader tr = new StringReader(sXmlText);
         
-        object objData = xmlSer.Deserialize(tr);
-
-        pngColl = (PingCollection) objData;
+        pngColl = (PingCollection) xmlSer.Deserialize(tr);
 
         PingTarget.SetParents(pngColl);
 
@@ -1451,8 +1449,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
                 // ignored, and the target stays unreachable.
                 if (spanAge < spanExpired)
                 {
-                    string sRemote = scoll.Collection;
-                    PingCollection pngcollRemote = LoadFromString(sRemote);
+                    PingCollection pngcollRemote = LoadFromString(scoll.Collection);
 
                     if (pngcollRemote.CollectionGuid != pt.RemoteGuid)
                         throw new ApplicationException
@@ -1521,10 +1518,8 @@ static private bool IsLocalServerRequest(PingTarget pt)
 
             if ( !ValidateRemoteCollection(pngcollRemote.CollectionGuid) )
             {
-                Guid guidTemp = pngcollRemote.CollectionGuid;
-
                 string sErr =
-                string.Format("Remote collection recursion or duplication error; target '{0}', guid {1}", pt.Name, guidTemp);
+                string.Format("Remote collection recursion or duplication error; target '{0}', guid {1}", pt.Name, pngcollRemote.CollectionGuid);
                 
                 throw new ApplicationException(sErr);
             }
@@ -1564,8 +1559,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
         // With no error, the elapsed time since the request began becomes the round trip.
         if ( sError == null )
         {
-            DateTime done = DateTime.Now;
-            TimeSpan span = done - start;
+            TimeSpan span = DateTime.Now - start;
             pngRslt.MSRoundTrip = (int) span.TotalMilliseconds;
             pngRslt.Status = IPStatus.Success;
         }
@@ -1619,8 +1613,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
                 tcpClient.Close();
         }
 
-        DateTime done = System.DateTime.Now;
-        TimeSpan span = done - start;
+        TimeSpan span = System.DateTime.Now - start;
 
         // The round trip is recorded only on success and covers connect and close together.
         if ( sError == null )
@@ -1963,8 +1956,7 @@ protected void CycleDone()
             {
               // no MAC, no hostname, match on IP address instead...
 
-              IPAddress addr = dsc.Address;
-              PingTarget ptTemp = (PingTarget) hshIP[addr];
+              PingTarget ptTemp = (PingTarget) hshIP[dsc.Address];
               // A match by IP alone is not marked as matched and changes nothing. The target can
               // still be pruned below.
               bUnknown = ( ptTemp == null );
@@ -2021,10 +2013,9 @@ protected void CycleDone()
       {
         // unmatched discoveries may represent new targets to be added...
 
-        IPAddress addr = dsc.Address;
         // An unknown discovery becomes a new target only when no existing target already has its
         // IP.
-        PingTarget pt = (PingTarget) hshIP[addr];
+        PingTarget pt = (PingTarget) hshIP[dsc.Address];
 
         if ( pt == null )
         {
@@ -2317,8 +2308,7 @@ protected int DispatchBranches(ArrayList alBranches)
             if ( pngTarg.IsRemoteTarget && (pngTarg.RemoteCollection != null) )
             {
                 PingCollection pngcollRemote = pngTarg.RemoteCollection;
-                Guid guidCollection = pngcollRemote.CollectionGuid;
-                if ( guidCollection == guidRemote )
+                if ( pngcollRemote.CollectionGuid == guidRemote )
                     return false;
 
                 if ( !ValidateRemoteCollection(guidRemote, pngcollRemote.Branches, iDepth) )
