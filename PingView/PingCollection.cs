@@ -1893,10 +1893,10 @@ protected void CycleDone()
     {
       if ( hshDiscoveries == null )
       {
-        PingDiscoverer pingerr = new PingDiscoverer(ipScanStart, ipScanStop, null);
-        pingerr.Discover();
-        hshDiscoveries = pingerr.Discoveries;
-        lstNetBios = pingerr.NetBiosNames;
+        PingDiscoverer pngFind = new PingDiscoverer(ipScanStart, ipScanStop, null);
+        pngFind.Discover();
+        hshDiscoveries = pngFind.Discoveries;
+        lstNetBios = pngFind.NetBiosNames;
       }
 
       Hashtable hshUnknown = new Hashtable();
