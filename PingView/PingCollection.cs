@@ -2329,24 +2329,24 @@ protected int DispatchBranches(ArrayList alBranches)
 
     public static IPAddress IPIncrement(IPAddress ip, int inc)
     {
-        byte [] add = ip.GetAddressBytes();
+        byte [] abAddress = ip.GetAddressBytes();
 
         while ( inc-- > 0 )
         {
-            for ( int i = add.Length - 1; i >= 0; --i )
+            for ( int i = abAddress.Length - 1; i >= 0; --i )
             {
-                if ( add[i] < 255 )
+                if ( abAddress[i] < 255 )
                 {
-                    ++add[i];
+                    ++abAddress[i];
                     break;
                 }
 
-                add[i] = (byte) ((i == add.Length) ? 1 : 0);
+                abAddress[i] = (byte) ((i == abAddress.Length) ? 1 : 0);
             }
         }    
 
         // Only the first four bytes are used, so the result is always an IPv4 address.
-        string sIP = string.Format("{0}.{1}.{2}.{3}", add[0], add[1], add[2], add[3]);
+        string sIP = string.Format("{0}.{1}.{2}.{3}", abAddress[0], abAddress[1], abAddress[2], abAddress[3]);
 
         return IPAddress.Parse(sIP);
     }
