@@ -2335,7 +2335,7 @@ protected int DispatchBranches(ArrayList alBranches)
         {
             for ( int i = abAddress.Length - 1; i >= 0; --i )
             {
-                if ( abAddress[i] < 255 )
+                if ( abAddress[i] < byte.MaxValue )
                 {
                     ++abAddress[i];
                     break;
