@@ -171,20 +171,20 @@ public class PingCollection : PingTargetHolder
     {
         // Returns the underlying major status for a status.
 
-        EStatus estTemp = est;
+        EStatus estMajor = est;
 
         switch ( est )
         {
             case EStatus.Restored:
-                estTemp = EStatus.Up;
+                estMajor = EStatus.Up;
                 break;
 
             case EStatus.Failed:
-                estTemp = EStatus.Down;
+                estMajor = EStatus.Down;
                 break;
         }
 
-        return estTemp;
+        return estMajor;
     }
 
     public string AssemblyVersion
@@ -805,10 +805,10 @@ static private void SanitizeCollection(PingCollection pngcol)
 
         if ( pt.HasRemoteCollection )
         {
-            PingCollection pcolTemp = pt.RemoteCollection;
+            PingCollection pngcollRemote = pt.RemoteCollection;
 
-            if ( pcolTemp != null )
-                SanitizeCollection(pcolTemp);
+            if ( pngcollRemote != null )
+                SanitizeCollection(pngcollRemote);
         }
     }
 }
@@ -1938,17 +1938,17 @@ protected void CycleDone()
             string sHostname = NullIfEmpty(dsc.HostName, true);
             if ( NotEmpty(sHostname) )
             {
-              PingTarget ptTemp = (PingTarget) hshHostname[sHostname];
+              PingTarget ptByName = (PingTarget) hshHostname[sHostname];
 
-              if ( ptTemp != null )
+              if ( ptByName != null )
               {
-                hshMatched[ptTemp] = true;
+                hshMatched[ptByName] = true;
                 bUnknown = false;
 
-                    if ( !ptTemp.IPAddressDNS.Equals(dsc.Address) )
+                    if ( !ptByName.IPAddressDNS.Equals(dsc.Address) )
                     {
-                        ptTemp.IPAddressDNS = dsc.Address;
-                        hshChanges[ptTemp] = EUpdParams.DynIP;
+                        ptByName.IPAddressDNS = dsc.Address;
+                        hshChanges[ptByName] = EUpdParams.DynIP;
                     }
                 }
             }
@@ -1956,10 +1956,10 @@ protected void CycleDone()
             {
               // no MAC, no hostname, match on IP address instead...
 
-              PingTarget ptTemp = (PingTarget) hshIP[dsc.Address];
+              PingTarget ptByIP = (PingTarget) hshIP[dsc.Address];
               // A match by IP alone is not marked as matched and changes nothing. The target can
               // still be pruned below.
-              bUnknown = ( ptTemp == null );
+              bUnknown = ( ptByIP == null );
             }
           }
         }
