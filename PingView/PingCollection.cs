@@ -1773,7 +1773,7 @@ protected void CycleDone()
   {
     cCycleDwellCount = 0;
 
-    // Failed and Up are folded into Down and Up here. Moving from Failed to Down, or from Restored
+    // Failed and Restored are folded into Down and Up here. Moving from Failed to Down, or from Restored
     // to Up, is therefore not a major transition and leaves the recorded timestamps alone.
     if ( MajorStatus(eStatusThisMajorTransition) != MajorStatus(estNew) )
     {
