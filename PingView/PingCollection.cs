@@ -1754,10 +1754,8 @@ protected void CycleDone()
             break;
     }
 
-    string sMsg = string.Format("CycleDone: status old/new = {0}/{1}, dwell = {2}, running status old/new = {3}/{4}",
-        bWasOK.ToString(), bCycleResult.ToString(), cCycleDwellCount, RunningStatus, estNew);
-
-    Trace.WriteLine(sMsg);
+    Trace.WriteLine(string.Format("CycleDone: status old/new = {0}/{1}, dwell = {2}, running status old/new = {3}/{4}",
+        bWasOK.ToString(), bCycleResult.ToString(), cCycleDwellCount, RunningStatus, estNew));
 
     int cNewDwell = cCycleDwell;
 
