@@ -581,7 +581,7 @@ namespace PingView
         /// </summary>
         private void EraseDuplicateMACAddresses()
         {
-            Hashtable hsh=new Hashtable();
+            Hashtable hshByMAC=new Hashtable();
             foreach (PingDiscoverer.HostInfo hi in Discoveries.Values)
             {
                 // Empty MAC strings are treated like null and never count as duplicates.
@@ -589,18 +589,18 @@ namespace PingView
                 if (sMAC != null)
                 {
                     // have MAC address
-                    if (hsh.ContainsKey(sMAC))
+                    if (hshByMAC.ContainsKey(sMAC))
                     {
                         // have seen this MAC address before - so it's a dupe
-                        PingDiscoverer.HostInfo hi1 = (PingDiscoverer.HostInfo)(hsh[sMAC]);
+                        PingDiscoverer.HostInfo hiFirst = (PingDiscoverer.HostInfo)(hshByMAC[sMAC]);
                         // erase both
-                        hi1.MACAddress = null;
+                        hiFirst.MACAddress = null;
                         hi.MACAddress = null;
                     }
                     else
                     {
                         // have not seen this guy before
-                        hsh[sMAC] = hi;
+                        hshByMAC[sMAC] = hi;
                         // remember
                     }
                 }
