@@ -658,9 +658,8 @@ namespace PingView
                 if (cThreadDelayMS > 0)
                     Thread.Sleep(cThreadDelayMS);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String str = ex.Message;
             }
             // Counters are adjusted outside the try so an exception in the body still counts the
             // item as processed and cannot stall completion.
