@@ -94,7 +94,7 @@ namespace PingView
         /// <returns>status message</returns>
         public static string StatusMessage(IPStatus ips)
         {
-            string s = null;
+            string s;
             
             if (!dictMess.TryGetValue(ips, out s))
             {

@@ -634,7 +634,7 @@ namespace PingView
                     }
 
                     // make try and if it fails, try again
-                    long cmsRoundTrip = 0;
+                    long cmsRoundTrip;
                     System.Net.NetworkInformation.IPStatus ipstatus = TryPing(dpi.ipAddr, out cmsRoundTrip);
                     if (ipstatus == IPStatus.Success)
                     {
@@ -688,7 +688,7 @@ namespace PingView
             }
             string sError;
             UInt32 uiError;
-            string sMAC = null;
+            string sMAC;
             // On lookup failure the existing MAC value is left unchanged.
             if (PingCollection.GetMACAddressFromARP(hi.Address, out sMAC, out uiError, out sError))
             {
@@ -700,7 +700,7 @@ namespace PingView
         /// </summary>
         private string GetHostName(IPAddress ipAddr)
         {
-            string sHostName = null;
+            string sHostName;
             if (PingCollection.GetHostByAddress(ipAddr, out sHostName))
                 return sHostName;
             else
