@@ -242,11 +242,11 @@ namespace PingView
         /// <summary>
         /// Atomically adjust processing count by adding passed-in number (may be negative)
         /// </summary>
-        private void AdjustProcessing(int i)
+        private void AdjustProcessing(int cDelta)
         {
             lock (this)
             {
-                cAddrProcessing += i;
+                cAddrProcessing += cDelta;
             }
         }
         /// <summary>
