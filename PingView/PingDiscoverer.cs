@@ -717,14 +717,14 @@ namespace PingView
             // Each subscriber is invoked separately; with a notify control set, calls are queued
             // onto its UI thread via BeginInvoke and are not awaited.
             Delegate[] dels = evntDiscoverNotify.GetInvocationList();
-            DiscoverNotify deli;
+            DiscoverNotify dgSubscriber;
             foreach (Delegate del in dels)
             {
-                deli = (DiscoverNotify)del;
+                dgSubscriber = (DiscoverNotify)del;
                 if (ControlNotify != null)
-                    ControlNotify.BeginInvoke(deli, new object[2] { this, hi });
+                    ControlNotify.BeginInvoke(dgSubscriber, new object[2] { this, hi });
                 else
-                    deli(this, hi);
+                    dgSubscriber(this, hi);
             }
         }
     }
