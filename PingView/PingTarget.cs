@@ -1059,7 +1059,6 @@ namespace PingView {
             // Each pass removes the first child, either by moving it up (adding detaches it) or by
             // deleting it, so the loop ends when the list is empty.
             while (Branches.Count > 0) {
-                int cPrior = Branches.Count;
                 PingTarget ptChild = (PingTarget)Branches[0];
                 if (bPromoteChildren) {
                     alParent.Add(ptChild);  // add does a Detach()
