@@ -555,8 +555,7 @@ namespace PingView {
             if (sDomain == null) {
                 return (IPAddressVoid);
             }
-            ip = GetIPv4Address(sDomain);
-            return ip;
+            return GetIPv4Address(sDomain);
         }
 
         public int LastCycleAttempted {
