@@ -597,14 +597,14 @@ namespace PingView {
             // shrink list back down to half its size 
             // logic here is to only shrink after every 25 notes have accumulated beyond cNotesMax (this should happen rarely)
             if (lstNotes.Count >= cNotesMax) {
-                System.Collections.Generic.List<PingNote> lst = new System.Collections.Generic.List<PingNote>();
+                System.Collections.Generic.List<PingNote> lstKept = new System.Collections.Generic.List<PingNote>();
                 int i = 0;
                 foreach (PingNote note in lstNotes) {
                     if ((i++ % 2) == 1) {
-                        lst.Add(note);  // copy only odd elements
+                        lstKept.Add(note);  // copy only odd elements
                     }
                 }
-                lstNotes = lst;
+                lstNotes = lstKept;
             }
             // add the new note
             lstNotes.Add(new PingNote(bSuccess, dt, cmsDelay));
@@ -1146,11 +1146,11 @@ namespace PingView {
         /// Returns one tab per level, for example depth 2 gives two tabs.
         /// </summary>
         public static string Tabs(int iDepth) {
-            string str = "";
+            string sTabs = "";
             while (iDepth-- > 0) {
-                str += "\t";
+                sTabs += "\t";
             }
-            return str;
+            return sTabs;
         }
 
         #endregion
