@@ -55,7 +55,7 @@ namespace PingView
 			internal PingCollection			pngColl			= null;
 			internal Thread					thrdRun			= null;
 			internal Control				ctrlNotify		= null;
-			internal Semaphore				s4Coll			= new Semaphore(0, 10);
+			internal Semaphore				s4ThreadDone	= new Semaphore(0, 10);
 			internal string					sfnCollection	= null;
 			internal bool					bClosing		= false;
 
@@ -199,7 +199,7 @@ namespace PingView
 
 			void ShowStopForm()
 			{
-				using (FormStopWait frmStop = new FormStopWait(s4Coll, pngColl))
+				using (FormStopWait frmStop = new FormStopWait(s4ThreadDone, pngColl))
 				{
 					frmStop.ShowDialog(ctrlNotify);
 					frmStop.Close();
@@ -208,12 +208,12 @@ namespace PingView
 
 			/// <summary>
 			/// Starts the collection thread and blocks until the collection leaves Idle. It also
-			/// stops waiting if the thread finishes first, which it signals by releasing s4Coll.
+			/// stops waiting if the thread finishes first, which it signals by releasing s4ThreadDone.
 			/// </summary>
 			void StartCollectionThread()
 			{
 				pngColl.ControlNotify = ctrlNotify;
-				while (s4Coll.WaitOne(0, false));
+				while (s4ThreadDone.WaitOne(0, false));
 				thrdRun = new Thread(new ThreadStart(CollectionThread));
 				thrdRun.Name = "PingViewCollectionThread";
 				thrdRun.Start();
@@ -223,7 +223,7 @@ namespace PingView
 					// A release here means Process() returned before the collection ever left
 					// Idle. The thread is then finished, so the reference is dropped and the wait
 					// ends.
-					if (s4Coll.WaitOne(500, false))
+					if (s4ThreadDone.WaitOne(500, false))
 					{
 						thrdRun = null;
 						break;
@@ -239,7 +239,7 @@ namespace PingView
 			void CollectionThread()
 			{
 				pngColl.Process();
-				s4Coll.Release();
+				s4ThreadDone.Release();
 			}
 		}
 
@@ -5712,9 +5712,9 @@ namespace PingView
 					if (loGuids != null)
 					{
 						sbldMsg.Append("\r\nGuids in storage:");
-						foreach (Guid Guid in loGuids)
+						foreach (Guid guid in loGuids)
 						{
-							sbldMsg.AppendFormat("\r\n\t{0}", Guid);
+							sbldMsg.AppendFormat("\r\n\t{0}", guid);
 						}
 					}
 				}
