@@ -612,9 +612,6 @@ namespace PingView
 
 		private void tvTargets_DragOver(object sender, System.Windows.Forms.DragEventArgs e)
 		{
-			Point	ptClient = tvTargets.PointToClient(new Point(e.X, e.Y));
-			TreeNode tndDrop = FindMouseDownTarget(ptClient);
-
 			e.Effect = DragDropEffects.Move;		
 		}
 
@@ -5552,7 +5549,6 @@ namespace PingView
 			bool		bChanged	= false;
 			try
 			{
-				bool		bRemote		= pt.HasRemoteCollection;
 				bool		bReadOnly	= Running || pt.IsRemote;
 
 				PingCollection	pngCollParent	= pt.Collection;
