@@ -1383,8 +1383,7 @@ namespace PingView
 			}
 			catch (Exception exc)
 			{
-				string	sStack	= exc.StackTrace;
-				string	sMsg	= string.Format("Internal error: exception {0}\n\rStack:\n\r{1}", exc.Message, sStack);
+				string	sMsg	= string.Format("Internal error: exception {0}\n\rStack:\n\r{1}", exc.Message, exc.StackTrace);
 
 				MessageBox.Show(sMsg, "PingView Internal Error");
 			}
@@ -2591,8 +2590,7 @@ namespace PingView
 		protected void HandleShow()
 		{
 			trayIcon.Visible = bMinimizeToIcon;
-			Point	ptLoc	= this.Location;
-			if (ptLoc.X == ptOffScreen.X)
+			if (this.Location.X == ptOffScreen.X)
 				this.Location = ptFormLoad;
 			this.BringToFront();
 			Show();
@@ -2714,9 +2712,8 @@ namespace PingView
 		{
 			string	sFileName	= Wrapper.FileName != null ? Path.GetFileName(Wrapper.FileName) : "(New Collection)";
 			string	sRun		= Running ? (Collection.State == PingCollection.EState.Sleeping ? " (Sleeping)" : " (Running)") : "";
-			string	sText		= string.Format("{0}: {1}{2}{3}", sFormCaption, sFileName, (Dirty ? " *" : ""), sRun);
 
-			Text = sText;
+			Text = string.Format("{0}: {1}{2}{3}", sFormCaption, sFileName, (Dirty ? " *" : ""), sRun);
 			bDirtyTitle = Dirty;
 		}
 
@@ -2794,9 +2791,7 @@ namespace PingView
 		{
 			get
 			{
-				string	sPath	= Path.Combine(FormPingView.RootDirectory, "Sounds");
-                
-				return(Path.GetFullPath(sPath));
+				return(Path.GetFullPath(Path.Combine(FormPingView.RootDirectory, "Sounds")));
 			}
 		}
 
@@ -2885,8 +2880,7 @@ namespace PingView
 
 		public static bool YesNoQuestion(Control ctrl, string sQuestion, string sCaption)
 		{
-			DialogResult dlgr = MessageBox.Show(ctrl, sQuestion, sCaption, MessageBoxButtons.YesNo);
-			return(dlgr == DialogResult.Yes);
+			return(MessageBox.Show(ctrl, sQuestion, sCaption, MessageBoxButtons.YesNo) == DialogResult.Yes);
 		}
 
 		public bool YesNoQuestion(string sQuestion, string sCaption)
@@ -3161,10 +3155,7 @@ namespace PingView
 				saveFileDialog1.Title = "Save Remote Ping Collection";
 				
 				if (DialogResult.OK == saveFileDialog1.ShowDialog())
-				{
-					PingCollection	pngColl	= pt.RemoteCollection;
-					pngColl.Save(saveFileDialog1.FileName);
-				}
+					pt.RemoteCollection.Save(saveFileDialog1.FileName);
 			}
 			catch (Exception exc)
 			{
@@ -3547,8 +3538,7 @@ namespace PingView
 		/// </summary>
 		private void HandleTargetsMouseMove(Point ptMouse)
 		{
-			TreeNode	tnd	= FindMouseDownTarget(ptMouse);
-			HandleTargetToolTip(tnd);
+			HandleTargetToolTip(FindMouseDownTarget(ptMouse));
 		}
 
 		private void HandleTargetsMouseMove()
@@ -4081,8 +4071,7 @@ namespace PingView
 			if (!HandleCloseFile())
 				return;
 
-			PingCollection		colNew	= PingCollection.Create();
-			SwitchPingCollection(colNew, null);
+			SwitchPingCollection(PingCollection.Create(), null);
 			HandleActivation();
 		}
 
@@ -4856,8 +4845,7 @@ namespace PingView
 					break;
 
 				case PingCollection.EPingEvent.Response:
-					bool	bSuccess	= pngrslt.Success;
-					sbld.Append(string.Format("{0}: response {1} ({2})", sAddress, (bSuccess ? "success" : "failure"), pngrslt.ToString()));
+					sbld.Append(string.Format("{0}: response {1} ({2})", sAddress, (pngrslt.Success ? "success" : "failure"), pngrslt.ToString()));
 					break;
 
 				case PingCollection.EPingEvent.Done:
@@ -5211,8 +5199,7 @@ namespace PingView
 					OutgoingNotificationThread	ont	= new OutgoingNotificationThread(pngColl.CollectionGuid, sXml, pngColl.RemoteAddressOutgoing, pngColl.RemoteOutgoingPort, pngColl.RemoteOutgoingPassword, this);
 					if (bMonitorRemote)
 						ont.Client.ControlRequestNotifyEvent += new ControlCollectionClient.ControlRequestNotify(Client_ControlRequestNotifyEvent);
-					Thread	th	= new Thread(new ThreadStart(ont.Run));
-					th.Start();
+					new Thread(new ThreadStart(ont.Run)).Start();
 				}
 			}
 			catch (Exception exc)
@@ -5371,8 +5358,7 @@ namespace PingView
 				{
 					if (pt.IsProxied)
 					{
-						PVHTTPProxyLib.ProxyServer	sp		= pt.Proxy;
-						TargetPropLine("Proxy", sp.ToString(), ref rtfbld, false);
+						TargetPropLine("Proxy", pt.Proxy.ToString(), ref rtfbld, false);
 						if (pt.IsProxyExtension)
 							TargetPropLine("Extension", pt.ProxyExtension, ref rtfbld, false);
 					}
@@ -5603,9 +5589,8 @@ namespace PingView
 			string	sError	= null;
 			try
 			{
-				PingCollection	pngColl		= Collection;
 				bool			bReadOnly	= State == EState.Running;
-				using (FormCollectionProperties frmProp = new FormCollectionProperties(pngColl, bReadOnly))
+				using (FormCollectionProperties frmProp = new FormCollectionProperties(Collection, bReadOnly))
 				{
 					frmProp.ShowDialog(this);
 				}
@@ -5660,8 +5645,7 @@ namespace PingView
 
 		private void StartHelpBrowser()
 		{
-			string	sHelpPath	= Path.Combine(HelpDirectory, "default.htm");
-			BrowserHelper.BrowseFile(browserPreferred, sHelpPath);
+			BrowserHelper.BrowseFile(browserPreferred, Path.Combine(HelpDirectory, "default.htm"));
 		}
 
 		private void HandleHelpAbout()
@@ -6016,8 +6000,7 @@ namespace PingView
 			Cursor.Current = Cursors.WaitCursor;
 			try
 			{
-				StringBuilder	sbld	= WMIHelper.Enumerate(true);
-				rtbxTrace.Text = sbld.ToString();
+				rtbxTrace.Text = WMIHelper.Enumerate(true).ToString();
 			}
 			catch (Exception exc)
 			{
