@@ -2650,7 +2650,7 @@ namespace PingView
 
 
 			bool	bIconState = true;
-			bool	bIconCaution = true;
+			bool	bResultLastCycle = true;
 
 			string	sStatusMsg = null;
 
@@ -2697,10 +2697,10 @@ namespace PingView
 					trayIcon.ShowBalloonTip(5);
 				}
 
-                bIconCaution = Collection.ResultLastCycle;
+                bResultLastCycle = Collection.ResultLastCycle;
 			}
 
-			trayIcon.Icon = (bIconCaution == bIconState ? (bIconState ? iconUp : iconDown) : iconCaution);
+			trayIcon.Icon = (bResultLastCycle == bIconState ? (bIconState ? iconUp : iconDown) : iconCaution);
 			trayIcon.Text = (sStatusMsg == null ? "Ping Viewer" : "Ping Viewer: " + sStatusMsg);
         }
 
