@@ -1089,12 +1089,12 @@ namespace PingView
 			try
 			{
 				// The test runs on a new target from the collection, so the pings do not overwrite
-				// the target's own fields. This local shadows the field pt.
-				PingTarget pt = pngColl.MakeTarget();
+				// the target's own fields.
+				PingTarget ptTest = pngColl.MakeTarget();
 
-				StoreFields(pt);
+				StoreFields(ptTest);
 
-				PingResult result = pngColl.PerformPing(pt);
+				PingResult result = pngColl.PerformPing(ptTest);
 				if (!result.Success)
 				{
 					sMsg = result.Error;
@@ -1119,12 +1119,12 @@ namespace PingView
 					System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
 					sb.AppendFormat("Connection successful. IP address is '{0}'.  Response time was {1} milliseconds", sAddr, result.MSRoundTrip);
-					if (pt.IsProxied)
+					if (ptTest.IsProxied)
 					{
-						sb.AppendFormat("  Proxied via '{0}'.", pt.Proxy);
-						if (pt.IsProxyExtension)
+						sb.AppendFormat("  Proxied via '{0}'.", ptTest.Proxy);
+						if (ptTest.IsProxyExtension)
 						{
-							sb.AppendFormat(" Extension name is '{0}'", pt.ProxyExtension);
+							sb.AppendFormat(" Extension name is '{0}'", ptTest.ProxyExtension);
 						}
 					}
 
