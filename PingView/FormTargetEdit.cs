@@ -1575,27 +1575,27 @@ namespace PingView
 			return null == sMsg;
 		}
 
-		private bool TryParse(string sf, out float f)
+		private bool TryParse(string sText, out float f)
 		{
-			return float.TryParse(sf, out f);
+			return float.TryParse(sText, out f);
 		}
 
-		private bool TryParse(string sf, out int i)
+		private bool TryParse(string sText, out int i)
 		{
-			return int.TryParse(sf, out i);
+			return int.TryParse(sText, out i);
 		}
 
-		private bool TryParse(string sf, out IPAddress ipa)
+		private bool TryParse(string sText, out IPAddress ipa)
 		{
-			return IPAddress.TryParse(sf, out ipa);
+			return IPAddress.TryParse(sText, out ipa);
 		}
 
 		/// <summary>
 		/// Valid ports are 0 to 65535 inclusive; non-numeric text returns false.
 		/// </summary>
-		private bool TryParsePort(string sf, out int iPort)
+		private bool TryParsePort(string sText, out int iPort)
 		{
-			if (!TryParse(sf, out iPort))
+			if (!TryParse(sText, out iPort))
 			{
 				return false;
 			}
