@@ -1031,7 +1031,7 @@ namespace PingView
 			ptOut.Type = CurrentTargetType;
 			ptOut.ServerPassStatus = (ptOut.Type == PingTarget.EType.PingViewServer) ? ckbxPassThru.Checked : false;
 
-			int iPort = 0;
+			int iPort;
 			// Port is written only for non-ICMP types and only if it parses within [0..65535];
 			// otherwise the target keeps its old port.
 			if (PingTarget.EType.ICMPPing != ptOut.Type)
@@ -1213,7 +1213,7 @@ namespace PingView
 
 			// Unparsable or out-of-range text is treated as -1. E.g. TCP Connect with "abc"
 			// becomes 80, PingView Server becomes DefaultRemotePort, and ICMP always becomes -1.
-			int iPort = 0;
+			int iPort;
 			if (!TryParsePort(tbxPort.Text, out iPort))
 			{
 				iPort = -1;
@@ -1432,7 +1432,7 @@ namespace PingView
 			{
 				if (PingTarget.IsAddressableType(CurrentTargetType))
 				{
-					int iPort = -1;
+					int iPort;
 					// An invalid port gives 80 in the URL; the URL only follows the fields while
 					// automatic mode is on.
 					if (!TryParsePort(tbxPort.Text, out iPort)) iPort = 80;
