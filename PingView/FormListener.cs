@@ -474,19 +474,15 @@ namespace PingView {
 
             // CompareTo is case-sensitive, so any word other than exactly "out" is treated as
             // inbound.
-            string sDir = mp.Result("${dir}"); tinfo.bOut = sDir.CompareTo("out") == 0;
+            tinfo.bOut = mp.Result("${dir}").CompareTo("out") == 0;
             
-            string sip = mp.Result("${ip}");
-            tinfo.ipSource = IPAddress.Parse(sip);
+            tinfo.ipSource = IPAddress.Parse(mp.Result("${ip}"));
 
-            string spta = mp.Result("${pta}");
-            tinfo.iSourcePort = Convert.ToInt32(spta);
+            tinfo.iSourcePort = Convert.ToInt32(mp.Result("${pta}"));
 
-            string sht = mp.Result("${ht}");
-            tinfo.sTargetDomain = sht;
+            tinfo.sTargetDomain = mp.Result("${ht}");
 
-            string sptb = mp.Result("${ptb}");
-            tinfo.iTargetPort = Convert.ToInt32(sptb);
+            tinfo.iTargetPort = Convert.ToInt32(mp.Result("${ptb}"));
 
             return true;
         }
@@ -885,9 +881,8 @@ namespace PingView {
                 saveFileDialog1.Title = "Save Trap Messages";
 
                 if (sfnLogFile != null) {
-                    string sfn = sfnLogFile;
-                    string sDir = Path.GetDirectoryName(sfn);
-                    string sFilename = Path.GetFileName(sfn);
+                    string sDir = Path.GetDirectoryName(sfnLogFile);
+                    string sFilename = Path.GetFileName(sfnLogFile);
 
                     // provide current log file name as initial default
                     saveFileDialog1.InitialDirectory = sDir;
