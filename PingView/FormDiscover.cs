@@ -75,7 +75,7 @@ namespace PingView
 
             IPAddress ipStart = null;
             IPAddress ipEnd = null;
-            ArrayList alTemp = new ArrayList();
+            ArrayList alPairs = new ArrayList();
             int i = 0;
             cbxRanges.Items.Clear();
             // PrivateIPRange returning false ends the list of offered ranges.
@@ -85,13 +85,13 @@ namespace PingView
                 cbxRanges.Items.Add(string.Format("{0} - {1}", ipStart.ToString(), ipEnd.ToString()));
                 pr.ipStart = ipStart;
                 pr.ipEnd = ipEnd;
-                alTemp.Add(pr);
+                alPairs.Add(pr);
                 i++;
             }
-            this.aipRanges = new IPPair[alTemp.Count];
-            for (i = 0; i < alTemp.Count; i++)
+            this.aipRanges = new IPPair[alPairs.Count];
+            for (i = 0; i < alPairs.Count; i++)
             {
-                this.aipRanges[i] = (IPPair) alTemp[i];
+                this.aipRanges[i] = (IPPair) alPairs[i];
             }
             cFiddle--;
         }
