@@ -342,10 +342,10 @@ namespace PingView
             // started.
             if (lIPRangeSize > 500)
             {
-                string s = string.Format("You have selected a large range of {0} addresses.  Are you sure you wish to continue?", lIPRangeSize);
+                string sQuestion = string.Format("You have selected a large range of {0} addresses.  Are you sure you wish to continue?", lIPRangeSize);
                 if (!FormPingView.YesNoQuestion(
                     this,
-                    s,
+                    sQuestion,
                     "Scan Range Warning")) return;
             }
 
