@@ -73,8 +73,8 @@ namespace PingView
                 ckbxAdd.Enabled = false;
             }
 
-            IPAddress ipStart = null;
-            IPAddress ipEnd = null;
+            IPAddress ipStart;
+            IPAddress ipEnd;
             ArrayList alPairs = new ArrayList();
             int i = 0;
             cbxRanges.Items.Clear();
