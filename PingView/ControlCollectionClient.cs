@@ -59,10 +59,9 @@ namespace PingView
             // once.
             foreach (Delegate tdelegate in evt.GetInvocationList())
             {
-                var handler = (ControlRequestNotify) tdelegate;
                 // BeginInvoke posts without waiting, so the network thread never blocks on the UI;
                 // it requires the control's handle to exist.
-                ctrlNotify.BeginInvoke(handler, this, escmd, ipaClient, bResult, sResult);
+                ctrlNotify.BeginInvoke((ControlRequestNotify) tdelegate, this, escmd, ipaClient, bResult, sResult);
             }
         }
 
