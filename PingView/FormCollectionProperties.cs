@@ -248,9 +248,9 @@ namespace PingView
             return tbx;
         }
 
-        private static decimal Clamp(NumericUpDown nud, long l)
+        private static decimal Clamp(NumericUpDown nud, long lValue)
         {
-            return Math.Max(nud.Minimum, Math.Min(nud.Maximum, (decimal)l));
+            return Math.Max(nud.Minimum, Math.Min(nud.Maximum, lValue));
         }
 
         #endregion
