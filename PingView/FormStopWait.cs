@@ -7,18 +7,18 @@ namespace PingView
 {
     /// <summary>
     /// The modal wait shown by Actions > Stop. It asks the collection to stop, shows how many
-    /// worker threads have ended, and closes once the collection thread releases s4Coll.
+    /// worker threads have ended, and closes once the collection thread releases s4ThreadDone.
     /// </summary>
     public class FormStopWait : Form
     {
-        Semaphore                   s4Coll;
+        Semaphore                   s4ThreadDone;
         PingCollection              pngColl;
         Label                       lblStatus;
         System.Windows.Forms.Timer  tmrPoll;
 
-        public FormStopWait(Semaphore s4Coll, PingCollection pngColl)
+        public FormStopWait(Semaphore s4ThreadDone, PingCollection pngColl)
         {
-            this.s4Coll = s4Coll;
+            this.s4ThreadDone = s4ThreadDone;
             this.pngColl = pngColl;
 
             lblStatus = new Label();
@@ -50,8 +50,8 @@ namespace PingView
 
         void tmrPoll_Tick(object sender, EventArgs e)
         {
-            // The collection thread releases s4Coll once Process() has returned.
-            if (s4Coll.WaitOne(0, false))
+            // The collection thread releases s4ThreadDone once Process() has returned.
+            if (s4ThreadDone.WaitOne(0, false))
             {
                 tmrPoll.Stop();
                 DialogResult = DialogResult.OK;
