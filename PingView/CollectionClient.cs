@@ -25,7 +25,7 @@ namespace PingView
             this.sPassword = sPassword;
         }
 
-        public IPAddress ClientAddress { get { return (ipaRemote); } }
+        public IPAddress ServerAddress { get { return (ipaRemote); } }
 
         public StoredCollection RequestStoredCollection(Guid guid, out string sErr)
         {

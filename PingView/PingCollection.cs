@@ -1512,7 +1512,7 @@ static private bool IsLocalServerRequest(PingTarget pt)
             if ( spanAge > spanExpired )
                 throw new ApplicationException("Remote collection time stamp stale");
 
-            pngRslt.Address = clclient.ClientAddress;
+            pngRslt.Address = clclient.ServerAddress;
 
             PingCollection pngcollRemote = LoadFromString(sXML);
 
