@@ -219,7 +219,7 @@ namespace PVHTTPProxyLib
 
         public int CheckTargetList(ProxyElementList lstElem, out int cFailure)
         {
-            // return the number of failures, and the number of vital targets
+            // return the number of failures, and the number of targets
             cFailure = 0;
             int cTarget = 0;
             this.enumCheckTargets(lstElem, ref cTarget, ref cFailure);
