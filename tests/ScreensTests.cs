@@ -9,6 +9,10 @@ using PingView;
 using Xunit;
 using ZenraTra.Forms;
 
+// Mono's Windows Forms and libgdiplus are not safe to drive from several test threads at once
+// (fonts crash the test host), so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PingView.Tests
 {
     public class ScreensTests
